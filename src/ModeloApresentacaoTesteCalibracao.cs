@@ -13,12 +13,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloHidraulica.Eletrovalvulas;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloHidraulica.Eletrovalvulas.Dados;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloHidraulica.Eletrovalvulas.Eventos;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloSensor.SensoresRotacao;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloSensor.SensoresRotacao.Eventos;
-using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloTaxaAplicacao.Secoes.TiposAplicacao;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosAplicando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;

@@ -17,7 +17,6 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposC
 using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources;
 using IdentidadeTipoControlador = Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados.IdentidadeTipoControlador;
-using Solribex.Maquina.Embarcado.Microcontroladores.Mensagens;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDoDispositivo;

@@ -5,13 +5,13 @@ using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 
 public class SecoesSimulacao : INotifyPropertyChanged
 {
-    public SecoesSimulacao(IdentidadeComponente identidadeComponente, int numeroSecao)
+    public SecoesSimulacao(IdentidadeComponente[] identidadesComponente, int numeroSecao)
     {
-        IdentidadeComponente = identidadeComponente;
+        IdentidadesComponente = identidadesComponente;
         NumeroSecao = numeroSecao;
     }
 
-    public IdentidadeComponente IdentidadeComponente { get; }
+    public IdentidadeComponente[] IdentidadesComponente { get; }
     
     public int NumeroSecao { get; }
 

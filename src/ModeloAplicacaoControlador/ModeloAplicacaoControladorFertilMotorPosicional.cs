@@ -5,19 +5,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Solribex.Dominio.Mensagens.SistemaUnidade.Dados;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloComum;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
-using Solribex.Maquina.Controladores.Mensagens.Comum.ControlandoControlador.ErroControlador;
 using Solribex.Maquina.Controladores.Mensagens;
-using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador.ControladorComponentes.SensoresAdubo;
 using Solribex.Maquina.Controladores.Mensagens.Fertil;
 using Solribex.Maquina.Controladores.Mensagens.Fertil.ControlandoFertilMotorPosicional;
-using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador.ControladorComponentes;
-using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador.ControladorComponentes.ControladorMicrocontrolador.ModuloAnalogico;
 using Solribex.Mathematics.Model.Dimensions.Length;
-using Solribex.Presentation.View.Threading;
 using Solribex.Presentation.View;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Controladores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil;
@@ -34,7 +27,6 @@ using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarme.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho.Dados;
-using Solribex.Maquina.Mensagens.UnidadeMedida.TempoRegistradoOperacao.Dados;
 
 namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador;
 

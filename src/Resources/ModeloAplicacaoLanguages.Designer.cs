@@ -9,14 +9,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    public class ModeloAplicacaoLanguages {
+    public class StringsFertil {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal ModeloAplicacaoLanguages() {
+        internal StringsFertil() {
         }
         
         /// <summary>
@@ -27,7 +27,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources.ModeloAplicacaoLa" +
-                            "nguages", typeof(ModeloAplicacaoLanguages).Assembly);
+                            "nguages", typeof(StringsFertil).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -102,6 +102,12 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources {
             }
         }
         
+        public static string AlarmDataProfundidadeMaximaAlc {
+            get {
+                return ResourceManager.GetString("AlarmDataProfundidadeMaximaAlc", resourceCulture);
+            }
+        }
+        
         public static string AlarmDataProfundidadeMinimaAlc {
             get {
                 return ResourceManager.GetString("AlarmDataProfundidadeMinimaAlc", resourceCulture);
@@ -132,9 +138,93 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources {
             }
         }
         
+        public static string ApresentacaoVelocidadeSimuladaProduto1 {
+            get {
+                return ResourceManager.GetString("ApresentacaoVelocidadeSimuladaProduto1", resourceCulture);
+            }
+        }
+        
+        public static string ApresentacaoVelocidadeSimuladaProduto2 {
+            get {
+                return ResourceManager.GetString("ApresentacaoVelocidadeSimuladaProduto2", resourceCulture);
+            }
+        }
+        
+        public static string ApresentacaoVelocidadeSimuladaProduto3 {
+            get {
+                return ResourceManager.GetString("ApresentacaoVelocidadeSimuladaProduto3", resourceCulture);
+            }
+        }
+        
         public static string BaixaPrioridade {
             get {
                 return ResourceManager.GetString("BaixaPrioridade", resourceCulture);
+            }
+        }
+        
+        public static string ComandoTesteRPMComErro {
+            get {
+                return ResourceManager.GetString("ComandoTesteRPMComErro", resourceCulture);
+            }
+        }
+        
+        public static string ConfiguracoesSalvas {
+            get {
+                return ResourceManager.GetString("ConfiguracoesSalvas", resourceCulture);
+            }
+        }
+        
+        public static string DispositivoControlandoENulo {
+            get {
+                return ResourceManager.GetString("DispositivoControlandoENulo", resourceCulture);
+            }
+        }
+        
+        public static string DispositivoControlandoNaoTemMotores {
+            get {
+                return ResourceManager.GetString("DispositivoControlandoNaoTemMotores", resourceCulture);
+            }
+        }
+        
+        public static string Erro {
+            get {
+                return ResourceManager.GetString("Erro", resourceCulture);
+            }
+        }
+        
+        public static string ErroAlterandoComandoMotor {
+            get {
+                return ResourceManager.GetString("ErroAlterandoComandoMotor", resourceCulture);
+            }
+        }
+        
+        public static string ErroAlterandoComandoMotorDoisPontos {
+            get {
+                return ResourceManager.GetString("ErroAlterandoComandoMotorDoisPontos", resourceCulture);
+            }
+        }
+        
+        public static string ErroObtendoSessaoDoDispositivo {
+            get {
+                return ResourceManager.GetString("ErroObtendoSessaoDoDispositivo", resourceCulture);
+            }
+        }
+        
+        public static string ErroSalvandoConfiguracoes {
+            get {
+                return ResourceManager.GetString("ErroSalvandoConfiguracoes", resourceCulture);
+            }
+        }
+        
+        public static string ErroSalvandoNovaCalibracao {
+            get {
+                return ResourceManager.GetString("ErroSalvandoNovaCalibracao", resourceCulture);
+            }
+        }
+        
+        public static string FavorDefinirPesoDesejado {
+            get {
+                return ResourceManager.GetString("FavorDefinirPesoDesejado", resourceCulture);
             }
         }
 
@@ -143,6 +233,36 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources {
             get
             {
                 return ResourceManager.GetString("MediaPrioridade", resourceCulture);
+            }
+        }
+        
+        public static string NenhumMotorSelecionado {
+            get {
+                return ResourceManager.GetString("NenhumMotorSelecionado", resourceCulture);
+            }
+        }
+        
+        public static string OPesoColetadoEZero {
+            get {
+                return ResourceManager.GetString("OPesoColetadoEZero", resourceCulture);
+            }
+        }
+        
+        public static string SetPointControladorMotorConfigurado {
+            get {
+                return ResourceManager.GetString("SetPointControladorMotorConfigurado", resourceCulture);
+            }
+        }
+        
+        public static string Sucesso {
+            get {
+                return ResourceManager.GetString("Sucesso", resourceCulture);
+            }
+        }
+        
+        public static string TipoDeControladorInvalidoParaTesteDeCalibracao {
+            get {
+                return ResourceManager.GetString("TipoDeControladorInvalidoParaTesteDeCalibracao", resourceCulture);
             }
         }
     }

@@ -1,0 +1,5 @@
+namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Utils;
+
+public class ServicoStatusEletronicaFertil
+{
+}
