@@ -262,7 +262,7 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
             dispositivoControlando).WithSync();
         // Nenhum is the only result that counts as no warning. Either way a dialog with the result
         // text is shown, and the screen stays open.
-        if (dispositivoControlandoResultado != AvisosDispositivoControlando.Nenhum)
+        if (dispositivoControlandoResultado == AvisosDispositivoControlando.Nenhum)
         {
             await MessageDialog.ShowAsync(dispositivoControlandoResultado.ToString(), "CalibracaoProdutoUm Adicionada - Dispositivo Controlando",
                 EventLevel.Error, MessageDialogResult.Ok).WithSync();

@@ -269,6 +269,7 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ControlandoFertilMotor
         Nenhum = 0,
         ControladorDesligado,
         ControladorNaoEncontrado,
+        SemLinhaGuia,
     }
 }
 
@@ -284,6 +285,7 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ControlandoFertilMotor
         Nenhum = 0,
         ControladorDesligado,
         ControladorNaoEncontrado,
+        SemLinhaGuia,
     }
 }
 

@@ -91,6 +91,23 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disp
         public ComponenteTeoricoSlot ComponenteTeorico1 { get; set; } = new();
 
         public override ColecaoParametroTipoAplicacao ColecaoParametros => new(Parametros.ListarParametros());
+
+        public DispositivoControlando<TParametros> Clone() => new()
+        {
+            Identidade = Identidade,
+            Parametros = (TParametros)Parametros.CloneObjeto(),
+            ComponenteTeorico0 = ComponenteTeorico0.Clone(),
+            ComponenteTeorico1 = ComponenteTeorico1.Clone(),
+            Secoes = Secoes.Select(s => new SecaoDispositivoControlando<TParametros>
+            {
+                Largura = s.Largura,
+                Parametros = (TParametros)s.Parametros.CloneObjeto(),
+                ComponenteTeorico0 = s.ComponenteTeorico0.Clone(),
+                ComponenteTeorico1 = s.ComponenteTeorico1.Clone(),
+                ComponenteTeorico2 = s.ComponenteTeorico2.Clone(),
+                ComponenteTeorico3 = s.ComponenteTeorico3.Clone(),
+            }).ToList(),
+        };
     }
 }
 
@@ -118,6 +135,15 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disp
         public override ColecaoMeta ColecaoMetaAlarme => MetasAlarme.ListarMetas();
 
         public override ColecaoMeta ColecaoMetaIndicador => MetasIndicador.ListarMetas();
+
+        public DispositivoAplicando<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametros> Clone() => new()
+        {
+            Identidade = Identidade,
+            MetasSensor = (TMetasSensor)MetasSensor.CloneObjeto(),
+            MetasAlarme = (TMetasAlarme)MetasAlarme.CloneObjeto(),
+            MetasIndicador = (TMetasIndicador)MetasIndicador.CloneObjeto(),
+            Parametros = (TParametros)Parametros.CloneObjeto(),
+        };
     }
 }
 

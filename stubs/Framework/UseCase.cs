@@ -8,6 +8,8 @@ namespace Solribex.Presentation.View.UseCase;
 
 public interface IPresentationModel
 {
+    Task RunAsync(object? input);
+
     Task FinishAsync();
 }
 
@@ -17,6 +19,8 @@ public abstract class PresentationModelBase<TIn, TOut> : INotifyPropertyChanged,
 
     /// <summary>Runs the model with its navigation input.</summary>
     public Task RunAsync(TIn input) => OnRunStarting(input);
+
+    Task IPresentationModel.RunAsync(object? input) => RunAsync((TIn)input!);
 
     Task IPresentationModel.FinishAsync() => OnRunFinishing();
 

@@ -58,7 +58,9 @@ public class NavigationController
     public Task PushAsync<TModel, TIn, TOut>(PresenterBase<TModel, TIn, TOut> presenter, TIn input)
         where TModel : PresentationModelBase<TIn, TOut> => PushAsync(presenter.Model, input);
 
-    public Task PushAsync<TIn, TOut>(PresentationModelBase<TIn, TOut> model, TIn input)
+    public Task PushAsync<TIn, TOut>(PresentationModelBase<TIn, TOut> model, TIn input) => PushAsync((IPresentationModel)model, input);
+
+    public Task PushAsync(IPresentationModel model, object? input)
     {
         lock (pilha) pilha.Add(model);
         return model.RunAsync(input);
