@@ -52,7 +52,7 @@ public partial class MaquinaSimulada
             Parametros = new()
             {
                 VelocidadeSimulada = 10, QuantidadeDeGirosNoTesteMotor = 20, RpmCalibracao = 60, CapacidadeDoTanqueP1 = 1000,
-                CalibracaoProdutoUm = 0.2f, CalibracaoProdutoDois = 0.2f, RpmLimiteMaximoP1 = 150, RpmLimiteMaximoP2 = 150, Dose1 = 100,
+                CalibracaoProdutoUm = 0.2f, CalibracaoProdutoDois = 0.2f, RpmLimiteMaximoP1 = 150, RpmLimiteMaximoP2 = 150, Dose1 = 120, Dose2 = 80,
             },
             ComponenteTeorico1 = new() { Identidade = new(99), IdentidadeComponente = new(new IdentidadeMicrocontrolador(9), 1) },
         };
