@@ -360,5 +360,5 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ComandoFertilEspecific
     }
 
     public record ComandoAbastecerTanque(IdentidadeDispositivo IdentidadeDispositivo, IdentidadeControlador IdentidadeControlador, EnumProduto Produto,
-        float NivelDeTanqueEmKg, bool Somar) : IRequest<AvisosControlador>;
+        float NivelDeTanqueEmKg, bool Confirmado) : IRequest<AvisosControlador>;
 }

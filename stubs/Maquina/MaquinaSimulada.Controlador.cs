@@ -146,9 +146,8 @@ public partial class MaquinaSimulada
         ResponderAsync<ComandoAbastecerTanque, AvisosControlador>(async r =>
         {
             if (r.IdentidadeControlador != IdentidadeControlador || SessaoDeTrabalho is not { } sessao) return AvisosControlador.ControladorNaoEncontrado;
-            var atual = sessao.ColecaoValorIndicador.ListaIndicadores.FirstOrDefault(i => i.Identidade.Nome == "QuantidadeProduto1")?.Valor ?? 0;
             var indicadores = sessao.ColecaoValorIndicador.ListaIndicadores.Where(i => i.Identidade.Nome != "QuantidadeProduto1")
-                .Append(new ValorIndicador(new IdentidadeValor("QuantidadeProduto1"), r.Somar ? atual + r.NivelDeTanqueEmKg : r.NivelDeTanqueEmKg));
+                .Append(new ValorIndicador(new IdentidadeValor("QuantidadeProduto1"), r.NivelDeTanqueEmKg));
             await AlterarSessaoDeTrabalho(sessao with { ColecaoValorIndicador = new ColecaoValorIndicador(indicadores) });
             return AvisosControlador.Nenhum;
         });

@@ -72,7 +72,9 @@ public abstract class ModeloAplicacaoControlador : INotifyPropertyChanged, IDisp
         }
     }
 
-    public IdentidadeControlador? Identidade => Controlador?.Identidade;
+    /// <summary>The machine's controller identity, or this device and type before a controller is read.</summary>
+    public IdentidadeControlador? Identidade =>
+        Controlador?.Identidade ?? (SessaoDoDispositivo is { } sessao ? new(sessao.Identidade.IdentidadeDispositivo, IdentidadeTipoControlador) : null);
 
     public SessaoDoDispositivo? SessaoDoDispositivo { get; private set; }
 
@@ -142,14 +144,7 @@ public abstract class ModeloAplicacaoControlador : INotifyPropertyChanged, IDisp
     /// </summary>
     protected async Task<bool> Inicializar<TAvisos, TComando, TMetasSensor, TMetasAlarme, TIndicadores, TSensores>()
     {
-        var sessao = await Bus.Send(new ObterSessaoDoDispositivo());
-        if (!sessao.TryGetValue(out var sessaoDoDispositivo, out var avisoSessao))
-        {
-            await MessageDialog.ShowAsync($"{avisoSessao}", "Erro: Obter Sessão do Dispositivo", EventLevel.Error);
-            return false;
-        }
-
-        SessaoDoDispositivo = sessaoDoDispositivo;
+        if (await ObterSessao() is not { } sessaoDoDispositivo) return false;
         var consulta = await Bus.Send(new ObterControlador(sessaoDoDispositivo.Identidade.IdentidadeDispositivo, IdentidadeTipoControlador));
         if (!consulta.TryGetValue(out var controlador, out var aviso))
         {
@@ -242,11 +237,19 @@ public abstract class ModeloAplicacaoControlador : INotifyPropertyChanged, IDisp
         assinaturas.Dispose();
     }
 
+    private async Task<SessaoDoDispositivo?> ObterSessao()
+    {
+        var sessao = await Bus.Send(new ObterSessaoDoDispositivo());
+        if (sessao.TryGetValue(out var sessaoDoDispositivo, out var avisoSessao)) return SessaoDoDispositivo = sessaoDoDispositivo;
+        await MessageDialog.ShowAsync($"{avisoSessao}", "Erro: Obter Sessão do Dispositivo", EventLevel.Error);
+        return null;
+    }
+
     /// <summary>Sends an action to the machine and shows any warning it answers with.</summary>
     private async Task Acao<TAvisos>(AcaoControlador acao, string? secao = null)
     {
-        if (Identidade is null) return;
-        var aviso = await Bus.Send(new ExecutarAcaoControlador<TAvisos>(Identidade, acao, secao));
+        if (Identidade is null && await ObterSessao() is null) return;
+        var aviso = await Bus.Send(new ExecutarAcaoControlador<TAvisos>(Identidade!, acao, secao));
         if (!EqualityComparer<TAvisos>.Default.Equals(aviso, default!)) await MessageDialog.ShowAsync($"{aviso}", $"Aviso: {acao}", EventLevel.Alert);
     }
 
