@@ -66,6 +66,8 @@ public class Bus
 {
     private readonly ConcurrentDictionary<Type, Func<object, CancellationToken, Task<object?>>> requestHandlers = new();
     private readonly ConcurrentDictionary<Type, List<Func<object, CancellationToken, Task>>> eventHandlers = new();
+    private readonly SemaphoreSlim despacho = new(1, 1);
+    private readonly AsyncLocal<bool> emDespacho = new();
 
     /// <summary>Registers the one handler of a request type; a second registration replaces it.</summary>
     public void RegisterRequestHandler<TRequest, TResposta>(Func<TRequest, CancellationToken, Task<TResposta>> handler)
@@ -97,15 +99,29 @@ public class Bus
 
     public IDisposable RegisterEventHandler<T>(TransientEventMessageHandler<T> handler) => RegisterEventHandler(handler.Handler);
 
-    /// <summary>Hands an event to every handler registered for its type, one after the other.</summary>
+    /// <summary>
+    /// Hands an event to every handler registered for its type, one after the other. Events are
+    /// dispatched one at a time; an event published from a handler is dispatched at once.
+    /// </summary>
     public async Task Publish<T>(T evento, CancellationToken cancellationToken = default)
     {
         if (!eventHandlers.TryGetValue(typeof(T), out var lista)) return;
         Func<object, CancellationToken, Task>[] copia;
         lock (lista) copia = lista.ToArray();
-        foreach (var handler in copia)
+        var aninhado = emDespacho.Value;
+        if (!aninhado) await despacho.WaitAsync(cancellationToken);
+        try
         {
-            await handler(evento!, cancellationToken);
+            emDespacho.Value = true;
+            foreach (var handler in copia)
+            {
+                await handler(evento!, cancellationToken);
+            }
+        }
+        finally
+        {
+            emDespacho.Value = aninhado;
+            if (!aninhado) despacho.Release();
         }
     }
 

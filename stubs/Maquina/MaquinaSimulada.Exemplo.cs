@@ -76,7 +76,7 @@ public partial class MaquinaSimulada
                 Parametros = new() { CalibracaoProdutoUm = 0.2f, CalibracaoProdutoDois = 0.2f, RpmLimiteMaximoP1 = 150, RpmLimiteMaximoP2 = 150 },
                 ComponenteTeorico0 = new() { Identidade = new(s * 10), IdentidadeComponente = motor1 },
                 ComponenteTeorico1 = new() { Identidade = new(s * 10 + 1), IdentidadeComponente = motor2 },
-                ComponenteTeorico2 = new() { Identidade = new(s * 10 + 2), IdentidadeComponente = motor2 },
+                ComponenteTeorico2 = new() { Identidade = new(s * 10 + 2) },
                 ComponenteTeorico3 = new() { Identidade = new(s * 10 + 3) },
             };
             controlandoExemplo.Secoes.Add(secao);

@@ -63,7 +63,7 @@ public class MotorSimulado
 
     internal double VoltasAlvo;
 
-    internal Timer? Timer;
+    internal CancellationTokenSource? Giro;
 }
 
 public partial class MaquinaSimulada : IDisposable
@@ -225,33 +225,38 @@ public partial class MaquinaSimulada : IDisposable
     {
         lock (motor)
         {
-            motor.Timer?.Dispose();
-            motor.Timer = null;
+            motor.Giro?.Cancel();
+            motor.Giro = null;
             motor.Rpm = Math.Min(rpm, motor.RpmMaximo);
             motor.VoltasAlvo = voltas == 0 ? double.MaxValue : motor.TotalDeVoltas + voltas;
-            if (motor.Rpm > 0) motor.Timer = new Timer(_ => Girar(motor), null, PeriodoStatusMs, PeriodoStatusMs);
+            if (motor.Rpm > 0) _ = Girar(motor, (motor.Giro = new CancellationTokenSource()).Token);
         }
     }
 
-    private void Girar(MotorSimulado motor)
+    /// <summary>Publishes the motor's status every period until it has made its turns or is stopped.</summary>
+    private async Task Girar(MotorSimulado motor, CancellationToken parar)
     {
-        lock (motor)
+        var chegou = false;
+        while (!chegou)
         {
-            if (motor.Timer is null) return;
-            motor.TotalDeVoltas = Math.Min(motor.VoltasAlvo, motor.TotalDeVoltas + motor.Rpm / 60.0 * PeriodoStatusMs / 1000.0 * FatorTempo);
-            if (motor.TotalDeVoltas >= motor.VoltasAlvo)
+            await Task.Delay(PeriodoStatusMs);
+            lock (motor)
             {
-                motor.Timer.Dispose();
-                motor.Timer = null;
+                if (parar.IsCancellationRequested) return;
+                motor.TotalDeVoltas = Math.Min(motor.VoltasAlvo, motor.TotalDeVoltas + motor.Rpm / 60.0 * PeriodoStatusMs / 1000.0 * FatorTempo);
+                chegou = motor.TotalDeVoltas >= motor.VoltasAlvo;
             }
+
+            await PublicarStatus(motor);
         }
 
-        PublicarStatus(motor).Wait();
-        if (motor.Timer is null && motor.Rpm > 0)
+        lock (motor)
         {
+            if (parar.IsCancellationRequested) return;
             motor.Rpm = 0;
-            PublicarStatus(motor).Wait();
         }
+
+        await PublicarStatus(motor);
     }
 
     private Task PublicarStatus(MotorSimulado motor) => motor.Posicional
@@ -262,11 +267,7 @@ public partial class MaquinaSimulada : IDisposable
     {
         foreach (var motor in Motores)
         {
-            lock (motor)
-            {
-                motor.Timer?.Dispose();
-                motor.Timer = null;
-            }
+            lock (motor) motor.Giro?.Cancel();
         }
     }
 }

@@ -1,0 +1,156 @@
+using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil;
+using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources;
+using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao.Dados;
+using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
+using Solribex.Maquina.Simulacao;
+using Solribex.Presentation.View;
+
+namespace Fertil.Tests;
+
+public class TesteTelasTests
+{
+    private static Task Executar(System.Windows.Input.ICommand comando, object? argumento = null) => ((SynchronizedCommand)comando).ExecuteAsync(argumento);
+
+    private static MotorSimulado Motor(Solribex.Terminal.TerminalSimulado terminal, int secao, int produto = 1) =>
+        terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(secao), produto));
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    public async Task TesteCalibracaoCountsTurnsRecordsWeighingsAndSavesCalibrationPerSection(byte tipo)
+    {
+        using var terminal = Terminal.Novo(tipo);
+        var tela = await terminal.Abrir<ModeloApresentacaoTesteCalibracao>();
+        Assert.Equal((60, 20f, "Motor 1"), (tela.RpmCalibracao, tela.QuantidadeDeGirosNoTesteMotor, tela.MotorSelecionado));
+        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        await Terminal.Ate(() => tela.TesteInicializado);
+        Assert.Equal(60, Motor(terminal, 1).Rpm);
+        await Terminal.Ate(() => !tela.TesteInicializado);
+        Assert.Equal(20u, tela.GiroAtualDoMotor);
+
+        tela.PesoColetado = 0;
+        await Executar(tela.ComandoNovoTeste);
+        Assert.Equal(StringsFertil.OPesoColetadoEZero, terminal.MessageDialog.Mensagens[^1]);
+        tela.PesoColetado = 4;
+        await Executar(tela.ComandoNovoTeste);
+        tela.PesoColetado = 6;
+        await Executar(tela.ComandoNovoTeste);
+        Assert.Equal((5f, 2), (tela.MediaColetada, tela.TesteNumero));
+        await Executar(tela.ComandoSalvarNovaCalibracao);
+        var salvo = terminal.Maquina.LerDispositivoControlando(tipo)!;
+        Assert.Equal(0.25f, salvo.Secoes[0].Parametros.CalibracaoProdutoUm);
+        Assert.Equal(0.65f / 3, salvo.Parametros.CalibracaoProdutoUm!.Value, 4);
+
+        await Executar(tela.ComandoZerarTeste);
+        Assert.Equal((0f, 0), (tela.MediaColetada, tela.TesteNumero));
+    }
+
+    [Fact]
+    public async Task TesteCalibracaoRefusesANonFertilizerType()
+    {
+        using var terminal = Terminal.Novo();
+        var tela = await terminal.Abrir<ModeloApresentacaoTesteCalibracao>(new IdentidadeTipoControlador(new IdentidadeTipoAplicacao(7), 2));
+        Assert.Equal(StringsFertil.TipoDeControladorInvalidoParaTesteDeCalibracao, terminal.MessageDialog.Mensagens[^1]);
+        await Terminal.Ate(() => terminal.NavigationController.Atual is null);
+    }
+
+    [Fact]
+    public async Task TesteRpmMaximoKeepsEachMotorsMaximumAndSavesLimitsAndSetPoints()
+    {
+        using var terminal = Terminal.Novo(semente: m =>
+        {
+            for (var s = 1; s <= 3; s++) m.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(s), 1)).RpmMaximo = 150 - 10 * s;
+        });
+        var tela = await terminal.Abrir<ModeloApresentacaoTesteRpmMaximo>();
+        Assert.Equal("Todos", tela.MotorSelecionado);
+        await Executar(tela.ComandoIniciarTesteFertilTestRpm);
+        await Terminal.Ate(() => Motor(terminal, 3).Rpm == 120);
+        await Terminal.Ate(() => tela.IsSaveEnabled, 15);
+        await Terminal.Ate(() => Motor(terminal, 1).Rpm == 0);
+        Assert.Equal(140, tela.RpmMaximo);
+
+        await Executar(tela.ComandoSalvar);
+        var salvo = terminal.Maquina.LerDispositivoControlando(2)!;
+        Assert.Equal([140f, 130f, 120f], salvo.Secoes.Select(s => s.Parametros.RpmLimiteMaximoP1!.Value));
+        Assert.Equal(140, salvo.Parametros.RpmLimiteMaximoP1);
+        Assert.Equal(130, Motor(terminal, 2).ConfiguracaoPosicional.RpmSetPointMax);
+        Assert.StartsWith(StringsFertil.Sucesso + ": " + StringsFertil.ConfiguracoesSalvas, terminal.MessageDialog.Mensagens[^1]);
+    }
+
+    [Fact]
+    public async Task TesteVolumeRunsTheMotorForTheTurnsOfTheDesiredWeight()
+    {
+        using var terminal = Terminal.Novo(semente: m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(2)!;
+            dispositivo.Parametros.RpmCalibracao = 100;
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        var tela = await terminal.Abrir<ModeloApresentacaoTesteVolume>();
+        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        Assert.Contains(StringsFertil.Erro + ": " + StringsFertil.FavorDefinirPesoDesejado, terminal.MessageDialog.Mensagens);
+        Assert.Equal(0, Motor(terminal, 1).Rpm);
+
+        var finalizado = false;
+        tela.ShowPopUpTesteFinalizado = new SynchronizedCommand(() => finalizado = true);
+        tela.PesoDesejado = 10;
+        Assert.Equal((50f, 30f), (tela.QuantidadeDeGirosParaPesoDesejado, tela.TempoCalibracaoSeconds));
+        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        Assert.Equal(100, Motor(terminal, 1).Rpm);
+        await Terminal.Ate(() => finalizado);
+        Assert.Equal((50u, false), (tela.GiroAtualDoMotor, tela.TesteInicializado));
+    }
+
+    [Fact]
+    public async Task VelocidadeSimuladaDrivesEachSectionsMotorFromDoseSpeedWidthAndCalibration()
+    {
+        using var terminal = Terminal.Novo(semente: m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(2)!;
+            dispositivo.Secoes[2].Parametros.RpmLimiteMaximoP1 = 10;
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        var tela = await terminal.Abrir<ModeloApresentacaoVelocidadeSimulada>();
+        await Executar(tela.ComandoMudarStatus);
+        Assert.Equal([15f, 15f, 8.9f], Enumerable.Range(1, 3).Select(s => MathF.Round(Motor(terminal, s).Rpm, 2)));
+        await Terminal.Ate(() => tela.Produto1.RpmAtual > 12.9f);
+        Assert.Equal(103.7, tela.Produto1.DoseReal, 0.1);
+        Assert.Equal(13.6, tela.Produto1.ErroDaDose, 0.1);
+
+        await Executar(tela.ComandoVelocidadeSimulada, "+1");
+        Assert.Equal((11f, 16.5f), (tela.VelocidadeSimulada, MathF.Round(Motor(terminal, 1).Rpm, 2)));
+        tela.DoseTeoricaProduto1 = 60;
+        Assert.True(tela.IsDefinirEnabled1);
+        await Executar(tela.ComandoDose, tela.Produto1);
+        Assert.Equal(8.25f, MathF.Round(Motor(terminal, 1).Rpm, 2));
+
+        await Executar(tela.ComandoMudarStatus);
+        Assert.All(terminal.Maquina.Motores, m => Assert.Equal(0, m.Rpm));
+        await Executar(tela.OpenTabelaCalibracaoCommand);
+        Assert.IsType<ModeloApresentacaoTabelaCalibracao>(terminal.NavigationController.Atual);
+    }
+
+    [Fact]
+    public async Task TabelaCalibracaoBuildsSevenRowsAndFollowsWeightProductAndMotor()
+    {
+        using var terminal = Terminal.Novo(semente: m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(2)!;
+            dispositivo.Secoes[1].Parametros.RpmLimiteMaximoP2 = 140;
+            dispositivo.Secoes[1].Largura = new(2);
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        var tela = await terminal.Abrir<ModeloApresentacaoTabelaCalibracao>();
+        Assert.Equal([7f, 8, 9, 10, 11, 12, 13], tela.TabelaView.Select(l => l.Velocidade));
+        Assert.Equal(4f, tela.PesoCalibracao);
+        tela.PesoCalibracao = 5;
+        Assert.All(tela.TabelaView, l => Assert.Equal(0.25f, l.Calibracao));
+
+        tela.ProdutoSelecionado = "Produto 2";
+        tela.MotorSelecionado = "Motor 2";
+        Assert.Equal((140f, 2f), (tela.RpmMaximo, tela.Largura));
+        Assert.All(tela.TabelaView, l => Assert.Equal((140f, 2f), (l.MaximoRpm, l.Largura)));
+    }
+}
