@@ -50,6 +50,7 @@ while (Console.ReadLine() is { } linha)
                     atual = await terminal.Abrir(tipo);
                 }
 
+                Popups(atual!);
                 Console.WriteLine($"aberto {tipo.Name}");
                 break;
             case "set":
@@ -57,7 +58,9 @@ while (Console.ReadLine() is { } linha)
                 propriedade.SetValue(atual, Converter(partes[2], propriedade.PropertyType));
                 break;
             case "exec":
+                var topo = terminal.NavigationController.Atual;
                 await Executar(atual!, partes[1], partes.Length > 2 ? Argumento(partes[2]) : null);
+                if (terminal.NavigationController.Atual != topo) atual = terminal.NavigationController.Atual ?? atual;
                 break;
             case "mostrar":
                 foreach (var p in atual!.GetType().GetProperties().Where(p => (partes.Length < 2 || p.Name == partes[1]) && !typeof(ICommand).IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0))
@@ -116,6 +119,22 @@ async Task Executar(object alvo, string nome, object? argumento)
     {
         await t;
         Console.WriteLine($"  = {Texto(t.GetType().GetProperty("Result")?.GetValue(t))}");
+    }
+}
+
+// Binds the pop-ups a view shows (ShowPopup* commands and events) to a printed line.
+static void Popups(object alvo)
+{
+    foreach (var p in alvo.GetType().GetProperties().Where(p => p.Name.StartsWith("ShowPop") && p.CanWrite && p.PropertyType == typeof(ICommand)))
+    {
+        p.SetValue(alvo, new SynchronizedCommand(() => Console.WriteLine($"  [popup {p.Name}]"), SynchronizationBehavior.AllowParallelExecution));
+    }
+
+    foreach (var e in alvo.GetType().GetEvents().Where(e => e.Name.StartsWith("ShowPopup")))
+    {
+        var argumento = System.Linq.Expressions.Expression.Parameter(e.EventHandlerType!.GetMethod("Invoke")!.GetParameters()[0].ParameterType);
+        var escrever = System.Linq.Expressions.Expression.Call(typeof(Console).GetMethod("WriteLine", [typeof(string)])!, System.Linq.Expressions.Expression.Constant($"  [popup {e.Name}]"));
+        e.AddEventHandler(alvo, System.Linq.Expressions.Expression.Lambda(e.EventHandlerType, escrever, argumento).Compile());
     }
 }
 
