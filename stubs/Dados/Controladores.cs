@@ -61,18 +61,14 @@ namespace Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Traba
         public InformacaoShapePoligono Clone() => new(Poligonos.Select(p => p.Clone())) { Nome = Nome, Legenda = Legenda };
     }
 
+    /// <summary>A point layer of a job's shape.</summary>
     public class InformacaoShapePonto
     {
-        public string Nome { get; set; } = string.Empty;
-
-        public Collection<Position2D> Pontos { get; set; } = new();
     }
 
+    /// <summary>A line layer of a job's shape.</summary>
     public class InformacaoShapeLinha
     {
-        public string Nome { get; set; } = string.Empty;
-
-        public Collection<Position2D> Pontos { get; set; } = new();
     }
 }
 

@@ -194,7 +194,6 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.In
 
     public class MetasIndicadorFertil : Metas
     {
-        public Meta? AreaTrabalhada { get; set; }
     }
 }
 
@@ -244,11 +243,6 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Se
     /// <summary>The live fertilizer readings.</summary>
     public class SensoresFertil : ValoresNomeados<ValorSensor>
     {
-        public float? DoseRealUm { get; set; }
-        public float? DoseRealDois { get; set; }
-        public float? DoseRealTres { get; set; }
-        public float? Profundidade { get; set; }
-
         protected override ValorSensor CriarValor(IdentidadeValor identidade, object? valor) => new(identidade, (float?)valor);
 
         protected override (IdentidadeValor Identidade, object? Valor) LerValor(ValorSensor valor) => (valor.Identidade, valor.Valor);
@@ -261,6 +255,5 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Al
 
     public class MetasAlarmeFertil : Metas
     {
-        public Meta? Profundidade { get; set; }
     }
 }
