@@ -11,8 +11,6 @@ namespace Fertil.Tests;
 
 public class ConfiguracaoTests
 {
-    private static Task Executar(System.Windows.Input.ICommand comando, object? argumento = null) => ((SynchronizedCommand)comando).ExecuteAsync(argumento);
-
     [Fact]
     public async Task TelaTesteSavesWeightPerTurnAsCalibration()
     {
@@ -21,7 +19,7 @@ public class ConfiguracaoTests
         var tela = await terminal.Abrir<ModeloApresentacaoTelaTeste>();
         tela.TestePesoQuantidadeDeVoltas = 5;
         tela.TestePesoCalibracaoProdutoUm = 12.5f;
-        await Executar(tela.BtnSalvarDispositivoControlando);
+        await Terminal.Executar(tela.BtnSalvarDispositivoControlando);
         Assert.Equal(2.5f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.CalibracaoProdutoUm);
         Assert.StartsWith("CalibracaoProdutoUm Adicionada", terminal.MessageDialog.Mensagens[^1]);
     }
@@ -35,7 +33,7 @@ public class ConfiguracaoTests
         tela.InicializarParametros();
         Assert.Equal(1000f, tela.CapacidadeDoTanque.Value);
         tela.CapacidadeDoTanque = new Kilogram(800);
-        await Executar(tela.Confirmar!);
+        await Terminal.Executar(tela.Confirmar!);
         await Terminal.Ate(() => terminal.Maquina.LerDispositivoControlando(1)!.Parametros.CapacidadeDoTanqueP1 == 800);
         Assert.Null(terminal.NavigationController.Atual);
     }
@@ -53,7 +51,7 @@ public class ConfiguracaoTests
 
         tela.RpmCalibracao = 45;
         tela.VelocidadeSimulada = 7.9f;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!.Parametros;
         Assert.Equal((7f, 45f), (salvo.VelocidadeSimulada, salvo.RpmCalibracao));
 
@@ -76,13 +74,13 @@ public class ConfiguracaoTests
         Assert.Equal(1.2f, tela.Proporcional);
 
         tela.Proporcional = 2.5f;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(2.5f, motor2.Configuracao.Proporcional);
         Assert.Equal(1.2f, terminal.Maquina.Motores[0].Configuracao.Proporcional);
 
         tela.MotorSelecionado = "Todos";
         tela.Integral = 0.9f;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(3, terminal.Maquina.Motores.Count(m => m.Configuracao.Integral == 0.9f));
         Assert.Equal(2, salvos);
     }
@@ -97,14 +95,14 @@ public class ConfiguracaoTests
         Assert.False(tela.SalvarHabilitado);
         tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax = 120;
         Assert.True(tela.SalvarHabilitado);
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(120, terminal.Maquina.LerTeorico(new(10))!.RpmSetPointMax);
         Assert.Equal(120, terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(1), 1)).ConfiguracaoPosicional.RpmSetPointMax);
         Assert.Equal("Configuração salva com sucesso", terminal.MessageDialog.Mensagens[^1]);
 
         tela.ProdutoSelecionado = "Produto 3";
         tela.ConfiguracaoControladorMotorPosicionalAtual.Aceleracao = 70;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal("Configuração salva com sucesso! Eletronica Desconectada", terminal.MessageDialog.Mensagens[^1]);
         Assert.Equal(70, terminal.Maquina.LerTeorico(new(13))!.Aceleracao);
 
@@ -119,14 +117,14 @@ public class ConfiguracaoTests
         using var terminal = Terminal.Novo();
         var tela = await terminal.Abrir<ModeloApresentacaoConfiguracaoSensorDeProfundidade>();
         Assert.Equal((40f, 60f, 2f, 5f, (byte)3), (tela.DistanciaCm, tela.AlturaCm, tela.TratorDegree, tela.ImplementoDegree, tela.Filtro));
-        await Executar(tela.ComandoAtualizarAngulos);
+        await Terminal.Executar(tela.ComandoAtualizarAngulos);
         Assert.Equal((1.5f, 4.5f), (tela.TratorDegree, tela.ImplementoDegree));
         tela.AlturaCm = 55;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(new(40, 55, 1.5f, 4.5f, 3), terminal.Maquina.SensorProfundidade!.Configuracao);
 
         terminal.Maquina.RecusarConfiguracaoSensor = true;
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal("Erro Sensor Profunidade: ConfiguracaoRecusada", terminal.MessageDialog.Mensagens[^1]);
     }
 }

@@ -12,8 +12,6 @@ namespace Fertil.Tests;
 
 public class ControladorTests
 {
-    private static Task Executar(System.Windows.Input.ICommand comando, object? argumento = null) => ((SynchronizedCommand)comando).ExecuteAsync(argumento);
-
     private static void CincoSecoes(MaquinaSimulada maquina)
     {
         for (var s = 4; s <= 5; s++) maquina.Secoes.Add(new ConfiguracaoSecao { Nome = $"Secao {s}", Largura = new Metre(1.5), Status = true });
@@ -32,7 +30,7 @@ public class ControladorTests
         await Terminal.Ate(() => terminal.Maquina.LerDispositivoControlando(2)!.Parametros.Dose1 == 120);
         Assert.Equal(80, controlador.Dose2);
 
-        await Executar(controlador.ComandoAlterarStatus);
+        await Terminal.Executar(controlador.ComandoAlterarStatus);
         Assert.True(controlador.Controlador!.StatusControlador.Status);
         var secoes = controlador.StatusDasSessoes;
         Assert.False(await controlador.AlterarStatusSecaoManual(secoes[2]));
@@ -42,7 +40,7 @@ public class ControladorTests
         Assert.Equal([true, true, true, false, false], terminal.Maquina.Secoes.Select(s => s.Status));
 
         controlador.ComandoEditavel.Dose1 = 130;
-        await Executar(controlador.ComandoAlterarComando);
+        await Terminal.Executar(controlador.ComandoAlterarComando);
         Assert.Equal(130, controlador.ComandoAtual.Dose1);
         Assert.NotSame(controlador.ComandoEditavel, controlador.ComandoAtual);
 
@@ -63,8 +61,8 @@ public class ControladorTests
         var controlador = terminal.Obter<ModeloAplicacaoControladorFertilMotorHidraulico>();
         await terminal.IniciarControlador();
         Assert.Equal(4.5f, controlador.LarguraImplemento);
-        await Executar(controlador.ComandoAlterarStatus);
-        await Executar(controlador.ComandoAlterarStatusSecao, controlador.StatusDasSessoes[1]);
+        await Terminal.Executar(controlador.ComandoAlterarStatus);
+        await Terminal.Executar(controlador.ComandoAlterarStatusSecao, controlador.StatusDasSessoes[1]);
         Assert.Equal([true, false, true], terminal.Maquina.Secoes.Select(s => s.Status));
 
         var alarmes = 0;
@@ -81,9 +79,9 @@ public class ControladorTests
         var controlador = terminal.Obter<ModeloAplicacaoControladorFertilNenhum>();
         await terminal.IniciarControlador();
         Assert.Null(controlador.Controlador);
-        await Executar(controlador.ComandoCancelarLinha);
+        await Terminal.Executar(controlador.ComandoCancelarLinha);
         Assert.Equal("Aviso: CancelarLinha: SemLinhaGuia", terminal.MessageDialog.Mensagens[^1]);
-        await Executar(controlador.ComandoAlterarLinha);
+        await Terminal.Executar(controlador.ComandoAlterarLinha);
         Assert.Equal(EstadoLinhaGuia.Gravando, terminal.Maquina.LinhaGuia);
     }
 
@@ -106,17 +104,17 @@ public class ControladorTests
 
         var anterior = controlador.Controlador;
         controlador.ParametrosEditavel.CapacidadeDoTanqueP1 = 900;
-        await Executar(controlador.ComandoAlteraParametroFertil);
+        await Terminal.Executar(controlador.ComandoAlteraParametroFertil);
         Assert.Equal(900, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.CapacidadeDoTanqueP1);
         Assert.NotSame(anterior, controlador.Controlador);
         Assert.Equal(900, controlador.Controlador!.ConfiguracaoControlador.ObterParametro<ParametroTipoAplicacaoFertil>().CapacidadeDoTanqueP1);
-        await Executar(controlador.ComandoAlteraMetas);
+        await Terminal.Executar(controlador.ComandoAlteraMetas);
         Assert.Equal(900, terminal.Maquina.LerDispositivoAplicando()!.Parametros.CapacidadeDoTanqueP1);
 
-        await Executar(controlador.ComandoCarregarShape);
+        await Terminal.Executar(controlador.ComandoCarregarShape);
         Assert.Single(Assert.Single(controlador.InformacaoShapePoligono).Poligonos);
         terminal.Maquina.Trabalhos[0] = terminal.Maquina.Trabalhos[0] with { InformacaoPlanejamento = new InformacaoPlanejamento(5) };
-        await Executar(controlador.ComandoCarregarShape);
+        await Terminal.Executar(controlador.ComandoCarregarShape);
         Assert.Single(controlador.InformacaoShapePoligono);
     }
 }

@@ -1,6 +1,7 @@
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.DependencyInversion;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador;
 using Solribex.Maquina.Simulacao;
+using Solribex.Presentation.View;
 using Solribex.Terminal;
 
 namespace Fertil.Tests;
@@ -20,6 +21,9 @@ public static class Terminal
         };
         return new TerminalSimulado(new ControladorModeloAplicacaoFertilRegistration(), maquina, typeof(ModeloAplicacaoControladorFertil), controlador);
     }
+
+    /// <summary>Runs a bound command and waits for it, as a view's button does.</summary>
+    public static Task Executar(System.Windows.Input.ICommand comando, object? argumento = null) => ((SynchronizedCommand)comando).ExecuteAsync(argumento);
 
     /// <summary>Waits until the condition holds (at most the given seconds).</summary>
     public static async Task Ate(Func<bool> condicao, int segundos = 10)

@@ -11,8 +11,6 @@ namespace Fertil.Tests;
 
 public class TesteTelasTests
 {
-    private static Task Executar(System.Windows.Input.ICommand comando, object? argumento = null) => ((SynchronizedCommand)comando).ExecuteAsync(argumento);
-
     private static MotorSimulado Motor(Solribex.Terminal.TerminalSimulado terminal, int secao, int produto = 1) =>
         terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(secao), produto));
 
@@ -24,26 +22,26 @@ public class TesteTelasTests
         using var terminal = Terminal.Novo(tipo);
         var tela = await terminal.Abrir<ModeloApresentacaoTesteCalibracao>();
         Assert.Equal((60, 20f, "Motor 1"), (tela.RpmCalibracao, tela.QuantidadeDeGirosNoTesteMotor, tela.MotorSelecionado));
-        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
         await Terminal.Ate(() => tela.TesteInicializado);
         Assert.Equal(60, Motor(terminal, 1).Rpm);
         await Terminal.Ate(() => !tela.TesteInicializado);
         Assert.Equal(20u, tela.GiroAtualDoMotor);
 
         tela.PesoColetado = 0;
-        await Executar(tela.ComandoNovoTeste);
+        await Terminal.Executar(tela.ComandoNovoTeste);
         Assert.Equal(StringsFertil.OPesoColetadoEZero, terminal.MessageDialog.Mensagens[^1]);
         tela.PesoColetado = 4;
-        await Executar(tela.ComandoNovoTeste);
+        await Terminal.Executar(tela.ComandoNovoTeste);
         tela.PesoColetado = 6;
-        await Executar(tela.ComandoNovoTeste);
+        await Terminal.Executar(tela.ComandoNovoTeste);
         Assert.Equal((5f, 2), (tela.MediaColetada, tela.TesteNumero));
-        await Executar(tela.ComandoSalvarNovaCalibracao);
+        await Terminal.Executar(tela.ComandoSalvarNovaCalibracao);
         var salvo = terminal.Maquina.LerDispositivoControlando(tipo)!;
         Assert.Equal(0.25f, salvo.Secoes[0].Parametros.CalibracaoProdutoUm);
         Assert.Equal(0.65f / 3, salvo.Parametros.CalibracaoProdutoUm!.Value, 4);
 
-        await Executar(tela.ComandoZerarTeste);
+        await Terminal.Executar(tela.ComandoZerarTeste);
         Assert.Equal((0f, 0), (tela.MediaColetada, tela.TesteNumero));
     }
 
@@ -65,13 +63,13 @@ public class TesteTelasTests
         });
         var tela = await terminal.Abrir<ModeloApresentacaoTesteRpmMaximo>();
         Assert.Equal("Todos", tela.MotorSelecionado);
-        await Executar(tela.ComandoIniciarTesteFertilTestRpm);
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilTestRpm);
         await Terminal.Ate(() => Motor(terminal, 3).Rpm == 120);
         await Terminal.Ate(() => tela.IsSaveEnabled, 15);
         await Terminal.Ate(() => Motor(terminal, 1).Rpm == 0);
         Assert.Equal(140, tela.RpmMaximo);
 
-        await Executar(tela.ComandoSalvar);
+        await Terminal.Executar(tela.ComandoSalvar);
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!;
         Assert.Equal([140f, 130f, 120f], salvo.Secoes.Select(s => s.Parametros.RpmLimiteMaximoP1!.Value));
         Assert.Equal(140, salvo.Parametros.RpmLimiteMaximoP1);
@@ -89,7 +87,7 @@ public class TesteTelasTests
             m.GuardarDispositivoControlando(dispositivo);
         });
         var tela = await terminal.Abrir<ModeloApresentacaoTesteVolume>();
-        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
         Assert.Contains(StringsFertil.Erro + ": " + StringsFertil.FavorDefinirPesoDesejado, terminal.MessageDialog.Mensagens);
         Assert.Equal(0, Motor(terminal, 1).Rpm);
 
@@ -97,7 +95,7 @@ public class TesteTelasTests
         tela.ShowPopUpTesteFinalizado = new SynchronizedCommand(() => finalizado = true);
         tela.PesoDesejado = 10;
         Assert.Equal((50f, 30f), (tela.QuantidadeDeGirosParaPesoDesejado, tela.TempoCalibracaoSeconds));
-        await Executar(tela.ComandoIniciarTesteFertilPeso);
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
         Assert.Equal(100, Motor(terminal, 1).Rpm);
         await Terminal.Ate(() => finalizado);
         Assert.Equal((50u, false), (tela.GiroAtualDoMotor, tela.TesteInicializado));
@@ -113,22 +111,22 @@ public class TesteTelasTests
             m.GuardarDispositivoControlando(dispositivo);
         });
         var tela = await terminal.Abrir<ModeloApresentacaoVelocidadeSimulada>();
-        await Executar(tela.ComandoMudarStatus);
+        await Terminal.Executar(tela.ComandoMudarStatus);
         Assert.Equal([15f, 15f, 8.9f], Enumerable.Range(1, 3).Select(s => MathF.Round(Motor(terminal, s).Rpm, 2)));
         await Terminal.Ate(() => tela.Produto1.RpmAtual > 12.9f);
         Assert.Equal(103.7, tela.Produto1.DoseReal, 0.1);
         Assert.Equal(13.6, tela.Produto1.ErroDaDose, 0.1);
 
-        await Executar(tela.ComandoVelocidadeSimulada, "+1");
+        await Terminal.Executar(tela.ComandoVelocidadeSimulada, "+1");
         Assert.Equal((11f, 16.5f), (tela.VelocidadeSimulada, MathF.Round(Motor(terminal, 1).Rpm, 2)));
         tela.DoseTeoricaProduto1 = 60;
         Assert.True(tela.IsDefinirEnabled1);
-        await Executar(tela.ComandoDose, tela.Produto1);
+        await Terminal.Executar(tela.ComandoDose, tela.Produto1);
         Assert.Equal(8.25f, MathF.Round(Motor(terminal, 1).Rpm, 2));
 
-        await Executar(tela.ComandoMudarStatus);
+        await Terminal.Executar(tela.ComandoMudarStatus);
         Assert.All(terminal.Maquina.Motores, m => Assert.Equal(0, m.Rpm));
-        await Executar(tela.OpenTabelaCalibracaoCommand);
+        await Terminal.Executar(tela.OpenTabelaCalibracaoCommand);
         Assert.IsType<ModeloApresentacaoTabelaCalibracao>(terminal.NavigationController.Atual);
     }
 

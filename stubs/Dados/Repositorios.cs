@@ -17,6 +17,23 @@ using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
 using Solribex.Mathematics.Model.Dimensions.Length;
 
+namespace Solribex.Framework.Aplicacao.Messaging
+{
+    public static class ResultadoTipado
+    {
+        /// <summary>The answer as its fertilizer type; a record of another type answers naoEncontrado.</summary>
+        public static async Task<Result<T, TAvisos>> Converter<TBase, T, TAvisos>(Task<Result<TBase, TAvisos>> consulta, TAvisos naoEncontrado)
+            where T : TBase
+            where TAvisos : struct, Enum
+        {
+            var resultado = await consulta;
+            return resultado.TryGetValue(out var dispositivo, out var aviso) && dispositivo is T tipado
+                ? new(tipado, aviso)
+                : new(EqualityComparer<TAvisos>.Default.Equals(aviso, default) ? naoEncontrado : aviso);
+        }
+    }
+}
+
 namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando
 {
     /// <summary>The controlling device of a device and controller type; a null type takes the one stored.</summary>
@@ -79,14 +96,10 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Di
         private static IdentidadeTipoControlador Tipo(IdentidadeTipoControladorFertil tipo) =>
             new(FabricaIdentidadeTipoAplicacao.Fertil, (byte)tipo);
 
-        private static async Task<Result<DispositivoControlando<ParametroTipoAplicacaoFertil>, AvisosDispositivoControlando>> Tipado(
-            Task<Result<DispositivoControlando, AvisosDispositivoControlando>> consulta)
-        {
-            var resultado = await consulta;
-            return resultado.TryGetValue(out var dispositivo, out var aviso) && dispositivo is DispositivoControlando<ParametroTipoAplicacaoFertil> fertil
-                ? new(fertil, aviso)
-                : new(aviso == AvisosDispositivoControlando.Nenhum ? AvisosDispositivoControlando.DispositivoNaoEncontrado : aviso);
-        }
+        private static Task<Result<DispositivoControlando<ParametroTipoAplicacaoFertil>, AvisosDispositivoControlando>> Tipado(
+            Task<Result<DispositivoControlando, AvisosDispositivoControlando>> consulta) =>
+            ResultadoTipado.Converter<DispositivoControlando, DispositivoControlando<ParametroTipoAplicacaoFertil>, AvisosDispositivoControlando>(
+                consulta, AvisosDispositivoControlando.DispositivoNaoEncontrado);
     }
 }
 
@@ -111,13 +124,9 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Di
         public static Task<AvisosDispositivoAplicando> Alterar(Bus bus, IdentidadeDispositivo identidadeDispositivo, DispositivoAplicando dispositivoAplicando) =>
             bus.Send(new AlterarDispositivoAplicando(identidadeDispositivo, dispositivoAplicando));
 
-        private static async Task<Result<DispositivoAplicandoFertil, AvisosDispositivoAplicando>> Tipado(
-            Task<Result<DispositivoAplicando, AvisosDispositivoAplicando>> consulta)
-        {
-            var resultado = await consulta;
-            return resultado.TryGetValue(out var dispositivo, out var aviso) && dispositivo is DispositivoAplicandoFertil fertil
-                ? new(fertil, aviso)
-                : new(aviso == AvisosDispositivoAplicando.Nenhum ? AvisosDispositivoAplicando.DispositivoNaoEncontrado : aviso);
-        }
+        private static Task<Result<DispositivoAplicandoFertil, AvisosDispositivoAplicando>> Tipado(
+            Task<Result<DispositivoAplicando, AvisosDispositivoAplicando>> consulta) =>
+            ResultadoTipado.Converter<DispositivoAplicando, DispositivoAplicandoFertil, AvisosDispositivoAplicando>(
+                consulta, AvisosDispositivoAplicando.DispositivoNaoEncontrado);
     }
 }
