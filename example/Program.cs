@@ -35,7 +35,7 @@ while (Console.ReadLine() is { } linha)
         switch (partes[0])
         {
             case "ajuda":
-                Console.WriteLine("abrir <Classe> | set <Propriedade> <valor> | exec <Comando ou método> [argumento | @Propriedade[i]] | mostrar [Propriedade] | mensagens | esperar <ms> | voltar | maquina velocidade <v> | maquina gps | maquina alarme <dispositivo> | sair");
+                Console.WriteLine("abrir <Classe> | set <Propriedade[.Propriedade]> <valor> | exec <Comando ou método> [argumento | @Propriedade[i]] | mostrar [Propriedade] | mensagens | esperar <ms> | voltar | maquina velocidade <v> | maquina gps | maquina alarme <dispositivo> | sair");
                 break;
             case "abrir":
                 var tipo = modulo.GetTypes().Single(t => t.Name == partes[1] || t.Name == partes[1] + "`1");
@@ -54,8 +54,11 @@ while (Console.ReadLine() is { } linha)
                 Console.WriteLine($"aberto {tipo.Name}");
                 break;
             case "set":
-                var propriedade = atual!.GetType().GetProperty(partes[1])!;
-                propriedade.SetValue(atual, Converter(partes[2], propriedade.PropertyType));
+                // A dotted path reaches a value inside an object the screen shows, as a view binds it.
+                var caminho = partes[1].Split('.');
+                var dono = caminho[..^1].Aggregate(atual!, (objeto, nome) => objeto.GetType().GetProperty(nome)!.GetValue(objeto)!);
+                var propriedade = dono.GetType().GetProperty(caminho[^1])!;
+                propriedade.SetValue(dono, Converter(partes[2], propriedade.PropertyType));
                 break;
             case "exec":
                 var topo = terminal.NavigationController.Atual;

@@ -317,13 +317,13 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
 
     private ComponenteTeorico? ObterComponenteTeorico(int indexProduto, int indexSecao)
     {
-        // Product index 0, 1 and 2 maps to ComponenteTeorico0, ComponenteTeorico2 and
-        // ComponenteTeorico3. Any other index yields null, which callers treat as missing.
+        // Product index 0, 1 and 2 maps to ComponenteTeorico0, ComponenteTeorico1 and
+        // ComponenteTeorico2. Any other index yields null, which callers treat as missing.
         return indexProduto switch
         {
             0 => dispositivoControlandoFertil?.Secoes[indexSecao].ComponenteTeorico0.CriarComponenteTeorico(),
-            1 => dispositivoControlandoFertil?.Secoes[indexSecao].ComponenteTeorico2.CriarComponenteTeorico(),
-            2 => dispositivoControlandoFertil?.Secoes[indexSecao].ComponenteTeorico3.CriarComponenteTeorico(),
+            1 => dispositivoControlandoFertil?.Secoes[indexSecao].ComponenteTeorico1.CriarComponenteTeorico(),
+            2 => dispositivoControlandoFertil?.Secoes[indexSecao].ComponenteTeorico2.CriarComponenteTeorico(),
             _ => null
         };
     }
@@ -459,12 +459,9 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
     private (int indexProduto, int indexSecao) ObterIndicesProdutoMotorSelecionados()
     {
         var indexProduto = NomesProdutos.IndexOf(ProdutoSelecionado);
-        // In "Todas" mode the section index is always 0, and the product index is clamped to at
-        // least 0.
+        // In "Todas" mode the section index is always 0; the product index is taken as it is.
         if (SecaoSelecionada.Equals("Todas", StringComparison.CurrentCultureIgnoreCase))
         {
-            indexProduto = NomesProdutos.IndexOf(ProdutoSelecionado) - 1;
-            indexProduto = indexProduto < 0 ? 0 : indexProduto;
             return (indexProduto, 0);
         }
 

@@ -62,16 +62,17 @@ public class ConfiguracaoTests
     [Fact]
     public async Task ConfiguracaoMotorHidraulicoShowsAndSavesPidPerMotorOrForAll()
     {
-        using var terminal = Terminal.Novo(tipo: 1);
+        var identidadeMotor2 = new IdentidadeComponente(new IdentidadeMicrocontrolador(2), 1);
+        using var terminal = Terminal.Novo(tipo: 1, semente: m => m.Motor(identidadeMotor2).Configuracao.Proporcional = 3);
         var tela = await terminal.Abrir<ModeloApresentacaoConfiguracaoMotorHidraulico>();
         Assert.Equal(["Todos", "Motor 1", "Motor 2", "Motor 3"], tela.Motores);
         var salvos = 0;
         tela.ShowPopupSalvar = new SynchronizedCommand(() => salvos++);
-        var motor2 = terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(2), 1));
-        motor2.Configuracao.Proporcional = 3;
+        var motor2 = terminal.Maquina.Motor(identidadeMotor2);
+        Assert.Equal(1.2f, tela.Proporcional);
         tela.MotorSelecionado = "Motor 2";
         tela.FuncaoAlterarMotor();
-        Assert.Equal(1.2f, tela.Proporcional);
+        Assert.Equal(3f, tela.Proporcional);
 
         tela.Proporcional = 2.5f;
         await Terminal.Executar(tela.ComandoSalvar);
@@ -88,9 +89,12 @@ public class ConfiguracaoTests
     [Fact]
     public async Task ConfiguracaoMotorPosicionalSavesTheoreticalAndElectronicsConfiguration()
     {
-        using var terminal = Terminal.Novo();
+        using var terminal = Terminal.Novo(semente: m => m.GuardarTeorico(new(11), new() { RpmSetPointMax = 110 }));
         var tela = await terminal.Abrir<ModeloApresentacaoConfiguracaoMotorPosicional>();
         Assert.Equal(["Todas", "Secao 1", "Secao 2", "Secao 3"], tela.NomesSecao);
+        tela.ProdutoSelecionado = "Produto 2";
+        Assert.Equal(110, tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax);
+        tela.ProdutoSelecionado = "Produto 1";
         tela.SecaoSelecionada = "Secao 1";
         Assert.False(tela.SalvarHabilitado);
         tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax = 120;
@@ -100,11 +104,18 @@ public class ConfiguracaoTests
         Assert.Equal(120, terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(1), 1)).ConfiguracaoPosicional.RpmSetPointMax);
         Assert.Equal("Configuração salva com sucesso", terminal.MessageDialog.Mensagens[^1]);
 
+        tela.ProdutoSelecionado = "Produto 2";
+        tela.SecaoSelecionada = "Secao 2";
+        tela.ConfiguracaoControladorMotorPosicionalAtual.Aceleracao = 60;
+        await Terminal.Executar(tela.ComandoSalvar);
+        Assert.Equal("Configuração salva com sucesso", terminal.MessageDialog.Mensagens[^1]);
+        Assert.Equal(60, terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(2), 2)).ConfiguracaoPosicional.Aceleracao);
+
         tela.ProdutoSelecionado = "Produto 3";
         tela.ConfiguracaoControladorMotorPosicionalAtual.Aceleracao = 70;
         await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal("Configuração salva com sucesso! Eletronica Desconectada", terminal.MessageDialog.Mensagens[^1]);
-        Assert.Equal(70, terminal.Maquina.LerTeorico(new(13))!.Aceleracao);
+        Assert.Equal(70, terminal.Maquina.LerTeorico(new(22))!.Aceleracao);
 
         await terminal.Abrir<ModeloApresentacaoConfiguracaoMotorPosicional>(new IdentidadeTipoControlador(new IdentidadeTipoAplicacao(7), 2));
         Assert.Equal("Tipo de controlador inválido", terminal.MessageDialog.Mensagens[^1]);

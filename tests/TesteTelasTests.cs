@@ -66,7 +66,7 @@ public class TesteTelasTests
         await Terminal.Executar(tela.ComandoIniciarTesteFertilTestRpm);
         await Terminal.Ate(() => Motor(terminal, 3).Rpm == 120);
         await Terminal.Ate(() => tela.IsSaveEnabled, 15);
-        await Terminal.Ate(() => Motor(terminal, 1).Rpm == 0);
+        await Terminal.Ate(() => Motor(terminal, 1).Rpm == 0 && tela.RpmAtual == 0);
         Assert.Equal(140, tela.RpmMaximo);
 
         await Terminal.Executar(tela.ComandoSalvar);

@@ -263,7 +263,6 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ControlandoFertilMotor
     public enum AvisosFertilMotorPosicional
     {
         Nenhum = 0,
-        ControladorDesligado,
         ControladorNaoEncontrado,
         SemLinhaGuia,
     }
@@ -279,7 +278,6 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ControlandoFertilMotor
     public enum AvisosFertilMotorHidraulico
     {
         Nenhum = 0,
-        ControladorDesligado,
         ControladorNaoEncontrado,
         SemLinhaGuia,
     }
@@ -352,7 +350,6 @@ namespace Solribex.Maquina.Controladores.Mensagens.Fertil.ComandoFertilEspecific
     public enum EnumProduto
     {
         Fertilizante,
-        Semente,
     }
 
     public record ComandoAbastecerTanque(IdentidadeDispositivo IdentidadeDispositivo, IdentidadeControlador IdentidadeControlador, EnumProduto Produto,

@@ -76,7 +76,6 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disp
         public ComponenteTeoricoSlot ComponenteTeorico0 { get; set; } = new();
         public ComponenteTeoricoSlot ComponenteTeorico1 { get; set; } = new();
         public ComponenteTeoricoSlot ComponenteTeorico2 { get; set; } = new();
-        public ComponenteTeoricoSlot ComponenteTeorico3 { get; set; } = new();
     }
 
     public class DispositivoControlando<TParametros> : DispositivoControlando
@@ -105,7 +104,6 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disp
                 ComponenteTeorico0 = s.ComponenteTeorico0.Clone(),
                 ComponenteTeorico1 = s.ComponenteTeorico1.Clone(),
                 ComponenteTeorico2 = s.ComponenteTeorico2.Clone(),
-                ComponenteTeorico3 = s.ComponenteTeorico3.Clone(),
             }).ToList(),
         };
     }

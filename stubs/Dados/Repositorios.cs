@@ -36,8 +36,8 @@ namespace Solribex.Framework.Aplicacao.Messaging
 
 namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando
 {
-    /// <summary>The controlling device of a device and controller type; a null type takes the one stored.</summary>
-    public record ObterDispositivoControlando(IdentidadeDispositivo IdentidadeDispositivo, IdentidadeTipoControlador? IdentidadeTipoControlador)
+    /// <summary>The controlling device of a device and controller type.</summary>
+    public record ObterDispositivoControlando(IdentidadeDispositivo IdentidadeDispositivo, IdentidadeTipoControlador IdentidadeTipoControlador)
         : IRequest<Result<DispositivoControlando, AvisosDispositivoControlando>>;
 
     /// <summary>Creates the record, with one section per width, when there is none.</summary>

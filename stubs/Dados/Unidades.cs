@@ -43,10 +43,7 @@ namespace Solribex.Mathematics.Model.Legends
 
 namespace Solribex.Mathematics.Model.TimeDate
 {
-    public readonly record struct Ano(int Value)
-    {
-        public override string ToString() => Value.ToString();
-    }
+    public readonly record struct Ano(int Value);
 
     /// <summary>A date and time to the second.</summary>
     public readonly record struct CoarseSolribexEpochDateTime(DateTime DataHora)

@@ -20,9 +20,7 @@ public enum MessageDialogResult
 {
     None,
     Ok,
-    Cancel,
     Yes,
-    No,
 }
 
 /// <summary>Shows a message: prints it and keeps it in Mensagens, where the host reads it.</summary>
@@ -125,9 +123,6 @@ public class SynchronizedCommand : ICommand, IDisposable
 
     public event EventHandler? CanExecuteChanged;
 
-    /// <summary>The last run started, so a host can wait for it.</summary>
-    public Task UltimaExecucao { get; private set; } = Task.CompletedTask;
-
     public bool CanExecute(object? parameter) =>
         !liberado && !(comportamento == SynchronizationBehavior.Block && Volatile.Read(ref emExecucao) > 0);
 
@@ -142,9 +137,7 @@ public class SynchronizedCommand : ICommand, IDisposable
         }
 
         if (comportamento is not (SynchronizationBehavior.Ignore or SynchronizationBehavior.Block)) Interlocked.Increment(ref emExecucao);
-        var tarefa = Executar(parameter);
-        UltimaExecucao = tarefa;
-        return tarefa;
+        return Executar(parameter);
     }
 
     private async Task Executar(object? parameter)

@@ -77,10 +77,9 @@ public partial class MaquinaSimulada
                 ComponenteTeorico0 = new() { Identidade = new(s * 10), IdentidadeComponente = motor1 },
                 ComponenteTeorico1 = new() { Identidade = new(s * 10 + 1), IdentidadeComponente = motor2 },
                 ComponenteTeorico2 = new() { Identidade = new(s * 10 + 2) },
-                ComponenteTeorico3 = new() { Identidade = new(s * 10 + 3) },
             };
             controlandoExemplo.Secoes.Add(secao);
-            foreach (var slot in new[] { secao.ComponenteTeorico0, secao.ComponenteTeorico1, secao.ComponenteTeorico2, secao.ComponenteTeorico3 })
+            foreach (var slot in new[] { secao.ComponenteTeorico0, secao.ComponenteTeorico1, secao.ComponenteTeorico2 })
             {
                 GuardarTeorico(slot.Identidade, new() { RpmSetPointMax = 150, RpmSetPointMin = 5, PulsosPorVolta = 400, Aceleracao = 50 });
             }

@@ -51,8 +51,6 @@ public class MotorSimulado
 
     public float RpmMaximo { get; set; } = 200;
 
-    public bool Conectado { get; set; } = true;
-
     public ConfiguracaoControladorMotor Configuracao { get; set; } = new();
 
     public ConfiguracaoControladorMotorPosicional ConfiguracaoPosicional { get; set; } = new();
@@ -118,7 +116,7 @@ public partial class MaquinaSimulada : IDisposable
 
         Responder<ObterDispositivoControlando, Result<DispositivoControlando, AvisosDispositivoControlando>>(r =>
         {
-            var encontrado = controlando.Where(p => p.Key.Item1 == r.IdentidadeDispositivo && (r.IdentidadeTipoControlador is null || p.Key.Item2 == r.IdentidadeTipoControlador.Valor))
+            var encontrado = controlando.Where(p => p.Key.Item1 == r.IdentidadeDispositivo && p.Key.Item2 == r.IdentidadeTipoControlador.Valor)
                 .Select(p => p.Value).FirstOrDefault();
             return encontrado is null ? AvisosDispositivoControlando.DispositivoNaoEncontrado : encontrado.Clone();
         });
@@ -152,7 +150,7 @@ public partial class MaquinaSimulada : IDisposable
         });
 
         Responder<ObterTodosControladoresMotor, Result<ControladorMotor[], AvisosControladorMotor>>(_ =>
-            Motores.Where(m => !m.Posicional && m.Conectado).Select(m => new ControladorMotor(m.Identidade, m.Configuracao.Clone(), StatusMotor(m))).ToArray());
+            Motores.Where(m => !m.Posicional).Select(m => new ControladorMotor(m.Identidade, m.Configuracao.Clone(), StatusMotor(m))).ToArray());
         Responder<ConfigurarControladorMotor, AvisosControladorMotor>(r =>
         {
             var motor = Conectado(r.IdentidadeComponente, false);
@@ -216,7 +214,7 @@ public partial class MaquinaSimulada : IDisposable
         bus.RegisterRequestHandler<TRequest, TResposta>((r, _) => resposta(r));
 
     private MotorSimulado? Conectado(IdentidadeComponente identidade, bool posicional) =>
-        Motores.FirstOrDefault(m => m.Identidade == identidade && m.Posicional == posicional && m.Conectado);
+        Motores.FirstOrDefault(m => m.Identidade == identidade && m.Posicional == posicional);
 
     private static StatusControladorMotor StatusMotor(MotorSimulado m) => new(m.Rpm, m.Rpm, (uint)m.TotalDeVoltas);
 
@@ -229,8 +227,16 @@ public partial class MaquinaSimulada : IDisposable
             motor.Giro = null;
             motor.Rpm = Math.Min(rpm, motor.RpmMaximo);
             motor.VoltasAlvo = voltas == 0 ? double.MaxValue : motor.TotalDeVoltas + voltas;
-            if (motor.Rpm > 0) _ = Girar(motor, (motor.Giro = new CancellationTokenSource()).Token);
+            motor.Giro = new CancellationTokenSource();
+            _ = motor.Rpm > 0 ? Girar(motor, motor.Giro.Token) : Parar(motor, motor.Giro.Token);
         }
+    }
+
+    /// <summary>A stopped motor reports its rest once, a period after the command, unless commanded again.</summary>
+    private async Task Parar(MotorSimulado motor, CancellationToken parar)
+    {
+        await Task.Delay(PeriodoStatusMs);
+        if (!parar.IsCancellationRequested) await PublicarStatus(motor);
     }
 
     /// <summary>Publishes the motor's status every period until it has made its turns or is stopped.</summary>
