@@ -115,11 +115,8 @@ public partial class MaquinaSimulada : IDisposable
             && r.Secao == Sessao.Localizacao.Secao ? Sessao : AvisosSessaoDoDispositivo.SessaoNaoEncontrada);
 
         Responder<ObterDispositivoControlando, Result<DispositivoControlando, AvisosDispositivoControlando>>(r =>
-        {
-            var encontrado = controlando.Where(p => p.Key.Item1 == r.IdentidadeDispositivo && p.Key.Item2 == r.IdentidadeTipoControlador.Valor)
-                .Select(p => p.Value).FirstOrDefault();
-            return encontrado is null ? AvisosDispositivoControlando.DispositivoNaoEncontrado : encontrado.Clone();
-        });
+            controlando.TryGetValue((r.IdentidadeDispositivo, r.IdentidadeTipoControlador.Valor), out var encontrado)
+                ? encontrado.Clone() : AvisosDispositivoControlando.DispositivoNaoEncontrado);
         Responder<ObterOuInicializarDispositivoControlando, Result<DispositivoControlando, AvisosDispositivoControlando>>(r =>
             controlando.GetOrAdd((r.IdentidadeDispositivo, r.IdentidadeTipoControlador.Valor), _ => new DispositivoControlandoFertil
             {
@@ -224,7 +221,6 @@ public partial class MaquinaSimulada : IDisposable
         lock (motor)
         {
             motor.Giro?.Cancel();
-            motor.Giro = null;
             motor.Rpm = Math.Min(rpm, motor.RpmMaximo);
             motor.VoltasAlvo = voltas == 0 ? double.MaxValue : motor.TotalDeVoltas + voltas;
             motor.Giro = new CancellationTokenSource();
