@@ -1,4 +1,5 @@
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Controladores;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposAplicacao;
 using Solribex.Maquina.Controladores.Mensagens.Controladores;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoControlador;
@@ -88,11 +89,19 @@ public class ControladorTests
     [Fact]
     public async Task SharedWorkCombinesIndicatorsShowsTankAndSpeedSavesParametersAndMetasAndLoadsShapes()
     {
-        using var terminal = Terminal.Novo();
+        using var terminal = Terminal.Novo(semente: maquina =>
+        {
+            for (var i = 0; i < maquina.SessoesDeTrabalho.Count; i++)
+            {
+                var sessao = maquina.SessoesDeTrabalho[i];
+                maquina.SessoesDeTrabalho[i] = sessao with { ColecaoValorIndicador = new(sessao.ColecaoValorIndicador.ListaIndicadores.Append(new(FabricaIdentidadeIndicadorFertil.VelocidadeMinima, 4 - i))) };
+            }
+            maquina.SessaoDeTrabalho = maquina.SessoesDeTrabalho[0];
+        });
         var controlador = terminal.Obter<ModeloAplicacaoControladorFertilMotorPosicional>();
         await terminal.IniciarControlador();
         await Terminal.Ate(() => controlador.IndicadoresParaTela.AreaTrabalhada == 5.5f);
-        Assert.Equal((15f, 12f), (controlador.IndicadoresParaTela.TempoProdutivo, controlador.IndicadoresParaTela.VelocidadeMaxima));
+        Assert.Equal((15f, 12f, 3f), (controlador.IndicadoresParaTela.TempoProdutivo, controlador.IndicadoresParaTela.VelocidadeMaxima, controlador.IndicadoresParaTela.VelocidadeMinima));
         Assert.Equal(25, controlador.PorcentagemTanque1);
         Assert.Equal(AvisosControlador.Nenhum, await controlador.AbastecerTanque(1200));
         Assert.Equal(100, controlador.PorcentagemTanque1);

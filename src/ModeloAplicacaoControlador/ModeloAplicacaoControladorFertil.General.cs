@@ -617,7 +617,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
                 TempoProdutivo = 0,
                 VelocidadeMaxima = 0,
                 VelocidadeMedia = 0,
-                VelocidadeMinima = 0,
+                VelocidadeMinima = null,
                 QuantidadeProduto1 = 0,
                 QuantidadeProduto2 = 0,
                 QuantidadeProduto3 = 0
@@ -713,8 +713,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
         /// <summary>
         /// Builds the screen indicators by combining the live session (Indicadores) with the totals
         /// of the other sessions. Areas, distance and times are added. Maxima and product
-        /// quantities take the larger of the two. Rendimento and VelocidadeMedia come only from the
-        /// live session. A null on either side counts as 0.
+        /// quantities take the larger of the two, and the minimum speed the smaller of those
+        /// recorded. Rendimento and VelocidadeMedia come only from the live session. Otherwise a
+        /// null on either side counts as 0.
         /// </summary>
         private void CalcularIndicadoresTela()
         {
@@ -730,7 +731,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
                 new(FabricaIdentidadeIndicadorFertil.TempoProdutivo, (Indicadores.TempoProdutivo ?? 0) + (indicadoresOutrasSecoesDeTrabalho.TempoProdutivo ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.VelocidadeMaxima, Math.Max(Indicadores.VelocidadeMaxima ?? 0, indicadoresOutrasSecoesDeTrabalho.VelocidadeMaxima ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.VelocidadeMedia, Indicadores.VelocidadeMedia ?? 0),
-                new(FabricaIdentidadeIndicadorFertil.VelocidadeMinima, Math.Max(Indicadores.VelocidadeMinima ?? 0, indicadoresOutrasSecoesDeTrabalho.VelocidadeMinima ?? 0)),
+                new(FabricaIdentidadeIndicadorFertil.VelocidadeMinima, new[] { Indicadores.VelocidadeMinima, indicadoresOutrasSecoesDeTrabalho.VelocidadeMinima }.Min() ?? 0),
                 new(FabricaIdentidadeIndicadorFertil.QuantidadeProduto1, Math.Max(Indicadores.QuantidadeProduto1 ?? 0,indicadoresOutrasSecoesDeTrabalho.QuantidadeProduto1 ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.QuantidadeProduto2, Math.Max(Indicadores.QuantidadeProduto2 ?? 0, indicadoresOutrasSecoesDeTrabalho.QuantidadeProduto2 ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.QuantidadeProduto3, Math.Max(Indicadores.QuantidadeProduto3 ?? 0, indicadoresOutrasSecoesDeTrabalho.QuantidadeProduto3 ?? 0)),
