@@ -252,7 +252,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
         SecaoSelecionada = NomesSecao[0];
 
         // A missing entry leaves the screen, because later saves and selection changes index into
-        // these arrays without further checks.
+        // these arrays.
         if (configuracaoProdutoMotor.Any(p => p is not { Length: > 0 } || p.Any(m => m == null)))
         {
             await messageDialog.ShowAsync("Erro ao setar configurações dos produtos e motores").WithSync();
@@ -293,7 +293,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
     private void AlterarConfiguracaoSelecionada()
     {
         var (indexProduto, indexSecao) = ObterIndicesProdutoMotorSelecionados();
-        if(indexProduto < 0 || indexSecao < 0) return;
+        if(indexProduto < 0 || indexSecao < 0 || indexSecao >= configuracaoProdutoMotor[indexProduto].Length) return;
         
         if (!SecaoSelecionada.Equals("todas", StringComparison.OrdinalIgnoreCase))
         {
@@ -345,17 +345,15 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
         }
         else
         {
-            // In "Todas" mode, the single edited configuration is written to every product and
-            // every section. The bounds come from the name lists, so they match the three arrays
+            // In "Todas" mode, the single edited configuration is written to every section of the
+            // selected product. The bound comes from the name list, so it matches the arrays
             // built in SetarProdutosExistentes.
-            for (var indexProduto = 0; indexProduto < NomesProdutos.Count; indexProduto++)
+            var (indexProduto, _) = ObterIndicesProdutoMotorSelecionados();
+            // NomesSecao holds "Todas" in addition to one name per section, so Count - 1
+            // equals the number of sections.
+            for (var indexSecao = 0; indexSecao < NomesSecao.Count - 1; indexSecao++)
             {
-                // NomesSecao holds "Todas" in addition to one name per section, so Count - 1
-                // equals the number of sections.
-                for (var indexSecao = 0; indexSecao < NomesSecao.Count - 1; indexSecao++)
-                {
-                    await SalvarUmaSecao(indexProduto, indexSecao).WithSync();
-                }
+                await SalvarUmaSecao(indexProduto, indexSecao).WithSync();
             }
         }
 
@@ -410,8 +408,8 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
         
         // The local cache is updated only after the stored model accepts the configuration. This
         // way, switching selection later reloads what was actually persisted, even if the
-        // electronics step below fails.
-        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorPosicionalAtual;
+        // electronics step below fails. A copy is cached, so edits made after the save stay off it.
+        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorPosicionalAtual.Clone();
         // An absent or default component identity means the section has no physical electronics
         // bound. The save stops here, and the stored-model write still counts.
         if (componenteTeorico.IdentidadeComponente == null || 

@@ -103,6 +103,10 @@ public class ConfiguracaoTests
         Assert.Equal(120, terminal.Maquina.LerTeorico(new(10))!.RpmSetPointMax);
         Assert.Equal(120, terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(1), 1)).ConfiguracaoPosicional.RpmSetPointMax);
         Assert.Equal("Configuração salva com sucesso", terminal.MessageDialog.Mensagens[^1]);
+        tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax = 130;
+        tela.SecaoSelecionada = "Secao 2";
+        tela.SecaoSelecionada = "Secao 1";
+        Assert.Equal(120, tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax);
 
         tela.ProdutoSelecionado = "Produto 2";
         tela.SecaoSelecionada = "Secao 2";
@@ -116,6 +120,12 @@ public class ConfiguracaoTests
         await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal("Configuração salva com sucesso! Eletronica Desconectada", terminal.MessageDialog.Mensagens[^1]);
         Assert.Equal(70, terminal.Maquina.LerTeorico(new(22))!.Aceleracao);
+
+        tela.ProdutoSelecionado = "Produto 1";
+        tela.SecaoSelecionada = "Todas";
+        tela.ConfiguracaoControladorMotorPosicionalAtual.PulsosPorVolta = 800;
+        await Terminal.Executar(tela.ComandoSalvar);
+        Assert.Equal((800f, 400f), (terminal.Maquina.LerTeorico(new(30))!.PulsosPorVolta, terminal.Maquina.LerTeorico(new(31))!.PulsosPorVolta));
 
         await terminal.Abrir<ModeloApresentacaoConfiguracaoMotorPosicional>(new IdentidadeTipoControlador(new IdentidadeTipoAplicacao(7), 2));
         Assert.Equal("Tipo de controlador inválido", terminal.MessageDialog.Mensagens[^1]);
