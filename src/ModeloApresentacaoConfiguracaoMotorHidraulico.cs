@@ -265,10 +265,14 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
             if (!resultado.TryGetValue(out var controladorMotor, out _) || controladorMotor.Length < NumMotores)
             {
                 // A failed or short read waits one second and retries; after the fifth failed
-                // attempt the method gives up and leaves the motor list empty.
+                // attempt the method gives up, says so and leaves the motor list empty.
                 await Task.Delay(1000).NoSync();
                 if (countTemp++ > 3)
+                {
+                    await ContextSwitcher.SwitchTo(synchronizationContext);
+                    await messageDialog.ShowAsync("Erro ao obter controladores do motor").WithSync();
                     return;
+                }
                 continue;
             }
 
@@ -311,6 +315,8 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
     private async Task FuncaoSalvar()
     {
         var avisoCommandoAlterado = AvisosControladorMotor.CommandoAlterado;
+        // A failed load leaves no motors, so there is nothing to save.
+        if (Motores.Count == 0) return;
         if (MotorSelecionado == Motores[0])
         {
             for (var i = 1; i < Motores.Count; i++)
@@ -322,11 +328,13 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
                 configuracoesMotor[i - 1].PotenciaInicial = PotenciaInicial;
                 if (nomeMotoresDictionary.TryGetValue(Motores[i], out var idComponente))
                 {
-                    // Only the result of the last send is kept, so the success popup depends on
-                    // the last motor alone.
-                    avisoCommandoAlterado = await bus.Send(new ConfigurarControladorMotor(
+                    // The first reply other than None is kept, so the success popup shows only
+                    // when every motor took the configuration.
+                    var aviso = await bus.Send(new ConfigurarControladorMotor(
                         sessaoDispositivo!.Identidade.IdentidadeDispositivo, idComponente,
                         configuracoesMotor[i - 1])).NoSync();
+                    if (i == 1 || avisoCommandoAlterado == AvisosControladorMotor.None)
+                        avisoCommandoAlterado = aviso;
                 }
             }
         }
@@ -354,7 +362,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
         }
 
 
-        // The popup is shown only when the last reply is None; any other reply, including the
+        // The popup is shown only when the kept reply is None; any other reply, including the
         // initial CommandoAlterado when nothing was sent, shows nothing.
         if (avisoCommandoAlterado == AvisosControladorMotor.None)
         {

@@ -84,6 +84,11 @@ public class ConfiguracaoTests
         await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(3, terminal.Maquina.Motores.Count(m => m.Configuracao.Integral == 0.9f));
         Assert.Equal(2, salvos);
+
+        using var semSessao = Terminal.Novo(tipo: 1, semente: m => m.Sessao = null);
+        var telaSemSessao = await semSessao.Abrir<ModeloApresentacaoConfiguracaoMotorHidraulico>();
+        Assert.EndsWith("Sessao do Dispositivo fechada", semSessao.MessageDialog.Mensagens[^1]);
+        await Terminal.Executar(telaSemSessao.ComandoSalvar);
     }
 
     [Fact]
