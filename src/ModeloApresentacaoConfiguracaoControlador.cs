@@ -258,6 +258,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// </summary>
         private async Task FuncaoSalvar()
         {
+            // A failed load leaves no device, so there is nothing to save into.
+            if (dispositivoControlando == null) return;
             dispositivoControlando.Parametros.VelocidadeSimulada = (int) VelocidadeSimulada;
             dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor = QuantidadeDeGirosNoTesteMotor;
             dispositivoControlando.Parametros.RpmCalibracao = RpmCalibracao;

@@ -55,8 +55,11 @@ public class ConfiguracaoTests
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!.Parametros;
         Assert.Equal((7f, 45f), (salvo.VelocidadeSimulada, salvo.RpmCalibracao));
 
-        await terminal.Abrir<ModeloApresentacaoConfiguracaoControlador>(terminal.IdentidadeTipoControlador with { Localizacao = 9 });
+        var semSessao = await terminal.Abrir<ModeloApresentacaoConfiguracaoControlador>(terminal.IdentidadeTipoControlador with { Localizacao = 9 });
         Assert.Equal("Não foi encontrado sessão para este dispositivo", terminal.MessageDialog.Mensagens[^1]);
+        (semSessao.VelocidadeSimulada, semSessao.QuantidadeDeGirosNoTesteMotor, semSessao.RpmCalibracao) = (5, 4, 30);
+        await Terminal.Executar(semSessao.ComandoSalvar);
+        Assert.Equal(7f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.VelocidadeSimulada);
     }
 
     [Fact]
