@@ -220,14 +220,12 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // The editable values are copied onto the device parameters before the update is sent,
             // so the request carries the current screen state.
             dispositivoControlando.Parametros.NomeProdutoP1 = NomeProdutoP1;
-            // The cast truncates toward zero, so a speed of 0.9 passes the save check but is
-            // stored as 0, and 7.8 is stored as 7.
-            dispositivoControlando.Parametros.VelocidadeSimulada = (int)VelocidadeTeoricaDoTrabalho;
+            dispositivoControlando.Parametros.VelocidadeSimulada = VelocidadeTeoricaDoTrabalho;
             dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor = QuantidadeDeGirosNoTesteMotor;
             dispositivoControlando.Parametros.RpmCalibracao = RpmNoTesteDoMotor;
 
             // The whole device object, with the edited parameters, is sent for the device's own
-            // identity; any reply other than Sucesso shows nothing.
+            // identity; any reply other than Sucesso is shown as a message.
             var consulta = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando).WithSync();
 
             if(consulta == AvisosDispositivoControlando.Sucesso)
@@ -235,12 +233,16 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // The popup shows only on success and only if the view has set ShowPopupSalvar; a
                 // null command is skipped.
                 ShowPopupSalvar?.Execute(null);
+                // Save is disabled after a successful save, and comes back on only when one of the
+                // three numeric setters receives a different value that leaves all three above
+                // zero. After a failure it stays as it was, so the user can retry.
+                IsSalvarEnabled = false;
             }
-
-            // Save is disabled after every attempt, failed or not, and comes back on only when one
-            // of the three numeric setters receives a different value that leaves all three above
-            // zero.
-            IsSalvarEnabled = false;
+            else
+            {
+                await messageDialog.ShowAsync("Dispositivo controlando nao alterado", $"{consulta}", EventLevel.Information)
+                    .WithSync();
+            }
         }
 
         private async Task FuncaoVoltar()
