@@ -55,8 +55,11 @@ public class ConfiguracaoTests
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!.Parametros;
         Assert.Equal((7f, 45f), (salvo.VelocidadeSimulada, salvo.RpmCalibracao));
 
-        await terminal.Abrir<ModeloApresentacaoConfiguracaoControlador>(terminal.IdentidadeTipoControlador with { Localizacao = 9 });
+        var semSessao = await terminal.Abrir<ModeloApresentacaoConfiguracaoControlador>(terminal.IdentidadeTipoControlador with { Localizacao = 9 });
         Assert.Equal("Não foi encontrado sessão para este dispositivo", terminal.MessageDialog.Mensagens[^1]);
+        (semSessao.VelocidadeSimulada, semSessao.QuantidadeDeGirosNoTesteMotor, semSessao.RpmCalibracao) = (5, 4, 30);
+        await Terminal.Executar(semSessao.ComandoSalvar);
+        Assert.Equal(7f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.VelocidadeSimulada);
     }
 
     [Fact]
@@ -84,6 +87,11 @@ public class ConfiguracaoTests
         await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal(3, terminal.Maquina.Motores.Count(m => m.Configuracao.Integral == 0.9f));
         Assert.Equal(2, salvos);
+
+        using var semSessao = Terminal.Novo(tipo: 1, semente: m => m.Sessao = null);
+        var telaSemSessao = await semSessao.Abrir<ModeloApresentacaoConfiguracaoMotorHidraulico>();
+        Assert.EndsWith("Sessao do Dispositivo fechada", semSessao.MessageDialog.Mensagens[^1]);
+        await Terminal.Executar(telaSemSessao.ComandoSalvar);
     }
 
     [Fact]
@@ -103,6 +111,10 @@ public class ConfiguracaoTests
         Assert.Equal(120, terminal.Maquina.LerTeorico(new(10))!.RpmSetPointMax);
         Assert.Equal(120, terminal.Maquina.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(1), 1)).ConfiguracaoPosicional.RpmSetPointMax);
         Assert.Equal("Configuração salva com sucesso", terminal.MessageDialog.Mensagens[^1]);
+        tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax = 130;
+        tela.SecaoSelecionada = "Secao 2";
+        tela.SecaoSelecionada = "Secao 1";
+        Assert.Equal(120, tela.ConfiguracaoControladorMotorPosicionalAtual.RpmSetPointMax);
 
         tela.ProdutoSelecionado = "Produto 2";
         tela.SecaoSelecionada = "Secao 2";
@@ -116,6 +128,12 @@ public class ConfiguracaoTests
         await Terminal.Executar(tela.ComandoSalvar);
         Assert.Equal("Configuração salva com sucesso! Eletronica Desconectada", terminal.MessageDialog.Mensagens[^1]);
         Assert.Equal(70, terminal.Maquina.LerTeorico(new(22))!.Aceleracao);
+
+        tela.ProdutoSelecionado = "Produto 1";
+        tela.SecaoSelecionada = "Todas";
+        tela.ConfiguracaoControladorMotorPosicionalAtual.PulsosPorVolta = 800;
+        await Terminal.Executar(tela.ComandoSalvar);
+        Assert.Equal((800f, 400f), (terminal.Maquina.LerTeorico(new(30))!.PulsosPorVolta, terminal.Maquina.LerTeorico(new(31))!.PulsosPorVolta));
 
         await terminal.Abrir<ModeloApresentacaoConfiguracaoMotorPosicional>(new IdentidadeTipoControlador(new IdentidadeTipoAplicacao(7), 2));
         Assert.Equal("Tipo de controlador inválido", terminal.MessageDialog.Mensagens[^1]);
