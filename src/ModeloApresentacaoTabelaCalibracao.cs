@@ -272,7 +272,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         {
             if (NumeroProduto == 1)
             {
-                GerarListaProduto1();
+                GerarListaProduto1(true);
                 for (var i = 0; i < tabelaProduto1.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto1[i];
@@ -280,7 +280,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else if (NumeroProduto == 2)
             {
-                GerarListaProduto2();
+                GerarListaProduto2(true);
                 for (var i = 0; i < tabelaProduto2.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto2[i];
@@ -288,7 +288,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else
             {
-                GerarListaProduto3();
+                GerarListaProduto3(true);
                 for (var i = 0; i < tabelaProduto3.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto3[i];
@@ -308,7 +308,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             if (NumeroProduto == 1)
             {
-                GerarListaProduto1();
+                GerarListaProduto1(true);
                 for (var i = 0; i < tabelaProduto1.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto1[i];
@@ -316,7 +316,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else if (NumeroProduto == 2)
             {
-                GerarListaProduto2();
+                GerarListaProduto2(true);
                 for (var i = 0; i < tabelaProduto2.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto2[i];
@@ -324,7 +324,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else
             {
-                GerarListaProduto3();
+                GerarListaProduto3(true);
                 for (var i = 0; i < tabelaProduto3.Length; i++)
                 {
                     TabelaView[i] = tabelaProduto3[i];
@@ -403,7 +403,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             ).NoSync();
 
             // When no device exists the applying device is obtained or created first, and only
-            // then the controlling device; a failure at either step ends setup without a message.
+            // then the controlling device; a failure at either step shows a message and leaves the
+            // screen.
             if (
                 !obterDispositivoControlando.TryGetValue(out var dispositivo, out _)
             )
@@ -419,6 +420,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     !obterDispositivoAplicando.TryGetValue(out _, out _)
                 )
                 {
+                    await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo).WithSync();
+                    ComandoVoltar.Execute(null);
                     return;
                 }
 
@@ -435,6 +438,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     !obterDispositivoControlando.TryGetValue(out dispositivo, out _)
                 )
                 {
+                    await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo).WithSync();
+                    ComandoVoltar.Execute(null);
                     return;
                 }
             }

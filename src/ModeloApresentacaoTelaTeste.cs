@@ -111,6 +111,7 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
             if (testePesoQuantidadeDeVoltas == value) return;
             testePesoQuantidadeDeVoltas = value;
             OnPropertyChanged(nameof(TestePesoQuantidadeDeVoltas));
+            calibracao = peso / TestePesoQuantidadeDeVoltas;
         }
     }
 
@@ -143,9 +144,9 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
             peso = value;
             OnPropertyChanged(nameof(TestePesoCalibracaoProdutoUm));
             // The calibration is weight per turn, e.g. 12.5 over 5 turns gives 2.5. It is worked
-            // out only here, when the weight changes, so turns set after the weight are not taken
-            // in until the weight is entered again. Float division by zero turns gives Infinity,
-            // or NaN for a zero weight, rather than an exception.
+            // out again whenever the weight or the turns change. Float division by zero turns
+            // gives Infinity, or NaN for a zero weight, rather than an exception, so saving
+            // refuses zero turns.
             calibracao = peso / TestePesoQuantidadeDeVoltas;
         }
     }
@@ -236,6 +237,13 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
 
     private async Task TaskBtnSalvarDispositivoControlando()
     {
+        if (TestePesoQuantidadeDeVoltas <= 0)
+        {
+            await MessageDialog.ShowAsync(Resources.StringsFertil.ErroSalvandoNovaCalibracao, "Ocorreu um erro - Dispositivo Controlando",
+                EventLevel.Error, MessageDialogResult.Ok).WithSync();
+            return;
+        }
+
         // The current settings are read first so that Alterar sends back the whole record. The
         // device identity fills both identity arguments, with the positional motor as the
         // controller type.
@@ -261,11 +269,11 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
             ModeloAplicacaoControladorFertil.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             dispositivoControlando).WithSync();
         // Nenhum is the only result that counts as no warning. Either way a dialog with the result
-        // text is shown, and the screen stays open.
+        // text is shown, as information or as an error, and the screen stays open.
         if (dispositivoControlandoResultado == AvisosDispositivoControlando.Nenhum)
         {
             await MessageDialog.ShowAsync(dispositivoControlandoResultado.ToString(), "CalibracaoProdutoUm Adicionada - Dispositivo Controlando",
-                EventLevel.Error, MessageDialogResult.Ok).WithSync();
+                EventLevel.Information, MessageDialogResult.Ok).WithSync();
         }
         else
         {

@@ -329,6 +329,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			}
 		}
 
+		// Everything from here on changes bound properties and collections, so it runs on the UI
+		// context.
+		await Threading.ContextSwitcher.SwitchTo(synchronizationContext);
+
 		// When the value is missing or zero, the speed and turns default to 100.
 		RpmCalibracao = dispositivoControlando.Parametros.RpmCalibracao == null || dispositivoControlando.Parametros.RpmCalibracao == 0 ? 100 : (int)dispositivoControlando.Parametros.RpmCalibracao;
 		QuantidadeDeGirosNoTesteMotor = dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor == null || dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor == 0 ? 100 : (int)dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor;
@@ -499,9 +503,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			Single massaPorPulso = media / QuantidadeDeGirosNoTesteMotor;
 
 			// The key is "product-motor" (see GetStringMotorSelecionado), so the part before the
-			// first '-' is the product name and the part after it is the motor name.
-			String nomeProduto = pair.Key.Split('-')[0];
-			String nomeMotor = pair.Key.Split('-')[1];
+			// last '-' is the product name, which may hold a '-' itself, and the part after it is
+			// the motor name.
+			String nomeProduto = pair.Key[..pair.Key.LastIndexOf('-')];
+			String nomeMotor = pair.Key[(pair.Key.LastIndexOf('-') + 1)..];
 
 			if (nomeProduto == Produtos[0])
 			{
@@ -689,7 +694,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 	/// </summary>
 	private void FuncaoAlterarMotor()
 	{
-		if (dispositivoControlando == null || Motores.Count < 2)
+		if (dispositivoControlando == null || Motores.Count == 0)
 		{
 			return;
 		}

@@ -307,10 +307,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
     public async Task AlterarComandoVelocidadeSimulada()
     {
         // Speed controls stay disabled while commands are being sent. They are re-enabled at the
-        // end, or by ShowErroTesteRpm when a warning aborts.
+        // end, when no device is loaded, or by ShowErroTesteRpm when a warning aborts.
         IsChangingVelocidadeEnabled = false;
         if(DispositivoControlando is null)
         {
+            IsChangingVelocidadeEnabled = true;
             return;
         }
 
@@ -713,10 +714,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         Produto2.DoseTeorica = DoseTeoricaProduto2;
         Produto3.DoseTeorica = DoseTeoricaProduto3;
 
-        // Average calibration across sections, using 0.2 for sections without one.
-        var calibracaoMediaProduto1 = DispositivoControlando.Secoes.Average(x => x.Parametros.CalibracaoProdutoUm ?? 0.2f);
-        var calibracaoMediaProduto2 = DispositivoControlando.Secoes.Average(x => x.Parametros.CalibracaoProdutoDois ?? 0.2f);
-        var calibracaoMediaProduto3 = DispositivoControlando.Secoes.Average(x => x.Parametros.CalibracaoProdutoTres ?? 0.2f);
+        // Average calibration across sections, using 0.2 for sections without one, and 0.2 when
+        // there are no sections, which the check after the section list reports.
+        var calibracaoMediaProduto1 = DispositivoControlando.Secoes.Select(x => x.Parametros.CalibracaoProdutoUm ?? 0.2f).DefaultIfEmpty(0.2f).Average();
+        var calibracaoMediaProduto2 = DispositivoControlando.Secoes.Select(x => x.Parametros.CalibracaoProdutoDois ?? 0.2f).DefaultIfEmpty(0.2f).Average();
+        var calibracaoMediaProduto3 = DispositivoControlando.Secoes.Select(x => x.Parametros.CalibracaoProdutoTres ?? 0.2f).DefaultIfEmpty(0.2f).Average();
 
         // Turns per motor test: 50 when the parameter is null or 0.
         var quantidadeDeVoltas = DispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor == null || DispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor == 0

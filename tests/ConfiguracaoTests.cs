@@ -22,6 +22,13 @@ public class ConfiguracaoTests
         await Terminal.Executar(tela.BtnSalvarDispositivoControlando);
         Assert.Equal(2.5f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.CalibracaoProdutoUm);
         Assert.StartsWith("CalibracaoProdutoUm Adicionada", terminal.MessageDialog.Mensagens[^1]);
+
+        tela.TestePesoQuantidadeDeVoltas = 10;
+        await Terminal.Executar(tela.BtnSalvarDispositivoControlando);
+        Assert.Equal(1.25f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.CalibracaoProdutoUm);
+        tela.TestePesoQuantidadeDeVoltas = 0;
+        await Terminal.Executar(tela.BtnSalvarDispositivoControlando);
+        Assert.Equal(1.25f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.CalibracaoProdutoUm);
     }
 
     [Fact]

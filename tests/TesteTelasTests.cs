@@ -43,6 +43,20 @@ public class TesteTelasTests
 
         await Terminal.Executar(tela.ComandoZerarTeste);
         Assert.Equal((0f, 0), (tela.MediaColetada, tela.TesteNumero));
+
+        using var umaSecao = Terminal.Novo(tipo, m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(tipo)!;
+            dispositivo.Secoes.RemoveRange(1, 2);
+            dispositivo.Parametros.NomeProdutoP1 = "Ureia-46";
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        var telaUmaSecao = await umaSecao.Abrir<ModeloApresentacaoTesteCalibracao>();
+        await Terminal.Executar(telaUmaSecao.ComandoIniciarTesteFertilPeso);
+        await Terminal.Ate(() => telaUmaSecao.GiroAtualDoMotor == 20);
+        telaUmaSecao.PesoColetado = 5;
+        await Terminal.Executar(telaUmaSecao.ComandoSalvarNovaCalibracao);
+        Assert.Equal(0.25f, umaSecao.Maquina.LerDispositivoControlando(tipo)!.Secoes[0].Parametros.CalibracaoProdutoUm);
     }
 
     [Fact]
@@ -128,6 +142,15 @@ public class TesteTelasTests
         Assert.All(terminal.Maquina.Motores, m => Assert.Equal(0, m.Rpm));
         await Terminal.Executar(tela.OpenTabelaCalibracaoCommand);
         Assert.IsType<ModeloApresentacaoTabelaCalibracao>(terminal.NavigationController.Atual);
+
+        using var semSecoes = Terminal.Novo(semente: m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(2)!;
+            dispositivo.Secoes.Clear();
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        await semSecoes.Abrir<ModeloApresentacaoVelocidadeSimulada>();
+        Assert.Equal(StringsFertil.DispositivoControlandoNaoTemMotores, semSecoes.MessageDialog.Mensagens[^1]);
     }
 
     [Fact]
@@ -145,6 +168,10 @@ public class TesteTelasTests
         Assert.Equal(4f, tela.PesoCalibracao);
         tela.PesoCalibracao = 5;
         Assert.All(tela.TabelaView, l => Assert.Equal(0.25f, l.Calibracao));
+        tela.Velocidade = 12;
+        Assert.All(tela.TabelaView, l => Assert.Equal(0.25f, l.Calibracao));
+        tela.RpmMinimo = 10;
+        Assert.All(tela.TabelaView, l => Assert.Equal((0.25f, 10f), (l.Calibracao, l.MinimaRpm)));
 
         tela.ProdutoSelecionado = "Produto 2";
         tela.MotorSelecionado = "Motor 2";
