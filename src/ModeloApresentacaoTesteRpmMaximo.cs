@@ -356,7 +356,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
                 // When no controller record exists yet, the device's applying record is obtained
                 // or created first, then the controller record is created with a 3 metre value. If
-                // either step fails, the screen stays empty without showing a message.
+                // either step fails, the screen stays empty and shows an error.
                 if (!consulta.TryGetValue(out dispositivoControlandoFertil, out _))
                 {
                     var e = await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(
@@ -368,6 +368,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
                     if (!e.TryGetValue(out _, out _))
                     {
+                        await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, eventLevel: EventLevel.Error).WithSync();
                         return;
                     }
 
@@ -383,6 +384,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
                     if (!consultaControlador.TryGetValue(out dispositivoControlandoFertil, out _))
                     {
+                        await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, eventLevel: EventLevel.Error).WithSync();
                         return;
                     }
                 }
@@ -395,7 +397,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Produtos.Add(dispositivoControlandoFertil.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
                 ProdutoSelecionado = Produtos[0];
                 // The dictionary keys are built from these product names. Two products with the
-                // same name would make the Add calls below throw on a duplicate key.
+                // same name share a key, which keeps the first product's stored limit.
                 await PrencherIdentidadesMotores().WithSync();
             }
             catch (Exception ex)
@@ -450,17 +452,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     // never set becomes 0.
                     for (int i = 0; i < dispositivoControlandoFertil.Secoes.Count; i++)
                     {
-                        rpmsMaximosDictionary.Add(GetStringNomeMotor(Produtos[0], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP1.GetValueOrDefault());
+                        rpmsMaximosDictionary.TryAdd(GetStringNomeMotor(Produtos[0], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP1.GetValueOrDefault());
                     }
 
                     for (int i = 0; i < dispositivoControlandoFertil.Secoes.Count; i++)
                     {
-                        rpmsMaximosDictionary.Add(GetStringNomeMotor(Produtos[1], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP2.GetValueOrDefault());
+                        rpmsMaximosDictionary.TryAdd(GetStringNomeMotor(Produtos[1], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP2.GetValueOrDefault());
                     }
 
                     for (int i = 0; i < dispositivoControlandoFertil.Secoes.Count; i++)
                     {
-                        rpmsMaximosDictionary.Add(GetStringNomeMotor(Produtos[2], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP3.GetValueOrDefault());
+                        rpmsMaximosDictionary.TryAdd(GetStringNomeMotor(Produtos[2], Motores[i + 1]), dispositivoControlandoFertil.Secoes[i].Parametros.RpmLimiteMaximoP3.GetValueOrDefault());
                     }
 
                     // Starts with every motor selected.
@@ -609,7 +611,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             EventoTesteInicializado?.Invoke(this, EventArgs.Empty);
             // The status handlers ignore readings in the first second of elapsed time when raising
             // RpmMaximo.
-            timeElapsed.Start();
+            timeElapsed.Restart();
         }
 
         /// <summary>
@@ -818,6 +820,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     }
                 }
 
+                await ContextSwitcher.SwitchTo(synchronizationContext);
                 // Saving stays enabled when no controller accepted its configuration, so the user
                 // can retry.
                 if (testeSalvo)
@@ -825,7 +828,6 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     IsSaveEnabled = false;
                 }
 
-                await ContextSwitcher.SwitchTo(synchronizationContext);
                 string valoresSetPointConfiguracaoMotor = $"\n{StringsFertil.SetPointControladorMotorConfigurado}";
 
                 await messageDialog.ShowAsync(
@@ -989,17 +991,17 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// Events from components without a known key are ignored. This covers the other products'
         /// motors and any event that arrives before the motor list is filled.
         /// </summary>
-        private Task FuncaoEventoStatusControladorMotorAlterado(StatusControladorMotorAlterado notification, CancellationToken cancellationToken)
+        private async Task FuncaoEventoStatusControladorMotorAlterado(StatusControladorMotorAlterado notification, CancellationToken cancellationToken)
         {
             if (!stringIdentidadeComponenteDictionary.TryGetValue(notification.IdentidadeComponente, out var nomeMotor))
             {
-                return Task.CompletedTask;
+                return;
             }
 
-            ContextSwitcher.SwitchTo(synchronizationContext);
+            await ContextSwitcher.SwitchTo(synchronizationContext);
             // RpmMaximo is the peak of any motor reported during the run, ignoring the first
             // second of elapsed time.
-            if (RpmMaximo < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1)
+            if (RpmMaximo < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1 && TesteInicializado)
             {
                 RpmMaximo = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
             }
@@ -1011,7 +1013,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
             {
-                return Task.CompletedTask;
+                return;
             }
             // The per-motor maximum only grows, and only while the test is marked as running.
             // Readings after the stop do not count.
@@ -1019,23 +1021,22 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
             }
-            return Task.CompletedTask;
         }
 
         /// <summary>
         /// Positional counterpart of FuncaoEventoStatusControladorMotorAlterado, with the same
         /// rules.
         /// </summary>
-        private Task FuncaoEventoStatusControladorMotorPosicionalAlterado(StatusControladorMotorPosicionalAlterado notification, CancellationToken cancellationToken)
+        private async Task FuncaoEventoStatusControladorMotorPosicionalAlterado(StatusControladorMotorPosicionalAlterado notification, CancellationToken cancellationToken)
         {
             if (!stringIdentidadeComponenteDictionary.TryGetValue(notification.IdentidadeComponente, out var nomeMotor))
             {
 
-                return Task.CompletedTask;
+                return;
             }
 
-            ContextSwitcher.SwitchTo(synchronizationContext);
-            if (RpmMaximo < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1)
+            await ContextSwitcher.SwitchTo(synchronizationContext);
+            if (RpmMaximo < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1 && TesteInicializado)
             {
                 RpmMaximo = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
             }
@@ -1045,13 +1046,12 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
             {
-                return Task.CompletedTask;
+                return;
             }
             if (rpmAmxAtual < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && TesteInicializado)
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
             }
-            return Task.CompletedTask;
         }
 
         /// <summary>

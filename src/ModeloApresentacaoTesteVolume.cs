@@ -54,11 +54,10 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
     private int quantidadesDeGiros;
     private DisposableContainer? disposable;
     /// <summary>
-    /// Zero means "not captured yet". The first status after the start stores TotalDeVoltas here,
-    /// so progress is measured from that point. A motor whose counter really reads 0 is captured
-    /// again on the next status.
+    /// Null means "not captured yet". The first status after the start stores TotalDeVoltas here,
+    /// so progress is measured from that point.
     /// </summary>
-    private uint giroInicialMotor;
+    private uint? giroInicialMotor;
     private IdentidadeTipoControlador identidadeTipoControlador = new IdentidadeTipoControlador();
     /// <summary>
     /// Calibration per turn for each "product-motor" key, read by UpdateTempoVariables. A missing
@@ -317,20 +316,28 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 sessaoDispositivo.Identidade.IdentidadeDispositivo, identidadeTipoControladorFertil, default).NoSync();
 
         // When no controlling device exists yet, the applying device is initialised first and then
-        // the controlling one, with one 3 m section. If either step fails, the method returns
-        // silently and the screen stays without motors or handlers.
+        // the controlling one, with one 3 m section. If either step fails, the method shows an
+        // error and returns, and the screen stays without motors or handlers.
         if (!result.TryGetValue(out var dispositivoControlando, out _))
         {
             var resultAplicando =
                 await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(bus, sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     sessaoDispositivo.Identidade.IdentidadeDispositivo, CancellationToken.None).NoSync();
-            if (!resultAplicando.TryGetValue(out _, out _)) return;
+            if (!resultAplicando.TryGetValue(out _, out _))
+            {
+                await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, EventLevel.Error, MessageDialogResult.None);
+                return;
+            }
 
             result =
                 await RepositorioDispositivoControlandoFertil.ObterOuInicializar(bus, sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     sessaoDispositivo.Identidade.IdentidadeDispositivo, identidadeTipoControladorFertil,
                     new[] { new Metre(3d) }, CancellationToken.None).NoSync();
-            if (!result.TryGetValue(out dispositivoControlando, out _)) return;
+            if (!result.TryGetValue(out dispositivoControlando, out _))
+            {
+                await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, EventLevel.Error, MessageDialogResult.None);
+                return;
+            }
         }
 
         // Default of 50 turns when the parameter is absent. CalibracaoAtualEmKg is calibration
@@ -385,8 +392,9 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // falls back to 50. A later UpdateTempoVariables overwrites this value with PesoDesejado /
         // calibration.
         QuantidadeDeGirosParaPesoDesejado = dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor is null or 0 ? 100 :  dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor.Value;
-        // A new timer is created on every run start. The one from a previous run is not disposed
+        // A new timer is created on every run start. The one from a previous run is disposed
         // here.
+        timerFinishTest?.Dispose();
         timerFinishTest = new System.Timers.Timer();
         timerFinishTest.Elapsed += TimerCallBackk;
     }
@@ -434,10 +442,10 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                         new IdentidadeComponente()
                             ? dispositivoControlando.Secoes[index].ComponenteTeorico0.IdentidadeComponente
                             : null;
-                    // Add throws on a duplicate key. That happens when two product names are
-                    // equal, because the keys then collide.
-                    calibracaoDictionary.Add(GetStringNomeMotor(Produtos[0], Motores[index]),
-                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoUm ?? 0);
+                    // Two equal product names give the same key; like the identity above, the
+                    // later product's entry then replaces the earlier one.
+                    calibracaoDictionary[GetStringNomeMotor(Produtos[0], Motores[index])] =
+                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoUm ?? 0;
                 }
 
                 for (var index = 0; index < dispositivoControlando.Secoes.Count; index++)
@@ -447,8 +455,8 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                         new IdentidadeComponente()
                             ? dispositivoControlando.Secoes[index].ComponenteTeorico1.IdentidadeComponente
                             : null;
-                    calibracaoDictionary.Add(GetStringNomeMotor(Produtos[1], Motores[index]),
-                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoDois ?? 0);
+                    calibracaoDictionary[GetStringNomeMotor(Produtos[1], Motores[index])] =
+                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoDois ?? 0;
                 }
 
                 for (var index = 0; index < dispositivoControlando.Secoes.Count; index++)
@@ -458,8 +466,8 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                         new IdentidadeComponente()
                             ? dispositivoControlando.Secoes[index].ComponenteTeorico2.IdentidadeComponente
                             : null;
-                    calibracaoDictionary.Add(GetStringNomeMotor(Produtos[2], Motores[index]),
-                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoTres ?? 0);
+                    calibracaoDictionary[GetStringNomeMotor(Produtos[2], Motores[index])] =
+                        dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoTres ?? 0;
                 }
 
                 // Selecting the first motor triggers UpdateTempoVariables, now with the
@@ -477,7 +485,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             return;
         }
         // Cleared so that the first status event after the start captures the new turn baseline.
-        giroInicialMotor = 0;
+        giroInicialMotor = null;
         switch (identidadeTipoControlador.Valor)
         {
             case 1:
@@ -618,9 +626,9 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 MessageDialogResult.None);
         }
 
-        // A target amount of zero or less shows a message and returns ErroDesconhecido. That
-        // applies to the stop command too, so stopping also needs a positive target.
-        if (PesoDesejado <= 0)
+        // A target amount of zero or less shows a message and returns ErroDesconhecido. The stop
+        // command is sent whatever the target.
+        if (!parar && PesoDesejado <= 0)
         {
             await messageDialog.ShowAsync(StringsFertil.FavorDefinirPesoDesejado,
                 StringsFertil.Erro,
@@ -630,8 +638,9 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         else
         {
             var nomeMotor = GetStringNomeMotor(ProdutoSelecionado, MotorSelecionado);
+            // Without a calibration the turn target is not finite, so no start is sent.
             if (!identidadeComponenteDictionary.TryGetValue(nomeMotor, out var idComponenteTeorico) ||
-                idComponenteTeorico is null)
+                idComponenteTeorico is null || (!parar && CalibracaoAtual <= 0))
             {
                 return aviso;
             }
@@ -662,7 +671,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 MessageDialogResult.None);
         }
 
-        if (PesoDesejado <= 0)
+        if (!parar && PesoDesejado <= 0)
         {
             await messageDialog.ShowAsync(StringsFertil.FavorDefinirPesoDesejado,
                 StringsFertil.Erro,
@@ -672,8 +681,9 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         else
         {
             var nomeMotor = GetStringNomeMotor(ProdutoSelecionado, MotorSelecionado);
+            // Without a calibration the turn target is not finite, so no start is sent.
             if (!identidadeComponenteDictionary.TryGetValue(nomeMotor, out var idComponenteTeorico) ||
-                idComponenteTeorico is null)
+                idComponenteTeorico is null || (!parar && CalibracaoAtual <= 0))
             {
                 return aviso;
             }
@@ -701,7 +711,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             return Task.CompletedTask;
         }
 
-        if (giroInicialMotor == 0)
+        if (giroInicialMotor is null)
         {
             giroInicialMotor = notification.StatusControladorMotor.TotalDeVoltas;
         }
@@ -715,7 +725,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 RpmReal = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado < 10 ? 0 : notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
                 // Unsigned subtraction: if the counter resets below the baseline, the result wraps
                 // to a very large value and ends the test at once.
-                GiroAtualDoMotor = notification.StatusControladorMotor.TotalDeVoltas - giroInicialMotor;
+                GiroAtualDoMotor = notification.StatusControladorMotor.TotalDeVoltas - giroInicialMotor.Value;
                 // The test counts as done 2 turns early. For a target of 100, it finishes at 98
                 // and the display is then snapped to 100.
                 if (GiroAtualDoMotor >= QuantidadeDeGirosParaPesoDesejado-2) //colocado dois graus de tolerancia.
@@ -741,7 +751,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             return Task.CompletedTask;
         }
 
-        if (giroInicialMotor == 0)
+        if (giroInicialMotor is null)
         {
             giroInicialMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas;
         }
@@ -751,7 +761,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             _ =>
             {
                 RpmReal = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
-                GiroAtualDoMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas - giroInicialMotor;
+                GiroAtualDoMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas - giroInicialMotor.Value;
                 // Same 2-turn early finish as the non-positional handler.
                 if (GiroAtualDoMotor >= QuantidadeDeGirosParaPesoDesejado-2) //colocado dois graus de tolerancia.
                 {
@@ -773,7 +783,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         var nomeMotor = GetStringNomeMotor(ProdutoSelecionado, MotorSelecionado);
 
         // An unknown key gives calibration 0. The duration is then 0, and the turns become
-        // infinity (or NaN when the target is also 0).
+        // infinity (or NaN when the target is also 0), which the start command refuses to send.
         CalibracaoAtual = calibracaoDictionary.GetValueOrDefault(nomeMotor, 0);
         CalibracaoAtualEmKg = CalibracaoAtual * quantidadesDeGiros;
         // Calibration is per turn, so per second it is calibration × RPM / 60. For example, 0.2 ×

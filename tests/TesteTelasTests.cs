@@ -60,6 +60,9 @@ public class TesteTelasTests
         using var terminal = Terminal.Novo(semente: m =>
         {
             for (var s = 1; s <= 3; s++) m.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(s), 1)).RpmMaximo = 150 - 10 * s;
+            var dispositivo = m.LerDispositivoControlando(2)!;
+            dispositivo.Parametros.NomeProdutoP3 = "Produto 2";
+            m.GuardarDispositivoControlando(dispositivo);
         });
         var tela = await terminal.Abrir<ModeloApresentacaoTesteRpmMaximo>();
         Assert.Equal("Todos", tela.MotorSelecionado);
@@ -84,6 +87,8 @@ public class TesteTelasTests
         {
             var dispositivo = m.LerDispositivoControlando(2)!;
             dispositivo.Parametros.RpmCalibracao = 100;
+            dispositivo.Parametros.NomeProdutoP3 = "Produto 2";
+            dispositivo.Secoes[1].Parametros.CalibracaoProdutoUm = null;
             m.GuardarDispositivoControlando(dispositivo);
         });
         var tela = await terminal.Abrir<ModeloApresentacaoTesteVolume>();
@@ -99,6 +104,11 @@ public class TesteTelasTests
         Assert.Equal(100, Motor(terminal, 1).Rpm);
         await Terminal.Ate(() => finalizado);
         Assert.Equal((50u, false), (tela.GiroAtualDoMotor, tela.TesteInicializado));
+
+        tela.MotorSelecionado = "Motor 2";
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
+        Assert.Equal(0, Motor(terminal, 2).Rpm);
+        Assert.Equal($"{StringsFertil.Erro}: {StringsFertil.ErroAlterandoComandoMotorDoisPontos} ErroDesconhecido", terminal.MessageDialog.Mensagens[^1]);
     }
 
     [Fact]
