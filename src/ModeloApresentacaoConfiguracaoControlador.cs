@@ -254,13 +254,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
         /// <summary>
         /// Writes the edited values back into the loaded device and saves it through the bus. The
-        /// simulated speed is stored truncated, so 7.9 is saved as 7.
+        /// simulated speed is stored as entered, so 7.9 is saved as 7.9.
         /// </summary>
         private async Task FuncaoSalvar()
         {
             // A failed load leaves no device, so there is nothing to save into.
             if (dispositivoControlando == null) return;
-            dispositivoControlando.Parametros.VelocidadeSimulada = (int) VelocidadeSimulada;
+            dispositivoControlando.Parametros.VelocidadeSimulada = VelocidadeSimulada;
             dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor = QuantidadeDeGirosNoTesteMotor;
             dispositivoControlando.Parametros.RpmCalibracao = RpmCalibracao;
             var consulta = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando)

@@ -60,13 +60,13 @@ public class ConfiguracaoTests
         tela.VelocidadeSimulada = 7.9f;
         await Terminal.Executar(tela.ComandoSalvar);
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!.Parametros;
-        Assert.Equal((7f, 45f), (salvo.VelocidadeSimulada, salvo.RpmCalibracao));
+        Assert.Equal((7.9f, 45f), (salvo.VelocidadeSimulada, salvo.RpmCalibracao));
 
         var semSessao = await terminal.Abrir<ModeloApresentacaoConfiguracaoControlador>(terminal.IdentidadeTipoControlador with { Localizacao = 9 });
         Assert.Equal("Não foi encontrado sessão para este dispositivo", terminal.MessageDialog.Mensagens[^1]);
         (semSessao.VelocidadeSimulada, semSessao.QuantidadeDeGirosNoTesteMotor, semSessao.RpmCalibracao) = (5, 4, 30);
         await Terminal.Executar(semSessao.ComandoSalvar);
-        Assert.Equal(7f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.VelocidadeSimulada);
+        Assert.Equal(7.9f, terminal.Maquina.LerDispositivoControlando(2)!.Parametros.VelocidadeSimulada);
     }
 
     [Fact]
