@@ -450,8 +450,16 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             DispositivoControlando = dispositivo;
 
+            // A device without sections has no motor to show a table for.
+            if (DispositivoControlando.Secoes.Count == 0)
+            {
+                await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoNaoTemMotores).WithSync();
+                ComandoVoltar.Execute(null);
+                return;
+            }
+
             NumeroProduto = 1;
-            // Assumes at least one section with a width; an empty Secoes list throws here.
+            // Every section must have a width.
             Largura = (float)DispositivoControlando.Secoes[0].Largura!.Value;
             NomesProdutos.AddRange(
             [
@@ -511,6 +519,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // Any input moving by more than 0.01 forces a rebuild with atual set, so the
                 // calibration comes from the entered weight.
                 if (System.Math.Abs(Velocidade - linhaProduto1.Velocidade) > 0.01f ||
+                    System.Math.Abs(Largura - linhaProduto1.Largura) > 0.01f ||
                     System.Math.Abs(RpmMaximo - linhaProduto1.MaximoRpm) > 0.01f ||
                     System.Math.Abs(RpmMinimo - linhaProduto1.MinimaRpm) > 0.01f ||
                     System.Math.Abs(mediaCalibracaoP1 - linhaProduto1.Calibracao) > 0.01f)
@@ -531,6 +540,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Dose = DispositivoControlando.Parametros.Dose2 ?? 0.2f;
                 RpmMaximo = DispositivoControlando.Secoes[indexMotor].Parametros.RpmLimiteMaximoP2 ?? 100;
                 if (System.Math.Abs(Velocidade - linhaProduto2.Velocidade) > 0.01f ||
+                    System.Math.Abs(Largura - linhaProduto2.Largura) > 0.01f ||
                     System.Math.Abs(RpmMaximo - linhaProduto2.MaximoRpm) > 0.01f ||
                     System.Math.Abs(RpmMinimo - linhaProduto2.MinimaRpm) > 0.01f ||
                     System.Math.Abs(mediaCalibracaoP2 - linhaProduto2.Calibracao) > 0.01f)
@@ -549,6 +559,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Dose = DispositivoControlando.Parametros.Dose3 ?? 0.2f;
                 RpmMaximo = DispositivoControlando.Secoes[indexMotor].Parametros.RpmLimiteMaximoP3 ?? 100;
                 if (System.Math.Abs(Velocidade - linhaProduto3.Velocidade) > 0.01f ||
+                    System.Math.Abs(Largura - linhaProduto3.Largura) > 0.01f ||
                     System.Math.Abs(RpmMaximo - linhaProduto3.MaximoRpm) > 0.01f ||
                     System.Math.Abs(RpmMinimo - linhaProduto3.MinimaRpm) > 0.01f ||
                     System.Math.Abs(mediaCalibracaoP3 - linhaProduto3.Calibracao) > 0.01f)

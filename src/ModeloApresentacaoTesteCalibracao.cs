@@ -34,7 +34,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 	private readonly SynchronizationContext synchronizationContext;
 	private SessaoDoDispositivo? sessaoDispositivo;
 	private IdentidadeComponente? identidadeMotorSelecionada;
-	private uint giroInicialMotor;
+	private uint? giroInicialMotor;
 	private DispositivoControlando<ParametroTipoAplicacaoFertil>? dispositivoControlando;
 	private IdentidadeTipoControlador identidadeTipoControlador = new();
 	private Dictionary<String, IdentidadeComponente?> identidadeComponenteDictionary = [];
@@ -311,13 +311,16 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		Result<DispositivoControlando<ParametroTipoAplicacaoFertil>, AvisosDispositivoControlando> resultDispositivoControlando = await RepositorioDispositivoControlandoFertil.Obter(bus, sessaoDispositivo.Identidade.IdentidadeDispositivo, sessaoDispositivo.Identidade.IdentidadeDispositivo, (IdentidadeTipoControladorFertil)identidadeTipoControlador.Valor).NoSync();
 
 		// If no controlling device exists yet, the applying device is fetched or created first,
-		// then the controlling device is created with a width of 3 metres.
+		// then the controlling device is created with a width of 3 metres. A failure at either
+		// step shows a message and leaves the screen.
 		if (!resultDispositivoControlando.TryGetValue(out dispositivoControlando!, out _))
 		{
 			Result<Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosAplicando.DispositivoAplicando<Cadastro.DominioControlador.Mensagens.ModuloFertil.Sensores.MetasSensorFertil, Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes.MetasAlarmeFertil, Cadastro.DominioControlador.Mensagens.ModuloFertil.Indicadores.MetasIndicadorFertil, ParametroTipoAplicacaoFertil>, AvisosDispositivoAplicando> resultDispositivoAplicando = await Cadastro.DominioControlador.Mensagens.ModuloFertil.DispositivosAplicando.RepositorioDispositivoAplicandoFertil.ObterOuInicializar(bus, sessaoDispositivo.Identidade.IdentidadeDispositivo, sessaoDispositivo.Identidade.IdentidadeDispositivo).NoSync();
 
 			if (!resultDispositivoAplicando.TryGetValue(out Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosAplicando.DispositivoAplicando<Cadastro.DominioControlador.Mensagens.ModuloFertil.Sensores.MetasSensorFertil, Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes.MetasAlarmeFertil, Cadastro.DominioControlador.Mensagens.ModuloFertil.Indicadores.MetasIndicadorFertil, ParametroTipoAplicacaoFertil>? dispositivoAplicando, out _))
 			{
+				await messageDialog.ShowAsync(Resources.StringsFertil.DispositivoControlandoENulo).WithSync();
+				ComandoVoltar.Execute(null);
 				return;
 			}
 
@@ -325,6 +328,8 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 			if (!resultDispositivoControlando.TryGetValue(out dispositivoControlando!, out _))
 			{
+				await messageDialog.ShowAsync(Resources.StringsFertil.DispositivoControlandoENulo).WithSync();
+				ComandoVoltar.Execute(null);
 				return;
 			}
 		}
@@ -345,6 +350,14 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		// Setting this runs FuncaoAlterarMotor. It does nothing here because Motores is still
 		// empty; the real selection happens in PrencherIdentidadesMotores.
 		ProdutoSelecionado = Produtos[0];
+
+		// A device without sections has no motor to test.
+		if (dispositivoControlando.Secoes.Count == 0)
+		{
+			await messageDialog.ShowAsync(Resources.StringsFertil.DispositivoControlandoNaoTemMotores).WithSync();
+			ComandoVoltar.Execute(null);
+			return;
+		}
 
 		PrencherIdentidadesMotores();
 	}
@@ -372,19 +385,21 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 			for (Int32 i = 0; i < dispositivoControlando.Secoes.Count; i++)
 			{
-				// There is one entry per product and motor pair. A section whose component is the
-				// default identity maps to null, so commands to that motor are refused.
-				identidadeComponenteDictionary.Add(GetStringMotorSelecionado(Produtos[0], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente : null);
+				// There is one entry per product and motor pair; two products with the same name
+				// share it, and the first one's component is kept, as saving writes to the first. A
+				// section whose component is the default identity maps to null, so commands to that
+				// motor are refused.
+				identidadeComponenteDictionary.TryAdd(GetStringMotorSelecionado(Produtos[0], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente : null);
 			}
 
 			for (Int32 i = 0; i < dispositivoControlando.Secoes.Count; i++)
 			{
-				identidadeComponenteDictionary.Add(GetStringMotorSelecionado(Produtos[1], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico1.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico1.IdentidadeComponente : null);
+				identidadeComponenteDictionary.TryAdd(GetStringMotorSelecionado(Produtos[1], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico1.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico1.IdentidadeComponente : null);
 			}
 
 			for (Int32 i = 0; i < dispositivoControlando.Secoes.Count; i++)
 			{
-				identidadeComponenteDictionary.Add(GetStringMotorSelecionado(Produtos[2], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente : null);
+				identidadeComponenteDictionary.TryAdd(GetStringMotorSelecionado(Produtos[2], Motores[i]), dispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente != new IdentidadeComponente() ? dispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente : null);
 			}
 
 			// This is set last because it triggers FuncaoAlterarMotor, which reads the lookup
@@ -406,7 +421,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		PesoColetado = 0;
 		// Clearing the baseline makes the first status event of the new run capture a new starting
 		// turn count.
-		giroInicialMotor = 0;
+		giroInicialMotor = null;
 
 		switch (identidadeTipoControlador.Valor)
 		{
@@ -624,9 +639,9 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			return Task.CompletedTask;
 		}
 
-		// Zero marks "no baseline yet". The first counted notification after start sets the
+		// Null marks "no baseline yet". The first counted notification after start sets the
 		// motor's running total as the baseline for this test.
-		if (giroInicialMotor == 0)
+		if (giroInicialMotor is null)
 		{
 			giroInicialMotor = notification.StatusControladorMotor.TotalDeVoltas;
 		}
@@ -636,7 +651,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			// Filtered speeds below 10 rpm are shown as 0.
 			RpmReal = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado < 10 ? 0 : notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
 
-			GiroAtualDoMotor = notification.StatusControladorMotor.TotalDeVoltas - giroInicialMotor;
+			GiroAtualDoMotor = notification.StatusControladorMotor.TotalDeVoltas - giroInicialMotor.Value;
 
 			// The test ends two turns before the target, and the display is then set to the full
 			// target. With 100 turns, reaching 98 stops it and shows 100.
@@ -657,7 +672,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			return Task.CompletedTask;
 		}
 
-		if (giroInicialMotor == 0)
+		if (giroInicialMotor is null)
 		{
 			giroInicialMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas;
 		}
@@ -668,7 +683,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			// on the filtered value.
 			RpmReal = notification.StatusControladorMotorPosicional.RotacoesPorMinuto < 10 ? 0 : notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
 
-			GiroAtualDoMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas - giroInicialMotor;
+			GiroAtualDoMotor = notification.StatusControladorMotorPosicional.TotalDeVoltas - giroInicialMotor.Value;
 
 			if (GiroAtualDoMotor >= QuantidadeDeGirosNoTesteMotor - 2)
 			{

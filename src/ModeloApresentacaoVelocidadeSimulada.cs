@@ -658,8 +658,9 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             if(!resultAparelhoAplicando.TryGetValue(out _,
                                                     out _))
             {
-                // On failure here the screen stays without a device, and the speed commands return
-                // early.
+                // On failure here a message is shown, the screen stays without a device, and the
+                // speed commands return early.
+                await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo);
                 return;
             }
 
@@ -681,6 +682,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             if(!resultDispositivoControlandoOuInicializar.TryGetValue(out dispositivo,
                                                                       out aviso))
             {
+                await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo);
                 return;
             }
         }
@@ -789,15 +791,15 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             // holds because OnRunStarting builds Secoes in the same order, one entry per device
             // section.
             var index = Secoes.IndexOf(x => x.IdentidadesComponente.Contains(identidadeComponente));
-            // Commands are capped at 89% of the section's maximum rpm. Example: limit 100 -> cap
-            // 89, and a request of 95 is sent as 89. A null limit makes the cap null, the
-            // comparison false, and the rpm is sent unchanged. A limit of 0 or less also disables
-            // the cap.
-            var rpmLimiteMaximoP1 = DispositivoControlando.Secoes[index].Parametros.RpmLimiteMaximoP1 * 0.89f;
+            // Commands are capped at 89% of the section's maximum rpm for the motor's product (its
+            // place in IdentidadesComponente). Example: limit 100 -> cap 89, and a request of 95 is
+            // sent as 89. A null limit makes the cap null, the comparison false, and the rpm is
+            // sent unchanged. A limit of 0 or less also disables the cap.
+            var rpmLimiteMaximo = RpmLimiteMaximoDoProduto(index, identidadeComponente) * 0.89f;
 
-            if(novoRpm > rpmLimiteMaximoP1 && rpmLimiteMaximoP1 > 0)
+            if(novoRpm > rpmLimiteMaximo && rpmLimiteMaximo > 0)
             {
-                novoRpm = rpmLimiteMaximoP1.GetValueOrDefault();
+                novoRpm = rpmLimiteMaximo.GetValueOrDefault();
             }
         }
 
@@ -818,6 +820,21 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
     }
 
     /// <summary>
+    /// The section's stored maximum rpm for the product whose motor this is: products 1, 2 and 3
+    /// sit at places 0, 1 and 2 of the section's IdentidadesComponente.
+    /// </summary>
+    private float? RpmLimiteMaximoDoProduto(int index, Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados.IdentidadeComponente identidadeComponente)
+    {
+        var parametros = DispositivoControlando.Secoes[index].Parametros;
+        return Array.IndexOf(Secoes[index].IdentidadesComponente, identidadeComponente) switch
+        {
+            1 => parametros.RpmLimiteMaximoP2,
+            2 => parametros.RpmLimiteMaximoP3,
+            _ => parametros.RpmLimiteMaximoP1
+        };
+    }
+
+    /// <summary>
     /// Same as FuncaoAlterarControladorMotor, but for positional motor controllers.
     /// </summary>
     private async Task<AvisosControladorMotorPosicional>
@@ -831,10 +848,10 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         if(novoRpm > 0)
         {
             var index = Secoes.IndexOf(x => x.IdentidadesComponente.Contains(identidadeComponente));
-            var rpmLimiteMaximoP1 = DispositivoControlando.Secoes[index].Parametros.RpmLimiteMaximoP1 * 0.89f;
-            if(novoRpm > rpmLimiteMaximoP1 && rpmLimiteMaximoP1 > 0)
+            var rpmLimiteMaximo = RpmLimiteMaximoDoProduto(index, identidadeComponente) * 0.89f;
+            if(novoRpm > rpmLimiteMaximo && rpmLimiteMaximo > 0)
             {
-                novoRpm = rpmLimiteMaximoP1.GetValueOrDefault();
+                novoRpm = rpmLimiteMaximo.GetValueOrDefault();
             }
         }
 

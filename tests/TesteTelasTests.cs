@@ -48,7 +48,7 @@ public class TesteTelasTests
         {
             var dispositivo = m.LerDispositivoControlando(tipo)!;
             dispositivo.Secoes.RemoveRange(1, 2);
-            dispositivo.Parametros.NomeProdutoP1 = "Ureia-46";
+            dispositivo.Parametros.NomeProdutoP1 = dispositivo.Parametros.NomeProdutoP2 = "Ureia-46";
             m.GuardarDispositivoControlando(dispositivo);
         });
         var telaUmaSecao = await umaSecao.Abrir<ModeloApresentacaoTesteCalibracao>();
@@ -57,6 +57,15 @@ public class TesteTelasTests
         telaUmaSecao.PesoColetado = 5;
         await Terminal.Executar(telaUmaSecao.ComandoSalvarNovaCalibracao);
         Assert.Equal(0.25f, umaSecao.Maquina.LerDispositivoControlando(tipo)!.Secoes[0].Parametros.CalibracaoProdutoUm);
+
+        using var semSecoes = Terminal.Novo(tipo, m =>
+        {
+            var dispositivo = m.LerDispositivoControlando(tipo)!;
+            dispositivo.Secoes.Clear();
+            m.GuardarDispositivoControlando(dispositivo);
+        });
+        await semSecoes.Abrir<ModeloApresentacaoTesteCalibracao>();
+        Assert.Equal(StringsFertil.DispositivoControlandoNaoTemMotores, semSecoes.MessageDialog.Mensagens[^1]);
     }
 
     [Fact]
@@ -137,6 +146,7 @@ public class TesteTelasTests
         var tela = await terminal.Abrir<ModeloApresentacaoVelocidadeSimulada>();
         await Terminal.Executar(tela.ComandoMudarStatus);
         Assert.Equal([15f, 15f, 8.9f], Enumerable.Range(1, 3).Select(s => MathF.Round(Motor(terminal, s).Rpm, 2)));
+        Assert.Equal([10f, 10f, 10f], Enumerable.Range(1, 3).Select(s => MathF.Round(Motor(terminal, s, 2).Rpm, 2)));
         await Terminal.Ate(() => tela.Produto1.RpmAtual > 12.9f);
         Assert.Equal(103.7, tela.Produto1.DoseReal, 0.1);
         Assert.Equal(13.6, tela.Produto1.ErroDaDose, 0.1);
@@ -159,8 +169,10 @@ public class TesteTelasTests
             dispositivo.Secoes.Clear();
             m.GuardarDispositivoControlando(dispositivo);
         });
-        await semSecoes.Abrir<ModeloApresentacaoVelocidadeSimulada>();
+        var telaSemSecoes = await semSecoes.Abrir<ModeloApresentacaoVelocidadeSimulada>();
         Assert.Equal(StringsFertil.DispositivoControlandoNaoTemMotores, semSecoes.MessageDialog.Mensagens[^1]);
+        await Terminal.Executar(telaSemSecoes.OpenTabelaCalibracaoCommand);
+        Assert.Same(telaSemSecoes, semSecoes.NavigationController.Atual);
     }
 
     [Fact]
@@ -187,5 +199,8 @@ public class TesteTelasTests
         tela.MotorSelecionado = "Motor 2";
         Assert.Equal((140f, 2f), (tela.RpmMaximo, tela.Largura));
         Assert.All(tela.TabelaView, l => Assert.Equal((140f, 2f), (l.MaximoRpm, l.Largura)));
+        tela.ProdutoSelecionado = "Produto 1";
+        tela.MotorSelecionado = "Motor 1";
+        Assert.All(tela.TabelaView, l => Assert.Equal(1.5f, l.Largura));
     }
 }
