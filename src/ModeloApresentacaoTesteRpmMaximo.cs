@@ -263,7 +263,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
         public void UpdateRpmMaximoSelecionado()
         {
-            if (Motores.Count == 0)
+            // "Todos" alone means there is no motor to read.
+            if (Motores.Count < 2)
             {
                 return;
             }
@@ -397,7 +398,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Produtos.Add(dispositivoControlandoFertil.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
                 ProdutoSelecionado = Produtos[0];
                 // The dictionary keys are built from these product names. Two products with the
-                // same name share a key, which keeps the first product's stored limit.
+                // same name share a key, which keeps the first product's stored limit; saving leaves
+                // the later product's limits as they are.
                 await PrencherIdentidadesMotores().WithSync();
             }
             catch (Exception ex)
@@ -413,7 +415,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         {
             base.OnRunFinishing();
             timerTestRpm.Elapsed -= TimerTestRpmElapsed;
-            return Task.CompletedTask;
+            // A test still running is stopped, so leaving the screen does not leave the motors
+            // turning.
+            return FuncaoComandoPararTesteFertilTestRpm();
         }
 
         /// <summary>
@@ -563,6 +567,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             RpmMaximo = 0.0f;
             RpmAtual = 0.0f;
+            // The maxima are reset below, so an earlier test's results can no longer be saved.
+            IsSaveEnabled = false;
 
             switch (identidadeTipoControlador.Valor)
             {
@@ -748,7 +754,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                 {
                     string nomeMotor = GetStringNomeMotor(Produtos[1], Motores[i + 1]);
-                    if (rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoMotor))
+                    // A product named like an earlier one shares its keys, so its own limits stay.
+                    if (Produtos.IndexOf(Produtos[1]) == 1 && rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoMotor))
                     {
                         dispositivoControlando.Secoes[i].Parametros.RpmLimiteMaximoP2 = rpmMaximoMotor;
                         if (MotorSelecionado.Equals("TODOS", StringComparison.CurrentCultureIgnoreCase) || Motores.IndexOf(MotorSelecionado) - 1 == i)
@@ -761,7 +768,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                 {
                     string nomeMotor = GetStringNomeMotor(Produtos[2], Motores[i + 1]);
-                    if (rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoMotor))
+                    if (Produtos.IndexOf(Produtos[2]) == 2 && rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoMotor))
                     {
                         dispositivoControlando.Secoes[i].Parametros.RpmLimiteMaximoP3 = rpmMaximoMotor;
                         if (MotorSelecionado.Equals("TODOS", StringComparison.CurrentCultureIgnoreCase) || Motores.IndexOf(MotorSelecionado) - 1 == i)

@@ -166,6 +166,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         {
             if (rpmTest == value) return;
             rpmTest = value;
+            UpdateTempoVariables();
             OnPropertyChanged();
         }
     }
@@ -638,9 +639,10 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         else
         {
             var nomeMotor = GetStringNomeMotor(ProdutoSelecionado, MotorSelecionado);
-            // Without a calibration the turn target is not finite, so no start is sent.
+            // Without a calibration the turn target is not finite, and under one turn it is sent as
+            // 0, which runs the motor without end, so no start is sent.
             if (!identidadeComponenteDictionary.TryGetValue(nomeMotor, out var idComponenteTeorico) ||
-                idComponenteTeorico is null || (!parar && CalibracaoAtual <= 0))
+                idComponenteTeorico is null || (!parar && (CalibracaoAtual <= 0 || QuantidadeDeGirosParaPesoDesejado < 1)))
             {
                 return aviso;
             }
@@ -681,9 +683,10 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         else
         {
             var nomeMotor = GetStringNomeMotor(ProdutoSelecionado, MotorSelecionado);
-            // Without a calibration the turn target is not finite, so no start is sent.
+            // Without a calibration the turn target is not finite, and under one turn it is sent as
+            // 0, which runs the motor without end, so no start is sent.
             if (!identidadeComponenteDictionary.TryGetValue(nomeMotor, out var idComponenteTeorico) ||
-                idComponenteTeorico is null || (!parar && CalibracaoAtual <= 0))
+                idComponenteTeorico is null || (!parar && (CalibracaoAtual <= 0 || QuantidadeDeGirosParaPesoDesejado < 1)))
             {
                 return aviso;
             }

@@ -85,6 +85,7 @@ public class TesteTelasTests
             for (var s = 1; s <= 3; s++) m.Motor(new IdentidadeComponente(new IdentidadeMicrocontrolador(s), 1)).RpmMaximo = 150 - 10 * s;
             var dispositivo = m.LerDispositivoControlando(2)!;
             dispositivo.Parametros.NomeProdutoP3 = "Produto 2";
+            dispositivo.Secoes[0].Parametros.RpmLimiteMaximoP3 = 200;
             m.GuardarDispositivoControlando(dispositivo);
         });
         var tela = await terminal.Abrir<ModeloApresentacaoTesteRpmMaximo>();
@@ -98,9 +99,17 @@ public class TesteTelasTests
         await Terminal.Executar(tela.ComandoSalvar);
         var salvo = terminal.Maquina.LerDispositivoControlando(2)!;
         Assert.Equal([140f, 130f, 120f], salvo.Secoes.Select(s => s.Parametros.RpmLimiteMaximoP1!.Value));
-        Assert.Equal(140, salvo.Parametros.RpmLimiteMaximoP1);
+        Assert.Equal((140f, 200f), (salvo.Parametros.RpmLimiteMaximoP1!.Value, salvo.Secoes[0].Parametros.RpmLimiteMaximoP3!.Value));
         Assert.Equal(130, Motor(terminal, 2).ConfiguracaoPosicional.RpmSetPointMax);
         Assert.StartsWith(StringsFertil.Sucesso + ": " + StringsFertil.ConfiguracoesSalvas, terminal.MessageDialog.Mensagens[^1]);
+
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilTestRpm);
+        await Terminal.Ate(() => tela.IsSaveEnabled, 15);
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilTestRpm);
+        Assert.False(tela.IsSaveEnabled);
+        await Terminal.Ate(() => tela.TesteInicializado);
+        await Terminal.Executar(tela.ComandoVoltar);
+        await Terminal.Ate(() => terminal.Maquina.Motores.All(m => m.Rpm == 0));
     }
 
     [Fact]
@@ -118,10 +127,16 @@ public class TesteTelasTests
         await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
         Assert.Contains(StringsFertil.Erro + ": " + StringsFertil.FavorDefinirPesoDesejado, terminal.MessageDialog.Mensagens);
         Assert.Equal(0, Motor(terminal, 1).Rpm);
+        tela.PesoDesejado = 0.1f;
+        await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
+        Assert.Equal(0, Motor(terminal, 1).Rpm);
 
         var finalizado = false;
         tela.ShowPopUpTesteFinalizado = new SynchronizedCommand(() => finalizado = true);
         tela.PesoDesejado = 10;
+        tela.RpmTest = 50;
+        Assert.Equal((50f, 60f), (tela.QuantidadeDeGirosParaPesoDesejado, tela.TempoCalibracaoSeconds));
+        tela.RpmTest = 100;
         Assert.Equal((50f, 30f), (tela.QuantidadeDeGirosParaPesoDesejado, tela.TempoCalibracaoSeconds));
         await Terminal.Executar(tela.ComandoIniciarTesteFertilPeso);
         Assert.Equal(100, Motor(terminal, 1).Rpm);
