@@ -439,13 +439,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
             
             // This is read before Parametros is overwritten, so the comparison below sees the old
             // configuration against the new values.
-            var paramentroTipoAplicacaoFertilAtual = Controlador.ConfiguracaoControlador.ObterParametro<ParametroTipoAplicacaoFertil>();
+            var parametroTipoAplicacaoFertilAtual = Controlador.ConfiguracaoControlador.ObterParametro<ParametroTipoAplicacaoFertil>();
 
             Parametros.SubstituirValores(dispositivoControlando.ColecaoParametros.ListaParametros);
             ParametrosEditavel.SubstituirValores(dispositivoControlando.ColecaoParametros.ListaParametros);
 
 
-            if (!paramentroTipoAplicacaoFertilAtual.Equals(Parametros))
+            if (!parametroTipoAplicacaoFertilAtual.Equals(Parametros))
             {
                 // Assigning a new Controlador, instead of editing the current one, keeps the
                 // configuration in step with the saved parameters and lets the change be noticed
