@@ -591,10 +591,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
                     Controlador.Identidade.IdentidadeDispositivo,
                     Controlador.ConfiguracaoControlador.SessaoDeTrabalho
                         .IdentidadeTrabalhoPorAplicacaoApontado, 0, 100, false);
-            var consulta2 = await this.Bus.Send(queryTodasSessoesDeTrabalhoPorTrabalhoPorAplicacao);
-            if (!consulta2.TryGetValue(out PaginaResultado<SessaoDeTrabalho> sessaoTrabalho, out var aviso2))
+            var consultaSessoesDeTrabalho = await this.Bus.Send(queryTodasSessoesDeTrabalhoPorTrabalhoPorAplicacao);
+            if (!consultaSessoesDeTrabalho.TryGetValue(out PaginaResultado<SessaoDeTrabalho> sessoesDeTrabalho, out var aviso))
             {
-                await this.MessageDialog.ShowAsync($"Sessões de trabalho não encontradas {aviso2}");
+                await this.MessageDialog.ShowAsync($"Sessões de trabalho não encontradas {aviso}");
                 return;
             }
 
@@ -627,7 +627,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
             #endregion
 
             #region Obtendo os indicadores
-            foreach (var sessaoDeTrabalho in sessaoTrabalho.Itens.ToArray())
+            foreach (var sessaoDeTrabalho in sessoesDeTrabalho.Itens.ToArray())
             {
                 // Skipping the current session keeps its values from being counted twice: once
                 // here and once from Indicadores.
