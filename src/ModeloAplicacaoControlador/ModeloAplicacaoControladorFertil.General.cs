@@ -526,8 +526,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
             }
 
             var queVaiNaAplicacao = new Maquina.Mensagens.ModuloCapacidade.TrabalhosPorAplicacao.ObterTrabalhoPorAplicacao(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, new IdentidadeTrabalhoPorAplicacao(TrabalhoSelecionado.Identidade, this.IdentidadeTipoAplicacao));
-            Result<TrabalhoPorAplicacao, AvisosTrabalhoPorAplicacao> obter = await this.Bus.Send(queVaiNaAplicacao);
-            if (obter.TryGetValue(out var trabalhoPorAplicacao, out _))
+            Result<TrabalhoPorAplicacao, AvisosTrabalhoPorAplicacao> consultaTrabalhoPorAplicacao = await this.Bus.Send(queVaiNaAplicacao);
+            if (consultaTrabalhoPorAplicacao.TryGetValue(out var trabalhoPorAplicacao, out _))
             {
                 var metasSensorFertil = new Cadastro.DominioControlador.Mensagens.ModuloFertil.Sensores.MetasSensorFertil();
                 metasSensorFertil.SubstituirValores(trabalhoPorAplicacao.ColecaoMetaSensor.ListaMetas);
@@ -719,7 +719,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
         /// </summary>
         private void CalcularIndicadoresTela()
         {
-             ICollection<ValorIndicador> valorIndicador = [
+             ICollection<ValorIndicador> valoresIndicador = [
                 new(FabricaIdentidadeIndicadorFertil.AmperMaximo, Math.Max(Indicadores.AmperMaximo ?? 0, indicadoresOutrasSecoesDeTrabalho.AmperMaximo ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.AreaPecorrida, (Indicadores.AreaPecorrida ?? 0) + (indicadoresOutrasSecoesDeTrabalho.AreaPecorrida ?? 0)),
                 new(FabricaIdentidadeIndicadorFertil.AreaTrabalhada, (Indicadores.AreaTrabalhada ?? 0) + (indicadoresOutrasSecoesDeTrabalho.AreaTrabalhada ?? 0)),
@@ -737,7 +737,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
                 new(FabricaIdentidadeIndicadorFertil.QuantidadeProduto3, Math.Max(Indicadores.QuantidadeProduto3 ?? 0, indicadoresOutrasSecoesDeTrabalho.QuantidadeProduto3 ?? 0)),
 
              ];
-            IndicadoresParaTela.SubstituirValores(valorIndicador, true);
+            IndicadoresParaTela.SubstituirValores(valoresIndicador, true);
         }
 
 
