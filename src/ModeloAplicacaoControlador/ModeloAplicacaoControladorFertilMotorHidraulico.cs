@@ -38,18 +38,18 @@ public class ModeloAplicacaoControladorFertilMotorHidraulico : ModeloAplicacaoCo
 
     private IdentidadeComponente[] sensoresAduboIdentidadeComponente;
 
-    private float apo;
+    private float larguraImplementoValor;
 
     private LegendWithPaint legendaPintarTrajetoria = new LegendaFixa(new Color(150, 118, 253, 158), new Paint(0, new Color(150, 118, 253, 158), true));
     
     public float LarguraImplemento
     {
-        get => apo;
+        get => larguraImplementoValor;
         set
         {
             // Notify is raised only when the width actually changes.
-            if (apo == value) return;
-            apo = value;
+            if (larguraImplementoValor == value) return;
+            larguraImplementoValor = value;
             Notify(nameof(LarguraImplemento));
         }
     }
@@ -63,106 +63,106 @@ public class ModeloAplicacaoControladorFertilMotorHidraulico : ModeloAplicacaoCo
 
     private Metre larguraImplemento;
 
-    private ComandoFertilMotorHidraulico app;
+    private ComandoFertilMotorHidraulico comandoAtual;
     
     public ComandoFertilMotorHidraulico ComandoAtual
     {
-        get => app;
+        get => comandoAtual;
         private set
         {
-            if (Equals(app, value)) return;
-            app = value;
+            if (Equals(comandoAtual, value)) return;
+            comandoAtual = value;
             Notify(nameof(ComandoAtual), nameof(ComandoFertil));
         }
     }
 
-    private ComandoFertilMotorHidraulico apq;
+    private ComandoFertilMotorHidraulico comandoEditavel;
     
     public ComandoFertilMotorHidraulico ComandoEditavel
     {
-        get => apq;
+        get => comandoEditavel;
         set
         {
-            if (Equals(apq, value)) return;
-            apq = value;
+            if (Equals(comandoEditavel, value)) return;
+            comandoEditavel = value;
             Notify(nameof(ComandoEditavel));
         }
     }
     
-    private ObservableCollection<InformacaoShapePonto> apr = new();
+    private ObservableCollection<InformacaoShapePonto> colecaoDeInformacaoShapePontoMutable = new();
 
     public ObservableCollection<InformacaoShapePonto> ColecaoDeInformacaoShapePontoMutable
     {
-        get => apr;
+        get => colecaoDeInformacaoShapePontoMutable;
         private set
         {
-            if (Equals(apr, value)) return;
-            apr = value;
+            if (Equals(colecaoDeInformacaoShapePontoMutable, value)) return;
+            colecaoDeInformacaoShapePontoMutable = value;
             Notify(nameof(ColecaoDeInformacaoShapePontoMutable));
         }
     }
 
-    private ObservableCollection<InformacaoShapeLinha> aps = new();
+    private ObservableCollection<InformacaoShapeLinha> colecaoDeInformacaoShapeLinhaMutable = new();
 
     public ObservableCollection<InformacaoShapeLinha> ColecaoDeInformacaoShapeLinhaMutable
     {
-        get => aps;
+        get => colecaoDeInformacaoShapeLinhaMutable;
         private set
         {
-            if (Equals(aps, value)) return;
-            aps = value;
+            if (Equals(colecaoDeInformacaoShapeLinhaMutable, value)) return;
+            colecaoDeInformacaoShapeLinhaMutable = value;
             Notify(nameof(ColecaoDeInformacaoShapeLinhaMutable));
         }
     }
 
-    private ObservableCollection<InformacaoShapePoligono> apt = new();
+    private ObservableCollection<InformacaoShapePoligono> colecaoDeInformacaoShapePolygonMutable = new();
 
     public ObservableCollection<InformacaoShapePoligono> ColecaoDeInformacaoShapePolygonMutable
     {
-        get => apt;
+        get => colecaoDeInformacaoShapePolygonMutable;
         private set
         {
-            if (Equals(apt, value)) return;
-            apt = value;
+            if (Equals(colecaoDeInformacaoShapePolygonMutable, value)) return;
+            colecaoDeInformacaoShapePolygonMutable = value;
             Notify(nameof(ColecaoDeInformacaoShapePolygonMutable));
         }
     }
 
-    private bool apu;
+    private bool statusFertil;
 
     public bool StatusFertil
     {
-        get => apu;
+        get => statusFertil;
         private set
         {
-            if (apu == value) return;
-            apu = value;
+            if (statusFertil == value) return;
+            statusFertil = value;
             Notify(nameof(StatusFertil));
         }
     }
 
-    private bool apv;
+    private bool statusCorteSecao;
 
     public bool StatusCorteSecao
     {
-        get => apv;
+        get => statusCorteSecao;
         private set
         {
-            if (apv == value) return;
-            apv = value;
+            if (statusCorteSecao == value) return;
+            statusCorteSecao = value;
             Notify(nameof(StatusCorteSecao));
         }
     }
 
-    private bool apw = true;
+    private bool menuEnabled = true;
 
     public bool MenuEnabled
     {
-        get => apw;
+        get => menuEnabled;
         set
         {
-            if (apw == value) return;
-            apw = value;
+            if (menuEnabled == value) return;
+            menuEnabled = value;
             Notify(nameof(MenuEnabled));
         }
     }
