@@ -202,14 +202,14 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
     /// </summary>
     public async Task<bool> AlterarStatusSecaoManual(object arg)
     {
-        if (arg is not ConfiguracaoSecao secoe ||
+        if (arg is not ConfiguracaoSecao secao ||
             Controlador is null ||
             !Controlador.StatusControlador.Status)
         {
             return false;
         }
 
-        var indexSecoe = StatusDasSessoes.IndexOf(x => x.Nome == secoe.Nome);
+        var indexSecao = StatusDasSessoes.IndexOf(x => x.Nome == secao.Nome);
 
         // With two sections or fewer any on/off pattern is already contiguous, so every toggle
         // goes through.
@@ -223,17 +223,17 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
         // if a neighbour is already off. Switching off an inner section whose two neighbours are
         // on would split the run in two. Example: with five sections all on, turning off index 2
         // is refused, but turning off index 0 or index 4 is allowed.
-        if (secoe.Status)
+        if (secao.Status)
         {
-            if (indexSecoe == 0 || indexSecoe == StatusDasSessoes.Count - 1)
+            if (indexSecao == 0 || indexSecao == StatusDasSessoes.Count - 1)
             {
                 await AlterarStatusSecao<AvisosFertilMotorPosicional>(arg).WithSync();
                 return true;
             }
 
-            // The end cases returned above, so indexSecoe is between 1 and Count - 2 here and both
+            // The end cases returned above, so indexSecao is between 1 and Count - 2 here and both
             // neighbour lookups stay in range.
-            if (!StatusDasSessoes[indexSecoe - 1].Status || !StatusDasSessoes[indexSecoe + 1].Status)
+            if (!StatusDasSessoes[indexSecao - 1].Status || !StatusDasSessoes[indexSecao + 1].Status)
             {
                 await AlterarStatusSecao<AvisosFertilMotorPosicional>(arg).WithSync();
                 return true;
@@ -251,7 +251,7 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
 
         // The first section may come on only when section 1 is on, so it joins an existing run
         // instead of starting a second one.
-        if (indexSecoe == 0)
+        if (indexSecao == 0)
         {
             if (!StatusDasSessoes[1].Status)
             {
@@ -263,7 +263,7 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
         }
 
         // The last section may come on only when the one before it (index ^2) is on.
-        if (indexSecoe == StatusDasSessoes.Count - 1)
+        if (indexSecao == StatusDasSessoes.Count - 1)
         {
             var ate = StatusDasSessoes;
             if (!ate[^2].Status)
@@ -277,7 +277,7 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
 
         // An inner section may come on only when at least one neighbour is on. Example: with only
         // index 3 on, index 2 and index 4 may come on, but index 0 is refused.
-        if (!StatusDasSessoes[indexSecoe - 1].Status && !StatusDasSessoes[indexSecoe + 1].Status)
+        if (!StatusDasSessoes[indexSecao - 1].Status && !StatusDasSessoes[indexSecao + 1].Status)
         {
             return false;
         }
