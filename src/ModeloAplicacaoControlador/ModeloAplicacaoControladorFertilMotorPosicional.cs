@@ -265,8 +265,7 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
         // The last section may come on only when the one before it (index ^2) is on.
         if (indexSecao == StatusDasSessoes.Count - 1)
         {
-            var ate = StatusDasSessoes;
-            if (!ate[^2].Status)
+            if (!StatusDasSessoes[^2].Status)
             {
                 return false;
             }
