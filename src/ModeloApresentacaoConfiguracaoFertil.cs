@@ -23,8 +23,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         private EnumTamanhoDoMotor tamanhoMotor;
 
         public ModeloApresentacaoConfiguracaoFertil(Bus bus, MessageDialog messageDialog,
-            System.Threading.SynchronizationContext synchronizatonContext, NavigationController navigationController, TConfig modeloAplicacaoControladorFertil) : base(
-            bus, messageDialog, synchronizatonContext, navigationController)
+            System.Threading.SynchronizationContext synchronizationContext, NavigationController navigationController, TConfig modeloAplicacaoControladorFertil) : base(
+            bus, messageDialog, synchronizationContext, navigationController)
         {
             this.bus = bus;
             ModeloAplicacaoControladorFertil = modeloAplicacaoControladorFertil;
