@@ -31,12 +31,12 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
     public ModeloApresentacaoTelaTeste(
         Bus bus,
         MessageDialog messageDialog,
-        SynchronizationContext synchronizatonContext,
+        SynchronizationContext synchronizationContext,
         NavigationController navigationController,
         ModeloAplicacaoControlador.ModeloAplicacaoControladorFertilMotorPosicional modeloAplicacaoControladorFertil) :
         base(bus,
             messageDialog,
-            synchronizatonContext,
+            synchronizationContext,
             navigationController,
             modeloAplicacaoControladorFertil)
     {
@@ -247,13 +247,13 @@ public class ModeloApresentacaoTelaTeste : ModeloApresentacaoConfiguracaoFertil<
         // The current settings are read first so that Alterar sends back the whole record. The
         // device identity fills both identity arguments, with the positional motor as the
         // controller type.
-        var dipositivoControlandoResult = await RepositorioDispositivoControlandoFertil.Obter(
+        var dispositivoControlandoResult = await RepositorioDispositivoControlandoFertil.Obter(
             Bus,
             ModeloAplicacaoControladorFertil.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             ModeloAplicacaoControladorFertil.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposControlador.IdentidadeTipoControladorFertil.MotorPosicional).WithSync();
         // If the read fails, the error is shown and nothing is written.
-        if (!dipositivoControlandoResult.TryGetValue(out var dispositivoControlando, out var erro))
+        if (!dispositivoControlandoResult.TryGetValue(out var dispositivoControlando, out var erro))
         {
             await MessageDialog.ShowAsync(erro.ToString(), "Ocorreu um erro - Dispositivo Controlando",
                 EventLevel.Error, MessageDialogResult.Ok).WithSync();
