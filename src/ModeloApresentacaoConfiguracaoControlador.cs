@@ -263,10 +263,10 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             dispositivoControlando.Parametros.VelocidadeSimulada = VelocidadeSimulada;
             dispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor = QuantidadeDeGirosNoTesteMotor;
             dispositivoControlando.Parametros.RpmCalibracao = RpmCalibracao;
-            var consulta = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando)
+            var aviso = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando)
                 .WithSync();
 
-            if (consulta == AvisosDispositivoControlando.None)
+            if (aviso == AvisosDispositivoControlando.None)
             {
                 // Success is signalled only through ShowPopupSalvar, which may be null. In that
                 // case nothing is shown.
@@ -274,7 +274,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else
             {
-                await messageDialog.ShowAsync("Dispositivo controlando nao alterado", $"{consulta}", EventLevel.Information)
+                await messageDialog.ShowAsync("Dispositivo controlando nao alterado", $"{aviso}", EventLevel.Information)
                     .WithSync();
             }
         }
