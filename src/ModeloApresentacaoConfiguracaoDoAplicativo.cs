@@ -226,9 +226,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             // The whole device object, with the edited parameters, is sent for the device's own
             // identity; any reply other than Sucesso is shown as a message.
-            var consulta = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando).WithSync();
+            var aviso = await RepositorioDispositivoControlandoFertil.Alterar(bus, dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando).WithSync();
 
-            if(consulta == AvisosDispositivoControlando.Sucesso)
+            if(aviso == AvisosDispositivoControlando.Sucesso)
             {
                 // The popup shows only on success and only if the view has set ShowPopupSalvar; a
                 // null command is skipped.
@@ -240,7 +240,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             }
             else
             {
-                await messageDialog.ShowAsync("Dispositivo controlando nao alterado", $"{consulta}", EventLevel.Information)
+                await messageDialog.ShowAsync("Dispositivo controlando nao alterado", $"{aviso}", EventLevel.Information)
                     .WithSync();
             }
         }
