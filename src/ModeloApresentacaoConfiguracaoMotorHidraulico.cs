@@ -256,7 +256,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
     {
         if (sessaoDispositivo is null)
             return;
-        var countTemp = 0;
+        var tentativas = 0;
         while (true)
         {
             var resultado = await bus.Send(new ObterTodosControladoresMotor(sessaoDispositivo.Identidade.IdentidadeDispositivo)).NoSync();
@@ -267,7 +267,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
                 // A failed or short read waits one second and retries; after the fifth failed
                 // attempt the method gives up, says so and leaves the motor list empty.
                 await Task.Delay(1000).NoSync();
-                if (countTemp++ > 3)
+                if (tentativas++ > 3)
                 {
                     await ContextSwitcher.SwitchTo(synchronizationContext);
                     await messageDialog.ShowAsync("Erro ao obter controladores do motor").WithSync();
