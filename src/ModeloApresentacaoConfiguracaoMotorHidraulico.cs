@@ -262,7 +262,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
             var resultado = await bus.Send(new ObterTodosControladoresMotor(sessaoDispositivo.Identidade.IdentidadeDispositivo)).NoSync();
             // Fewer controllers than sections is treated as not ready yet, so the list is only
             // built once every section has a controller to map to.
-            if (!resultado.TryGetValue(out var controladorMotor, out _) || controladorMotor.Length < NumMotores)
+            if (!resultado.TryGetValue(out var controladoresMotor, out _) || controladoresMotor.Length < NumMotores)
             {
                 // A failed or short read waits one second and retries; after the fifth failed
                 // attempt the method gives up, says so and leaves the motor list empty.
@@ -281,10 +281,10 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
             await ContextSwitcher.SwitchTo(synchronizationContext);
             // Ordering by identity value gives a stable motor numbering, so "Motor N" names the
             // same controller on every load.
-            controladorMotor = controladorMotor.OrderBy(x => x.Identidade.Valor).ToArray();
-            // This list is indexed in the same order as controladorMotor, which FuncaoSalvar
+            controladoresMotor = controladoresMotor.OrderBy(x => x.Identidade.Valor).ToArray();
+            // This list is indexed in the same order as controladoresMotor, which FuncaoSalvar
             // relies on when pairing a configuration with its component.
-            configuracoesMotor = controladorMotor.Select(x => x.Configuracao).ToList();
+            configuracoesMotor = controladoresMotor.Select(x => x.Configuracao).ToList();
 
             Proporcional = configuracoesMotor[0].Proporcional;
             Integral = configuracoesMotor[0].Integral;
@@ -302,7 +302,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : PresentationModelBa
             for (int cont = 1, i = 0; i < NumMotores; i++)
             {
                 var motorName = "Motor " + cont++;
-                nomeMotoresDictionary.Add(motorName, controladorMotor[i].Identidade);
+                nomeMotoresDictionary.Add(motorName, controladoresMotor[i].Identidade);
                 Motores.Add(motorName);
             }
 
