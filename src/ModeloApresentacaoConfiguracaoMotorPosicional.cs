@@ -173,7 +173,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
     /// </summary>
     protected override Task OnRunFinishing()
     {
-        if(ConfiguracaoControladorMotorPosicionalAtual != null) ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropiedadeAlterada;
+        if(ConfiguracaoControladorMotorPosicionalAtual != null) ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropriedadeAlterada;
         return base.OnRunFinishing();
     }
     
@@ -298,9 +298,9 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
         if (!SecaoSelecionada.Equals("todas", StringComparison.OrdinalIgnoreCase))
         {
             if(ConfiguracaoControladorMotorPosicionalAtual != null) 
-                ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropiedadeAlterada;
+                ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropriedadeAlterada;
             ConfiguracaoControladorMotorPosicionalAtual = configuracaoProdutoMotor[indexProduto][indexSecao].Clone();
-            ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged += OnConfiguracaoPropiedadeAlterada;
+            ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged += OnConfiguracaoPropriedadeAlterada;
             SalvarHabilitado = false;
         }
         else
@@ -308,9 +308,9 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
             // "Todas" displays the configuration of the first section as the representative values
             // for all sections.
             if(ConfiguracaoControladorMotorPosicionalAtual != null) 
-                ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropiedadeAlterada;
+                ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged -= OnConfiguracaoPropriedadeAlterada;
             ConfiguracaoControladorMotorPosicionalAtual = configuracaoProdutoMotor[indexProduto][0].Clone();
-            ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged += OnConfiguracaoPropiedadeAlterada;
+            ConfiguracaoControladorMotorPosicionalAtual.PropertyChanged += OnConfiguracaoPropriedadeAlterada;
             SalvarHabilitado = false;
         }
     }
@@ -470,7 +470,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
     /// <summary>
     /// Any property change on the displayed configuration counts as an edit and enables saving.
     /// </summary>
-    private void OnConfiguracaoPropiedadeAlterada(object? sender, PropertyChangedEventArgs e) => SalvarHabilitado = true;
+    private void OnConfiguracaoPropriedadeAlterada(object? sender, PropertyChangedEventArgs e) => SalvarHabilitado = true;
     
     private void OnSecaoSelecionadaChanged() => AlterarConfiguracaoSelecionada();
     
