@@ -244,7 +244,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
         }
         
         NomesSecao.Add("Todas");
-        NomesSecao.AddRange(Enumerable.Range(1, dispositivoControlandoFertil.Secoes.Count).Select(numeroMotor => $"Secao {numeroMotor}"));
+        NomesSecao.AddRange(Enumerable.Range(1, dispositivoControlandoFertil.Secoes.Count).Select(numeroSecao => $"Secao {numeroSecao}"));
         NomesProdutos.AddRange(Enumerable.Range(1, 3).Select(numeroProduto => $"Produto {numeroProduto}"));
         // Setting the product while the section is still empty finds no section index, so nothing
         // loads yet. The section assignment on the next line performs the actual load.
