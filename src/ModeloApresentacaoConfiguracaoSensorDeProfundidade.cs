@@ -201,7 +201,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // commands do nothing while this or the device identity is still null.
             identidadeSensorProfundidade = dispositivoControlando1.ComponenteTeorico1.IdentidadeComponente;
 
-            var r = await bus.Send(new ObterSensorProfundidade(
+            var resultadoSensor = await bus.Send(new ObterSensorProfundidade(
                             identidadeDispositivo: identidadeDispositivo,
                             identidadeSensorProfundidade: identidadeSensorProfundidade,
                             comSated: false,
@@ -213,7 +213,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             await ContextSwitcher.SwitchTo(synchronizationContext);
             // Fields are filled only when the read succeeds with no warning at all; otherwise the
             // operator sees the warning text and the fields stay at their defaults.
-            if (r.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
+            if (resultadoSensor.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
             {
                 DistanciaCm = sensorProfundidade.Configuracao.DistanciaCm;
                 AlturaCm = sensorProfundidade.Configuracao.AlturaCm;
@@ -232,13 +232,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         private async Task AtualizarAngulos()
         {
             if (identidadeDispositivo == null || identidadeSensorProfundidade == null) return;
-            var r = await bus.Send(new ObterSensorProfundidade(
+            var resultadoSensor = await bus.Send(new ObterSensorProfundidade(
                             identidadeDispositivo: identidadeDispositivo,
                             identidadeSensorProfundidade: identidadeSensorProfundidade,
                             comSated: false,
                             comSoma: false)
                 ).WithSync();
-            if (r.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
+            if (resultadoSensor.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
             {
                 TratorDegree = sensorProfundidade.Status.RotationTrator;
                 ImplementoDegree = sensorProfundidade.Status.RotationImplemento;
