@@ -155,7 +155,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // values.
             if (!resultadoDispositivoControlando
                     .TryGetValue(
-                        out DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando1,
+                        out DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando,
                         out _))
             {
                 Result<DispositivoAplicando<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil>, AvisosDispositivoAplicando> resultadoDispositivoAplicando =
@@ -174,7 +174,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Result<
                     DispositivoControlando<ParametroTipoAplicacaoFertil>,
                     AvisosDispositivoControlando>
-                resultadoDispositivoControlando1 =
+                resultadoControlandoInicializado =
                             await RepositorioDispositivoControlandoFertil.ObterOuInicializar(
                                     bus: bus,
                                     identidadeDispositivo: sessaoDispositivo.Identidade.IdentidadeDispositivo,
@@ -184,9 +184,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                             ).NoSync();
 
 
-                if (!resultadoDispositivoControlando1
+                if (!resultadoControlandoInicializado
                         .TryGetValue(
-                            out dispositivoControlando1,
+                            out dispositivoControlando,
                             out _))
                     return;
             }
@@ -194,12 +194,12 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             // Without a component in the first theoretical slot there is no sensor to load, so the
             // properties keep their defaults and no message is shown.
-            if (dispositivoControlando1.ComponenteTeorico1.IdentidadeComponente == null) return;
+            if (dispositivoControlando.ComponenteTeorico1.IdentidadeComponente == null) return;
 
 
             // Stored so that the refresh and save commands can address the same sensor; both
             // commands do nothing while this or the device identity is still null.
-            identidadeSensorProfundidade = dispositivoControlando1.ComponenteTeorico1.IdentidadeComponente;
+            identidadeSensorProfundidade = dispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
             var resultadoSensor = await bus.Send(new ObterSensorProfundidade(
                             identidadeDispositivo: identidadeDispositivo,
