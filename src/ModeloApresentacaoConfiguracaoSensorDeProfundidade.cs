@@ -259,16 +259,16 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 ImplementoDegree,
                 Filtro);
 
-            var alterar = await bus.Send(new ConfigurarSensorProfundidade(
+            var avisoSalvar = await bus.Send(new ConfigurarSensorProfundidade(
                 identidadeDispositivo,
                 identidadeSensorProfundidade,
                 configuracao)).WithSync();
 
             // Any warning returned by the configure message is shown and the save popup is
             // skipped; the popup command runs only when no warning came back and may be unset.
-            if (alterar != AvisosSensorProfundidade.Nenhum)
+            if (avisoSalvar != AvisosSensorProfundidade.Nenhum)
             {
-                await messageDialog.ShowAsync(alterar.ToString(), "Erro Sensor Profunidade").WithSync();
+                await messageDialog.ShowAsync(avisoSalvar.ToString(), "Erro Sensor Profunidade").WithSync();
                 return;
             }
             ShowPopupSalvar?.Execute(null);
