@@ -155,7 +155,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // values.
             if (!resultadoDispositivoControlando
                     .TryGetValue(
-                        out DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando1,
+                        out DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando,
                         out _))
             {
                 Result<DispositivoAplicando<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil>, AvisosDispositivoAplicando> resultadoDispositivoAplicando =
@@ -174,7 +174,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 Result<
                     DispositivoControlando<ParametroTipoAplicacaoFertil>,
                     AvisosDispositivoControlando>
-                resultadoDispositivoControlando1 =
+                resultadoControlandoInicializado =
                             await RepositorioDispositivoControlandoFertil.ObterOuInicializar(
                                     bus: bus,
                                     identidadeDispositivo: sessaoDispositivo.Identidade.IdentidadeDispositivo,
@@ -184,9 +184,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                             ).NoSync();
 
 
-                if (!resultadoDispositivoControlando1
+                if (!resultadoControlandoInicializado
                         .TryGetValue(
-                            out dispositivoControlando1,
+                            out dispositivoControlando,
                             out _))
                     return;
             }
@@ -194,14 +194,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
 
             // Without a component in the first theoretical slot there is no sensor to load, so the
             // properties keep their defaults and no message is shown.
-            if (dispositivoControlando1.ComponenteTeorico1.IdentidadeComponente == null) return;
+            if (dispositivoControlando.ComponenteTeorico1.IdentidadeComponente == null) return;
 
 
             // Stored so that the refresh and save commands can address the same sensor; both
             // commands do nothing while this or the device identity is still null.
-            identidadeSensorProfundidade = dispositivoControlando1.ComponenteTeorico1.IdentidadeComponente;
+            identidadeSensorProfundidade = dispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
-            var r = await bus.Send(new ObterSensorProfundidade(
+            var resultadoSensor = await bus.Send(new ObterSensorProfundidade(
                             identidadeDispositivo: identidadeDispositivo,
                             identidadeSensorProfundidade: identidadeSensorProfundidade,
                             comSated: false,
@@ -213,7 +213,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             await ContextSwitcher.SwitchTo(synchronizationContext);
             // Fields are filled only when the read succeeds with no warning at all; otherwise the
             // operator sees the warning text and the fields stay at their defaults.
-            if (r.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
+            if (resultadoSensor.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
             {
                 DistanciaCm = sensorProfundidade.Configuracao.DistanciaCm;
                 AlturaCm = sensorProfundidade.Configuracao.AlturaCm;
@@ -232,13 +232,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         private async Task AtualizarAngulos()
         {
             if (identidadeDispositivo == null || identidadeSensorProfundidade == null) return;
-            var r = await bus.Send(new ObterSensorProfundidade(
+            var resultadoSensor = await bus.Send(new ObterSensorProfundidade(
                             identidadeDispositivo: identidadeDispositivo,
                             identidadeSensorProfundidade: identidadeSensorProfundidade,
                             comSated: false,
                             comSoma: false)
                 ).WithSync();
-            if (r.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
+            if (resultadoSensor.TryGetValue(out SensorProfundidade sensorProfundidade, out AvisosSensorProfundidade avisos) && avisos == AvisosSensorProfundidade.Nenhum)
             {
                 TratorDegree = sensorProfundidade.Status.RotationTrator;
                 ImplementoDegree = sensorProfundidade.Status.RotationImplemento;
@@ -259,16 +259,16 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 ImplementoDegree,
                 Filtro);
 
-            var alterar = await bus.Send(new ConfigurarSensorProfundidade(
+            var avisoSalvar = await bus.Send(new ConfigurarSensorProfundidade(
                 identidadeDispositivo,
                 identidadeSensorProfundidade,
                 configuracao)).WithSync();
 
             // Any warning returned by the configure message is shown and the save popup is
             // skipped; the popup command runs only when no warning came back and may be unset.
-            if (alterar != AvisosSensorProfundidade.Nenhum)
+            if (avisoSalvar != AvisosSensorProfundidade.Nenhum)
             {
-                await messageDialog.ShowAsync(alterar.ToString(), "Erro Sensor Profunidade").WithSync();
+                await messageDialog.ShowAsync(avisoSalvar.ToString(), "Erro Sensor Profunidade").WithSync();
                 return;
             }
             ShowPopupSalvar?.Execute(null);
