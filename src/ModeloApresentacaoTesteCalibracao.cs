@@ -285,10 +285,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		// hydraulic motor and 2 is the positional motor.
 		switch (this.identidadeTipoControlador.Valor)
 		{
-			case 1:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
 				_ = disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(new TransientEventMessageHandler<StatusControladorMotorAlterado>(FuncaoEventoStatusControladorMotorAlterado)));
 				break;
-			case 2:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
 				_ = disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(new TransientEventMessageHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado)));
 				break;
 		}
@@ -425,7 +425,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 		switch (identidadeTipoControlador.Valor)
 		{
-			case 1:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
 				AvisosControladorMotor aviso1 = await AlterarComandoControladorMotorHidraulico(RpmCalibracao).WithSync();
 
 				if (aviso1 != AvisosControladorMotor.Nenhum)
@@ -437,7 +437,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 					return;
 				}
 				break;
-			case 2:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
 				AvisosControladorMotorPosicional aviso0 = await AlterarComandoControladorPosicional(RpmCalibracao).WithSync();
 
 				if (aviso0 != AvisosControladorMotorPosicional.Nenhum)
@@ -467,11 +467,11 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 		switch (identidadeTipoControlador.Valor)
 		{
-			case 1:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
 				// A speed of 0 sends an empty command, which stops the motor.
 				await AlterarComandoControladorMotorHidraulico(0).NoSync();
 				break;
-			case 2:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
 				await AlterarComandoControladorPosicional(0).NoSync();
 				break;
 		}
