@@ -426,9 +426,9 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		switch (identidadeTipoControlador.Valor)
 		{
 			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
-				AvisosControladorMotor aviso1 = await AlterarComandoControladorMotorHidraulico(RpmCalibracao).WithSync();
+				AvisosControladorMotor avisoHidraulico = await AlterarComandoControladorMotorHidraulico(RpmCalibracao).WithSync();
 
-				if (aviso1 != AvisosControladorMotor.Nenhum)
+				if (avisoHidraulico != AvisosControladorMotor.Nenhum)
 				{
 					await Threading.ContextSwitcher.SwitchTo(synchronizationContext);
 
@@ -438,9 +438,9 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 				}
 				break;
 			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
-				AvisosControladorMotorPosicional aviso0 = await AlterarComandoControladorPosicional(RpmCalibracao).WithSync();
+				AvisosControladorMotorPosicional avisoPosicional = await AlterarComandoControladorPosicional(RpmCalibracao).WithSync();
 
-				if (aviso0 != AvisosControladorMotorPosicional.Nenhum)
+				if (avisoPosicional != AvisosControladorMotorPosicional.Nenhum)
 				{
 					await Threading.ContextSwitcher.SwitchTo(synchronizationContext);
 
