@@ -348,7 +348,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		Produtos.Add(dispositivoControlando.Parametros.NomeProdutoP3 ?? Resources.StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
 
 		// Setting this runs FuncaoAlterarMotor. It does nothing here because Motores is still
-		// empty; the real selection happens in PrencherIdentidadesMotores.
+		// empty; the real selection happens in PreencherIdentidadesMotores.
 		ProdutoSelecionado = Produtos[0];
 
 		// A device without sections has no motor to test.
@@ -359,10 +359,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			return;
 		}
 
-		PrencherIdentidadesMotores();
+		PreencherIdentidadesMotores();
 	}
 
-	private void PrencherIdentidadesMotores()
+	private void PreencherIdentidadesMotores()
 	{
 		if (sessaoDispositivo == null || dispositivoControlando == null)
 		{
@@ -497,11 +497,11 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		// A weighing typed in but not yet recorded with "new test" still counts toward this save.
 		if (PesoColetado > 0)
 		{
-			_ = pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesoColetados);
+			_ = pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesosColetados);
 
-			if (pesoColetados != null)
+			if (pesosColetados != null)
 			{
-				pesosColetadosDictionary[nome] = [.. pesoColetados, PesoColetado];
+				pesosColetadosDictionary[nome] = [.. pesosColetados, PesoColetado];
 			}
 			else
 			{
@@ -584,9 +584,9 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		{
 			String nome = GetStringMotorSelecionado(ProdutoSelecionado, MotorSelecionado);
 
-			if (pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesoColetados))
+			if (pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesosColetados))
 			{
-				pesosColetadosDictionary[nome] = [.. pesoColetados, PesoColetado];
+				pesosColetadosDictionary[nome] = [.. pesosColetados, PesoColetado];
 			}
 			else
 			{
