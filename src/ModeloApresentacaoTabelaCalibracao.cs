@@ -374,15 +374,15 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         {
             identidadeTipoControlador = input;
 
-            var sincronizada = await bus.Send(
+            var obterSessao = await bus.Send(
                 new ObterSessaoDoDispositivo()
             ).WithSync();
 
             // A present warning counts as failure, just like a missing session; both show a
             // message and leave the screen.
             if (
-                !sincronizada.TryGetValue(out sessaoDispositivo, out var avisoSincronizada) ||
-                avisoSincronizada != default!
+                !obterSessao.TryGetValue(out sessaoDispositivo, out var avisoSessao) ||
+                avisoSessao != default!
             )
             {
                 await messageDialog.ShowAsync
