@@ -285,10 +285,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		// hydraulic motor and 2 is the positional motor.
 		switch (this.identidadeTipoControlador.Valor)
 		{
-			case 1:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
 				_ = disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(new TransientEventMessageHandler<StatusControladorMotorAlterado>(FuncaoEventoStatusControladorMotorAlterado)));
 				break;
-			case 2:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
 				_ = disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(new TransientEventMessageHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado)));
 				break;
 		}
@@ -348,7 +348,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		Produtos.Add(dispositivoControlando.Parametros.NomeProdutoP3 ?? Resources.StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
 
 		// Setting this runs FuncaoAlterarMotor. It does nothing here because Motores is still
-		// empty; the real selection happens in PrencherIdentidadesMotores.
+		// empty; the real selection happens in PreencherIdentidadesMotores.
 		ProdutoSelecionado = Produtos[0];
 
 		// A device without sections has no motor to test.
@@ -359,10 +359,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			return;
 		}
 
-		PrencherIdentidadesMotores();
+		PreencherIdentidadesMotores();
 	}
 
-	private void PrencherIdentidadesMotores()
+	private void PreencherIdentidadesMotores()
 	{
 		if (sessaoDispositivo == null || dispositivoControlando == null)
 		{
@@ -425,10 +425,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 		switch (identidadeTipoControlador.Valor)
 		{
-			case 1:
-				AvisosControladorMotor aviso1 = await AlterarComandoControladorMotorHidraulico(RpmCalibracao).WithSync();
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
+				AvisosControladorMotor avisoHidraulico = await AlterarComandoControladorMotorHidraulico(RpmCalibracao).WithSync();
 
-				if (aviso1 != AvisosControladorMotor.Nenhum)
+				if (avisoHidraulico != AvisosControladorMotor.Nenhum)
 				{
 					await Threading.ContextSwitcher.SwitchTo(synchronizationContext);
 
@@ -437,10 +437,10 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 					return;
 				}
 				break;
-			case 2:
-				AvisosControladorMotorPosicional aviso0 = await AlterarComandoControladorPosicional(RpmCalibracao).WithSync();
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+				AvisosControladorMotorPosicional avisoPosicional = await AlterarComandoControladorPosicional(RpmCalibracao).WithSync();
 
-				if (aviso0 != AvisosControladorMotorPosicional.Nenhum)
+				if (avisoPosicional != AvisosControladorMotorPosicional.Nenhum)
 				{
 					await Threading.ContextSwitcher.SwitchTo(synchronizationContext);
 
@@ -467,11 +467,11 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 		switch (identidadeTipoControlador.Valor)
 		{
-			case 1:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
 				// A speed of 0 sends an empty command, which stops the motor.
 				await AlterarComandoControladorMotorHidraulico(0).NoSync();
 				break;
-			case 2:
+			case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
 				await AlterarComandoControladorPosicional(0).NoSync();
 				break;
 		}
@@ -497,11 +497,11 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		// A weighing typed in but not yet recorded with "new test" still counts toward this save.
 		if (PesoColetado > 0)
 		{
-			_ = pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesoColetados);
+			_ = pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesosColetados);
 
-			if (pesoColetados != null)
+			if (pesosColetados != null)
 			{
-				pesosColetadosDictionary[nome] = [.. pesoColetados, PesoColetado];
+				pesosColetadosDictionary[nome] = [.. pesosColetados, PesoColetado];
 			}
 			else
 			{
@@ -584,9 +584,9 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 		{
 			String nome = GetStringMotorSelecionado(ProdutoSelecionado, MotorSelecionado);
 
-			if (pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesoColetados))
+			if (pesosColetadosDictionary.TryGetValue(nome, out Single[]? pesosColetados))
 			{
-				pesosColetadosDictionary[nome] = [.. pesoColetados, PesoColetado];
+				pesosColetadosDictionary[nome] = [.. pesosColetados, PesoColetado];
 			}
 			else
 			{
