@@ -98,13 +98,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             this.messageDialog = messageDialog;
             this.synchronizationContext = synchronizationContext;
 
-            // Stays empty until PrencherIdentidadesMotores fills one array per product. Indexing
+            // Stays empty until PreencherIdentidadesMotores fills one array per product. Indexing
             // it before then throws.
             configuracaoProdutoMotor = Array.Empty<ConfiguracaoControladorMotorPosicional[]>();
 
             // All commands use SynchronizationBehavior.Block, so repeated taps while one call is
             // still running do not start it again.
-            ComandoIniciarTesteFertilTestRpm = new SynchronizedCommand(FuncaoCommandoIniciarTesteFertilTestRpm, SynchronizationBehavior.Block, true);
+            ComandoIniciarTesteFertilTestRpm = new SynchronizedCommand(FuncaoComandoIniciarTesteFertilTestRpm, SynchronizationBehavior.Block, true);
             ComandoPararTesteFertilTestRpm = new SynchronizedCommand(FuncaoComandoPararTesteFertilTestRpm, SynchronizationBehavior.Block, true);
             ComandoVoltar = new SynchronizedCommand(() => navigationController.PopAsync<IdentidadeTipoControlador>(this), SynchronizationBehavior.Block, true);
             ComandoSalvar = new SynchronizedCommand(FuncaoSalvar, SynchronizationBehavior.Block, true);
@@ -400,7 +400,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // The dictionary keys are built from these product names. Two products with the
                 // same name share a key, which keeps the first product's stored limit; saving leaves
                 // the later product's limits as they are.
-                await PrencherIdentidadesMotores().WithSync();
+                await PreencherIdentidadesMotores().WithSync();
             }
             catch (Exception ex)
             {
@@ -423,7 +423,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// <summary>
         /// Preenche os motores, os RPMs máximos e as configurações dos controladores de motor de cada seção.
         /// </summary>
-        private Task PrencherIdentidadesMotores()
+        private Task PreencherIdentidadesMotores()
         {
             // Without a session or a controller record there are no motors to list, so Motores
             // stays empty. The commands then return early on Motores.Count == 0.
@@ -557,7 +557,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// <summary>
         /// Inicia o Teste de RPM Maximo.
         /// </summary>
-        private async Task FuncaoCommandoIniciarTesteFertilTestRpm()
+        private async Task FuncaoComandoIniciarTesteFertilTestRpm()
         {
             // A second start while a test is running is ignored.
             if (TesteInicializado)
@@ -949,7 +949,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 {
                     string nomeMotor = GetStringNomeMotor(ProdutoSelecionado, Motores[i]);
                     IdentidadeComponente? componente = ObterIdentidadeComponente(Produtos.IndexOf(ProdutoSelecionado), (i - 1));
-                    // Reading the configuration needs PrencherIdentidadesMotores to have filled
+                    // Reading the configuration needs PreencherIdentidadesMotores to have filled
                     // configuracaoProdutoMotor. Otherwise this index is out of range.
                     var rpmTest = configuracaoProdutoMotor[Produtos.IndexOf(ProdutoSelecionado)][i - 1].RpmSetPointMax;
                     if (componente != null)
