@@ -360,14 +360,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // either step fails, the screen stays empty and shows an error.
                 if (!consulta.TryGetValue(out dispositivoControlandoFertil, out _))
                 {
-                    var e = await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(
+                    var consultaAplicando = await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(
                         bus,
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         CancellationToken.None
                         ).WithSync();
 
-                    if (!e.TryGetValue(out _, out _))
+                    if (!consultaAplicando.TryGetValue(out _, out _))
                     {
                         await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, eventLevel: EventLevel.Error).WithSync();
                         return;
@@ -576,9 +576,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     // The hydraulic controller is commanded at 1000. If the command does not
                     // report success, the timer is not started and the test is not marked as
                     // running.
-                    var aviso0 = await AlterarComandoControladorMotorHidraulico(1000.0f).NoSync();
+                    var avisoHidraulico = await AlterarComandoControladorMotorHidraulico(1000.0f).NoSync();
                     await ContextSwitcher.SwitchTo(synchronizationContext);
-                    if (aviso0 != AvisosControladorMotor.Sucesso)
+                    if (avisoHidraulico != AvisosControladorMotor.Sucesso)
                     {
                         await ContextSwitcher.SwitchTo(synchronizationContext);
                         await messageDialog.ShowAsync(
@@ -591,9 +591,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                     // For positional controllers the value only decides run or stop (greater than
                     // 0). The speed actually sent is each motor's RpmSetPointMax.
-                    var aviso1 = await AlterarComandoControladorPosicional(1000.0f).NoSync();
+                    var avisoPosicional = await AlterarComandoControladorPosicional(1000.0f).NoSync();
                     await ContextSwitcher.SwitchTo(synchronizationContext);
-                    if (aviso1 != AvisosControladorMotorPosicional.Sucesso)
+                    if (avisoPosicional != AvisosControladorMotorPosicional.Sucesso)
                     {
                         await messageDialog.ShowAsync(
                             StringsFertil.ErroAlterandoComandoMotor,
@@ -675,8 +675,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 switch (identidadeTipoControlador.Valor)
                 {
                     case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
-                        var aviso0 = await AlterarComandoControladorMotorHidraulico(0.0f).NoSync();
-                        if (aviso0 != AvisosControladorMotor.Sucesso)
+                        var avisoHidraulico = await AlterarComandoControladorMotorHidraulico(0.0f).NoSync();
+                        if (avisoHidraulico != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await messageDialog.ShowAsync(
@@ -686,8 +686,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                         }
                         break;
                     case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
-                        var aviso1 = await AlterarComandoControladorPosicional(0.0f).NoSync();
-                        if (aviso1 != AvisosControladorMotorPosicional.Sucesso)
+                        var avisoPosicional = await AlterarComandoControladorPosicional(0.0f).NoSync();
+                        if (avisoPosicional != AvisosControladorMotorPosicional.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await messageDialog.ShowAsync(
@@ -700,11 +700,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                         break;
                 }
             }
-            catch (Exception expt)
+            catch (Exception ex)
             {
                 await ContextSwitcher.SwitchTo(synchronizationContext);
                 await messageDialog.ShowAsync(
-                    expt.Message,
+                    ex.Message,
                     eventLevel: EventLevel.Error).WithSync();
             }
 
@@ -1018,13 +1018,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // as 12.
             RpmAtual = rpmAtual >= 10 ? rpmAtual : 0;
 
-            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
+            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoAtual))
             {
                 return;
             }
             // The per-motor maximum only grows, and only while the test is marked as running.
             // Readings after the stop do not count.
-            if (rpmAmxAtual < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && TesteInicializado)
+            if (rpmMaximoAtual < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && TesteInicializado)
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
             }
@@ -1051,11 +1051,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             var rpmAtual = rpmsAtualDictionary.Max(x => x.Value);
             RpmAtual = rpmAtual >= 10 ? rpmAtual : 0;
 
-            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
+            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoAtual))
             {
                 return;
             }
-            if (rpmAmxAtual < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && TesteInicializado)
+            if (rpmMaximoAtual < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && TesteInicializado)
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
             }
@@ -1065,7 +1065,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// The key is the product and motor name joined by "-", for example "Produto 1-Motor 2".
         /// Renaming either name changes every key.
         /// </summary>
-        private string GetStringNomeMotor(string produtoSelecionado, string motorSelecionado) => produtoSelecionado + "-" + motorSelecionado;
+        private string GetStringNomeMotor(string produto, string motor) => produto + "-" + motor;
 
         /// <summary>
         /// The explicit IDisposable implementation delegates to the base Dispose, which reaches the
