@@ -448,8 +448,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     Motores.Add("Todos");
                     for (int i = 0; i < dispositivoControlandoFertil.Secoes.Count; i++)
                     {
-                        string motorName = "Motor " + (i + 1);
-                        Motores.Add(motorName);
+                        Motores.Add("Motor " + (i + 1));
                     }
 
                     // Each loop loads one product's stored per-section limit. A limit that was
@@ -861,15 +860,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             if (sessaoDispositivo is null || identidadeComponente is null || identidadeComponente == new IdentidadeComponente())
                 return null;
 
-            AvisosControladorMotorPosicional avisosControladorMotorPosicional =
+            return
                 await
                 bus.Send(
                     new ConfigurarControladorMotorPosicional(
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         identidadeComponente,
                         configuracaoProdutoMotor[indexProduto][indexMotor])).NoSync();
-
-            return avisosControladorMotorPosicional;
         }
 
         /// <summary>
