@@ -98,13 +98,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             this.messageDialog = messageDialog;
             this.synchronizationContext = synchronizationContext;
 
-            // Stays empty until PrencherIdentidadesMotores fills one array per product. Indexing
+            // Stays empty until PreencherIdentidadesMotores fills one array per product. Indexing
             // it before then throws.
             configuracaoProdutoMotor = Array.Empty<ConfiguracaoControladorMotorPosicional[]>();
 
             // All commands use SynchronizationBehavior.Block, so repeated taps while one call is
             // still running do not start it again.
-            ComandoIniciarTesteFertilTestRpm = new SynchronizedCommand(FuncaoCommandoIniciarTesteFertilTestRpm, SynchronizationBehavior.Block, true);
+            ComandoIniciarTesteFertilTestRpm = new SynchronizedCommand(FuncaoComandoIniciarTesteFertilTestRpm, SynchronizationBehavior.Block, true);
             ComandoPararTesteFertilTestRpm = new SynchronizedCommand(FuncaoComandoPararTesteFertilTestRpm, SynchronizationBehavior.Block, true);
             ComandoVoltar = new SynchronizedCommand(() => navigationController.PopAsync<IdentidadeTipoControlador>(this), SynchronizationBehavior.Block, true);
             ComandoSalvar = new SynchronizedCommand(FuncaoSalvar, SynchronizationBehavior.Block, true);
@@ -360,14 +360,14 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // either step fails, the screen stays empty and shows an error.
                 if (!consulta.TryGetValue(out dispositivoControlandoFertil, out _))
                 {
-                    var e = await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(
+                    var consultaAplicando = await RepositorioDispositivoAplicandoFertil.ObterOuInicializar(
                         bus,
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         CancellationToken.None
                         ).WithSync();
 
-                    if (!e.TryGetValue(out _, out _))
+                    if (!consultaAplicando.TryGetValue(out _, out _))
                     {
                         await messageDialog.ShowAsync(StringsFertil.DispositivoControlandoENulo, StringsFertil.Erro, eventLevel: EventLevel.Error).WithSync();
                         return;
@@ -400,7 +400,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 // The dictionary keys are built from these product names. Two products with the
                 // same name share a key, which keeps the first product's stored limit; saving leaves
                 // the later product's limits as they are.
-                await PrencherIdentidadesMotores().WithSync();
+                await PreencherIdentidadesMotores().WithSync();
             }
             catch (Exception ex)
             {
@@ -423,7 +423,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// <summary>
         /// Preenche os motores, os RPMs máximos e as configurações dos controladores de motor de cada seção.
         /// </summary>
-        private Task PrencherIdentidadesMotores()
+        private Task PreencherIdentidadesMotores()
         {
             // Without a session or a controller record there are no motors to list, so Motores
             // stays empty. The commands then return early on Motores.Count == 0.
@@ -448,8 +448,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     Motores.Add("Todos");
                     for (int i = 0; i < dispositivoControlandoFertil.Secoes.Count; i++)
                     {
-                        string motorName = "Motor " + (i + 1);
-                        Motores.Add(motorName);
+                        Motores.Add("Motor " + (i + 1));
                     }
 
                     // Each loop loads one product's stored per-section limit. A limit that was
@@ -557,7 +556,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// <summary>
         /// Inicia o Teste de RPM Maximo.
         /// </summary>
-        private async Task FuncaoCommandoIniciarTesteFertilTestRpm()
+        private async Task FuncaoComandoIniciarTesteFertilTestRpm()
         {
             // A second start while a test is running is ignored.
             if (TesteInicializado)
@@ -576,9 +575,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                     // The hydraulic controller is commanded at 1000. If the command does not
                     // report success, the timer is not started and the test is not marked as
                     // running.
-                    var aviso0 = await AlterarComandoControladorMotorHidraulico(1000.0f).NoSync();
+                    var avisoHidraulico = await AlterarComandoControladorMotorHidraulico(1000.0f).NoSync();
                     await ContextSwitcher.SwitchTo(synchronizationContext);
-                    if (aviso0 != AvisosControladorMotor.Sucesso)
+                    if (avisoHidraulico != AvisosControladorMotor.Sucesso)
                     {
                         await ContextSwitcher.SwitchTo(synchronizationContext);
                         await messageDialog.ShowAsync(
@@ -591,9 +590,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                     // For positional controllers the value only decides run or stop (greater than
                     // 0). The speed actually sent is each motor's RpmSetPointMax.
-                    var aviso1 = await AlterarComandoControladorPosicional(1000.0f).NoSync();
+                    var avisoPosicional = await AlterarComandoControladorPosicional(1000.0f).NoSync();
                     await ContextSwitcher.SwitchTo(synchronizationContext);
-                    if (aviso1 != AvisosControladorMotorPosicional.Sucesso)
+                    if (avisoPosicional != AvisosControladorMotorPosicional.Sucesso)
                     {
                         await messageDialog.ShowAsync(
                             StringsFertil.ErroAlterandoComandoMotor,
@@ -675,8 +674,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 switch (identidadeTipoControlador.Valor)
                 {
                     case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
-                        var aviso0 = await AlterarComandoControladorMotorHidraulico(0.0f).NoSync();
-                        if (aviso0 != AvisosControladorMotor.Sucesso)
+                        var avisoHidraulico = await AlterarComandoControladorMotorHidraulico(0.0f).NoSync();
+                        if (avisoHidraulico != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await messageDialog.ShowAsync(
@@ -686,8 +685,8 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                         }
                         break;
                     case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
-                        var aviso1 = await AlterarComandoControladorPosicional(0.0f).NoSync();
-                        if (aviso1 != AvisosControladorMotorPosicional.Sucesso)
+                        var avisoPosicional = await AlterarComandoControladorPosicional(0.0f).NoSync();
+                        if (avisoPosicional != AvisosControladorMotorPosicional.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await messageDialog.ShowAsync(
@@ -700,11 +699,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                         break;
                 }
             }
-            catch (Exception expt)
+            catch (Exception ex)
             {
                 await ContextSwitcher.SwitchTo(synchronizationContext);
                 await messageDialog.ShowAsync(
-                    expt.Message,
+                    ex.Message,
                     eventLevel: EventLevel.Error).WithSync();
             }
 
@@ -861,15 +860,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             if (sessaoDispositivo is null || identidadeComponente is null || identidadeComponente == new IdentidadeComponente())
                 return null;
 
-            AvisosControladorMotorPosicional avisosControladorMotorPosicional =
+            return
                 await
                 bus.Send(
                     new ConfigurarControladorMotorPosicional(
                         sessaoDispositivo.Identidade.IdentidadeDispositivo,
                         identidadeComponente,
                         configuracaoProdutoMotor[indexProduto][indexMotor])).NoSync();
-
-            return avisosControladorMotorPosicional;
         }
 
         /// <summary>
@@ -949,7 +946,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
                 {
                     string nomeMotor = GetStringNomeMotor(ProdutoSelecionado, Motores[i]);
                     IdentidadeComponente? componente = ObterIdentidadeComponente(Produtos.IndexOf(ProdutoSelecionado), (i - 1));
-                    // Reading the configuration needs PrencherIdentidadesMotores to have filled
+                    // Reading the configuration needs PreencherIdentidadesMotores to have filled
                     // configuracaoProdutoMotor. Otherwise this index is out of range.
                     var rpmTest = configuracaoProdutoMotor[Produtos.IndexOf(ProdutoSelecionado)][i - 1].RpmSetPointMax;
                     if (componente != null)
@@ -1018,13 +1015,13 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // as 12.
             RpmAtual = rpmAtual >= 10 ? rpmAtual : 0;
 
-            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
+            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoAtual))
             {
                 return;
             }
             // The per-motor maximum only grows, and only while the test is marked as running.
             // Readings after the stop do not count.
-            if (rpmAmxAtual < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && TesteInicializado)
+            if (rpmMaximoAtual < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && TesteInicializado)
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
             }
@@ -1051,11 +1048,11 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             var rpmAtual = rpmsAtualDictionary.Max(x => x.Value);
             RpmAtual = rpmAtual >= 10 ? rpmAtual : 0;
 
-            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmAmxAtual))
+            if (!rpmsMaximosDictionary.TryGetValue(nomeMotor, out var rpmMaximoAtual))
             {
                 return;
             }
-            if (rpmAmxAtual < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && TesteInicializado)
+            if (rpmMaximoAtual < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && TesteInicializado)
             {
                 rpmsMaximosDictionary[nomeMotor] = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
             }
@@ -1065,7 +1062,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
         /// The key is the product and motor name joined by "-", for example "Produto 1-Motor 2".
         /// Renaming either name changes every key.
         /// </summary>
-        private string GetStringNomeMotor(string produtoSelecionado, string motorSelecionado) => produtoSelecionado + "-" + motorSelecionado;
+        private string GetStringNomeMotor(string produto, string motor) => produto + "-" + motor;
 
         /// <summary>
         /// The explicit IDisposable implementation delegates to the base Dispose, which reaches the
