@@ -397,7 +397,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // here.
         timerFinishTest?.Dispose();
         timerFinishTest = new System.Timers.Timer();
-        timerFinishTest.Elapsed += TimerCallBackk;
+        timerFinishTest.Elapsed += TimerCallBack;
     }
 
     protected override Task OnRunFinishing()
@@ -407,7 +407,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // raise the finished popup.
         if (timerFinishTest != null)
         {
-            timerFinishTest.Elapsed -= TimerCallBackk;
+            timerFinishTest.Elapsed -= TimerCallBack;
         }
         return Task.CompletedTask;
     }
@@ -541,7 +541,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
     /// <summary>
     /// Runs on a thread-pool thread, so all state changes are marshalled to the UI context.
     /// </summary>
-    private void TimerCallBackk(object? sender, ElapsedEventArgs e)
+    private void TimerCallBack(object? sender, ElapsedEventArgs e)
     {
         synchronizationContext.Post
         (
