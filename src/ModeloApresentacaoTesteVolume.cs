@@ -360,7 +360,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         
         // Must come after Produtos is filled, because the dictionary keys are built from
         // Produtos[0..2].
-        PrencherIdentidadesMotores(dispositivoControlando);
+        PreencherIdentidadesMotores(dispositivoControlando);
 
         // The status subscription depends on the controller type. Types 0 and 3 register no
         // handler, so only the timer can end their test.
@@ -412,7 +412,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         return Task.CompletedTask;
     }
 
-    private void PrencherIdentidadesMotores(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando)
+    private void PreencherIdentidadesMotores(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando)
     {
         if (sessaoDispositivo is null) return;
         calibracaoDictionary.Clear();
