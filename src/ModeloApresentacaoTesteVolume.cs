@@ -648,13 +648,11 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             }
 
             idComponente = idComponenteTeorico;
-            var sendReturn =
-                await bus.Send<AvisosControladorMotorPosicional>(new AlterarComandoControladorMotorPosicional(
+            return await bus.Send<AvisosControladorMotorPosicional>(new AlterarComandoControladorMotorPosicional(
                     sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     idComponenteTeorico,
                     parar ? new ComandoControladorMotorPosicional() : new ComandoControladorMotorPosicional(RpmTest, (uint)QuantidadeDeGirosParaPesoDesejado)
                 ), CancellationToken.None).NoSync();
-            return sendReturn;
         }
 
         return aviso;
@@ -692,13 +690,11 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             }
 
             idComponente = idComponenteTeorico;
-            var sendReturn =
-                await bus.Send<AvisosControladorMotor>(new AlterarComandoControladorMotor(
+            return await bus.Send<AvisosControladorMotor>(new AlterarComandoControladorMotor(
                     sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     idComponenteTeorico,
                     parar ? new ComandoControladorMotor() : new ComandoControladorMotor(RpmTest, (uint)QuantidadeDeGirosParaPesoDesejado)
                 ), CancellationToken.None).NoSync();
-            return sendReturn;
         }
 
         return aviso;
