@@ -798,8 +798,8 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
     /// The key depends on the product display name, so renaming products changes which entries
     /// match.
     /// </summary>
-    private string GetStringNomeMotor(string produtoSelecionado, string motorSelecionado) =>
-        $"{produtoSelecionado}-{motorSelecionado}";
+    private string GetStringNomeMotor(string produto, string motor) =>
+        $"{produto}-{motor}";
 
     private void OnPesoDesejadoChanged() => UpdateTempoVariables();
     private void OnProdutoSelecionadoChanged() => UpdateTempoVariables();
