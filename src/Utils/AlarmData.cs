@@ -86,7 +86,7 @@ public readonly struct AlarmData : IEquatable<AlarmData>
 	/// </summary>
 	/// <param name="obj">dado</param>
 	/// <returns>igual</returns>
-	public override bool Equals(object? obj) => obj is AlarmData id && Equals(id);
+	public override bool Equals(object? obj) => obj is AlarmData other && Equals(other);
 
 	/// <summary>
 	/// Retorna o HashCode
