@@ -360,7 +360,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         
         // Must come after Produtos is filled, because the dictionary keys are built from
         // Produtos[0..2].
-        PrencherIdentidadesMotores(dispositivoControlando);
+        PreencherIdentidadesMotores(dispositivoControlando);
 
         // The status subscription depends on the controller type. Types 0 and 3 register no
         // handler, so only the timer can end their test.
@@ -397,7 +397,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // here.
         timerFinishTest?.Dispose();
         timerFinishTest = new System.Timers.Timer();
-        timerFinishTest.Elapsed += TimerCallBackk;
+        timerFinishTest.Elapsed += TimerCallBack;
     }
 
     protected override Task OnRunFinishing()
@@ -407,12 +407,12 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // raise the finished popup.
         if (timerFinishTest != null)
         {
-            timerFinishTest.Elapsed -= TimerCallBackk;
+            timerFinishTest.Elapsed -= TimerCallBack;
         }
         return Task.CompletedTask;
     }
 
-    private void PrencherIdentidadesMotores(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando)
+    private void PreencherIdentidadesMotores(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando)
     {
         if (sessaoDispositivo is null) return;
         calibracaoDictionary.Clear();
@@ -541,7 +541,7 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
     /// <summary>
     /// Runs on a thread-pool thread, so all state changes are marshalled to the UI context.
     /// </summary>
-    private void TimerCallBackk(object? sender, ElapsedEventArgs e)
+    private void TimerCallBack(object? sender, ElapsedEventArgs e)
     {
         synchronizationContext.Post
         (
@@ -648,13 +648,11 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             }
 
             idComponente = idComponenteTeorico;
-            var sendReturn =
-                await bus.Send<AvisosControladorMotorPosicional>(new AlterarComandoControladorMotorPosicional(
+            return await bus.Send<AvisosControladorMotorPosicional>(new AlterarComandoControladorMotorPosicional(
                     sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     idComponenteTeorico,
                     parar ? new ComandoControladorMotorPosicional() : new ComandoControladorMotorPosicional(RpmTest, (uint)QuantidadeDeGirosParaPesoDesejado)
                 ), CancellationToken.None).NoSync();
-            return sendReturn;
         }
 
         return aviso;
@@ -692,13 +690,11 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
             }
 
             idComponente = idComponenteTeorico;
-            var sendReturn =
-                await bus.Send<AvisosControladorMotor>(new AlterarComandoControladorMotor(
+            return await bus.Send<AvisosControladorMotor>(new AlterarComandoControladorMotor(
                     sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     idComponenteTeorico,
                     parar ? new ComandoControladorMotor() : new ComandoControladorMotor(RpmTest, (uint)QuantidadeDeGirosParaPesoDesejado)
                 ), CancellationToken.None).NoSync();
-            return sendReturn;
         }
 
         return aviso;
@@ -802,8 +798,8 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
     /// The key depends on the product display name, so renaming products changes which entries
     /// match.
     /// </summary>
-    private string GetStringNomeMotor(string produtoSelecionado, string motorSelecionado) =>
-        $"{produtoSelecionado}-{motorSelecionado}";
+    private string GetStringNomeMotor(string produto, string motor) =>
+        $"{produto}-{motor}";
 
     private void OnPesoDesejadoChanged() => UpdateTempoVariables();
     private void OnProdutoSelecionadoChanged() => UpdateTempoVariables();
