@@ -430,14 +430,14 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                         break;
                     case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd1,
-                                                                                   identidadeComponente);
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd1,
+                                                                                            identidadeComponente);
                         // For the positional motor, Vazio and FragmentandoBatelada both count as
                         // success. Only other warnings abort.
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -489,12 +489,12 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                         break;
                     case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd2,
-                                                                                   identidadeComponente);
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd2,
+                                                                                            identidadeComponente);
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -546,12 +546,12 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                         break;
                     case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd3,
-                                                                                   identidadeComponente);
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd3,
+                                                                                            identidadeComponente);
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -928,7 +928,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
     }
 
     private async Task FuncaoEventoStatusControladorMotorPosicionalAlterado(StatusControladorMotorPosicionalAlterado notification,
-                                                                            CancellationToken                       cancellationtoken)
+                                                                            CancellationToken                       cancellationToken)
     {
         // The positional motor reports its filtered rpm. When that reads 0, the raw rpm is used
         // instead.
@@ -1104,18 +1104,18 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // The command argument is a signed whole-number step such as "+1" or "-5". Anything that
         // doesn't parse is ignored.
         if(!int.TryParse(velocidade?.ToString(),
-                         out var numero))
+                         out var passo))
         {
             return;
         }
 
         // The stored parameter is nullable. A null stays null after +=, and it is not clamped.
-        DispositivoControlando.Parametros.VelocidadeSimulada += numero;
+        DispositivoControlando.Parametros.VelocidadeSimulada += passo;
 
         // The displayed speed is truncated to whole km/h and never goes below 0, e.g. 10.5 with
         // step -1 -> 9. Motor commands are then recomputed at the new speed.
         VelocidadeSimulada = Math.Max(0,
-                                      (int)VelocidadeSimulada + numero);
+                                      (int)VelocidadeSimulada + passo);
         await AlterarComandoVelocidadeSimulada();
     }
 
@@ -1150,24 +1150,24 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
     /// </summary>
     private async Task TaskAlterarDose(object obj)
     {
-        if(obj is not DadosSimularTrabalho meta)
+        if(obj is not DadosSimularTrabalho produto)
         {
             return;
         }
 
-        if(meta.Name == Produto1.Name)
+        if(produto.Name == Produto1.Name)
         {
             IsDefinirEnabled1 = false;
             Produto1.DoseTeorica = DoseTeoricaProduto1;
         }
 
-        if(meta.Name == Produto2.Name)
+        if(produto.Name == Produto2.Name)
         {
             IsDefinirEnabled2 = false;
             Produto2.DoseTeorica = DoseTeoricaProduto2;
         }
 
-        if(meta.Name == Produto3.Name)
+        if(produto.Name == Produto3.Name)
         {
             IsDefinirEnabled3 = false;
             Produto3.DoseTeorica = DoseTeoricaProduto3;
