@@ -752,10 +752,8 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             identidadesComponente[2] = dispositivoControlandoSecao.ComponenteTeorico2.IdentidadeComponente ?? new();
 
             // Sections are numbered from 1 for display.
-            var secoesSimulacao = new SecoesSimulacao(identidadesComponente,
-                                                      i + 1);
-
-            Secoes.Add(secoesSimulacao);
+            Secoes.Add(new SecoesSimulacao(identidadesComponente,
+                                           i + 1));
         }
 
         if(Secoes.Count == 0)
@@ -922,8 +920,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                   CancellationToken              cancellationToken)
     {
         var rpm = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
-        var identidadeComponente = notification.IdentidadeComponente;
-        await StatusMotorChanged(identidadeComponente,
+        await StatusMotorChanged(notification.IdentidadeComponente,
                                  rpm);
     }
 
