@@ -9,6 +9,7 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disposit
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.DispositivosAplicando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.DispositivosControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposAplicacao;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Utils;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
@@ -338,7 +339,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                 // returned warnings are ignored. Controller types 0 and 3 send nothing.
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         await FuncaoAlterarControladorMotor(0,
                                                             Secoes[i]
                                                                .IdentidadesComponente[0]);
@@ -349,7 +350,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                             Secoes[i]
                                                                .IdentidadesComponente[2]);
                         break;
-                    case 2:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                         await FuncaoAlterarControladorMotorPosicional(0,
                                                                       Secoes[i]
                                                                          .IdentidadesComponente[0]);
@@ -414,14 +415,14 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd1,
                                                                         identidadeComponente);
 
                         // Any non-zero warning aborts the whole pass. Remaining sections and
                         // products get no new command, and the method returns before re-enabling
                         // the speed controls, which ShowErroTesteRpm does instead.
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -429,7 +430,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                         var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd1,
                                                                                             identidadeComponente);
                         // For the positional motor, Vazio and FragmentandoBatelada both count as
@@ -476,11 +477,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd2,
                                                                         identidadeComponente);
 
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -488,7 +489,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                         var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd2,
                                                                                             identidadeComponente);
                         if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
@@ -533,11 +534,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd3,
                                                                         identidadeComponente);
 
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -545,7 +546,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                         var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd3,
                                                                                             identidadeComponente);
                         if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
@@ -600,10 +601,10 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // measurements.
         switch(identidadeTipoControlador.Valor)
         {
-            case 1:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                 disposableLocal.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(FuncaoEventoStatusControladorMotorAlterado));
                 break;
-            case 2:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                 disposableLocal.Add(bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado));
                 break;
             case 0:  break;
@@ -622,7 +623,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // error does.
         if(!resultSessaoDispositivo.TryGetValue(out sessaoDispositivo,
                                                 out var error) ||
-           error != 0)
+           error != AvisosSessaoDoDispositivo.Sucesso)
         {
             await messageDialog.ShowAsync(StringsFertil.ErroObtendoSessaoDoDispositivo);
             ComandoVoltar.Execute(null);
@@ -809,7 +810,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                       ? new ComandoControladorMotor(novoRpm)
                                                                       : new ComandoControladorMotor()));
 
-        if(aviso != 0)
+        if(aviso != AvisosControladorMotor.Sucesso)
         {
             return aviso;
         }
@@ -859,7 +860,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                                 ? new ComandoControladorMotorPosicional(novoRpm)
                                                                                 : new ComandoControladorMotorPosicional()));
 
-        if(aviso != 0 && aviso != AvisosControladorMotorPosicional.FragmentandoBatelada)
+        if(aviso != AvisosControladorMotorPosicional.Vazio && aviso != AvisosControladorMotorPosicional.FragmentandoBatelada)
         {
             return aviso;
         }
