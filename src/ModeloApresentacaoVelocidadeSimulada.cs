@@ -9,6 +9,7 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Disposit
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.DispositivosAplicando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.DispositivosControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposAplicacao;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Resources;
 using Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.Utils;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
@@ -338,7 +339,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                 // returned warnings are ignored. Controller types 0 and 3 send nothing.
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         await FuncaoAlterarControladorMotor(0,
                                                             Secoes[i]
                                                                .IdentidadesComponente[0]);
@@ -349,7 +350,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                             Secoes[i]
                                                                .IdentidadesComponente[2]);
                         break;
-                    case 2:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                         await FuncaoAlterarControladorMotorPosicional(0,
                                                                       Secoes[i]
                                                                          .IdentidadesComponente[0]);
@@ -414,14 +415,14 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd1,
                                                                         identidadeComponente);
 
                         // Any non-zero warning aborts the whole pass. Remaining sections and
                         // products get no new command, and the method returns before re-enabling
                         // the speed controls, which ShowErroTesteRpm does instead.
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -429,15 +430,15 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd1,
-                                                                                   identidadeComponente);
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd1,
+                                                                                            identidadeComponente);
                         // For the positional motor, Vazio and FragmentandoBatelada both count as
                         // success. Only other warnings abort.
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -476,11 +477,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd2,
                                                                         identidadeComponente);
 
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -488,13 +489,13 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd2,
-                                                                                   identidadeComponente);
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd2,
+                                                                                            identidadeComponente);
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -533,11 +534,11 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
 
                 switch(identidadeTipoControlador.Valor)
                 {
-                    case 1:
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                         var aviso = await FuncaoAlterarControladorMotor(rpmTeoricoProd3,
                                                                         identidadeComponente);
 
-                        if(aviso != 0)
+                        if(aviso != AvisosControladorMotor.Sucesso)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
                             await ShowErroTesteRpm(aviso.ToString());
@@ -545,13 +546,13 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 2:
-                        var aviso2 = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd3,
-                                                                                   identidadeComponente);
-                        if(aviso2 != AvisosControladorMotorPosicional.Vazio && aviso2 != AvisosControladorMotorPosicional.FragmentandoBatelada)
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+                        var avisoPosicional = await FuncaoAlterarControladorMotorPosicional(rpmTeoricoProd3,
+                                                                                            identidadeComponente);
+                        if(avisoPosicional != AvisosControladorMotorPosicional.Vazio && avisoPosicional != AvisosControladorMotorPosicional.FragmentandoBatelada)
                         {
                             await ContextSwitcher.SwitchTo(synchronizationContext);
-                            await ShowErroTesteRpm(aviso2.ToString());
+                            await ShowErroTesteRpm(avisoPosicional.ToString());
                             return;
                         }
 
@@ -600,10 +601,10 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // measurements.
         switch(identidadeTipoControlador.Valor)
         {
-            case 1:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                 disposableLocal.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(FuncaoEventoStatusControladorMotorAlterado));
                 break;
-            case 2:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                 disposableLocal.Add(bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado));
                 break;
             case 0:  break;
@@ -622,7 +623,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // error does.
         if(!resultSessaoDispositivo.TryGetValue(out sessaoDispositivo,
                                                 out var error) ||
-           error != 0)
+           error != AvisosSessaoDoDispositivo.Sucesso)
         {
             await messageDialog.ShowAsync(StringsFertil.ErroObtendoSessaoDoDispositivo);
             ComandoVoltar.Execute(null);
@@ -752,10 +753,8 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             identidadesComponente[2] = dispositivoControlandoSecao.ComponenteTeorico2.IdentidadeComponente ?? new();
 
             // Sections are numbered from 1 for display.
-            var secoesSimulacao = new SecoesSimulacao(identidadesComponente,
-                                                      i + 1);
-
-            Secoes.Add(secoesSimulacao);
+            Secoes.Add(new SecoesSimulacao(identidadesComponente,
+                                           i + 1));
         }
 
         if(Secoes.Count == 0)
@@ -811,7 +810,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                       ? new ComandoControladorMotor(novoRpm)
                                                                       : new ComandoControladorMotor()));
 
-        if(aviso != 0)
+        if(aviso != AvisosControladorMotor.Sucesso)
         {
             return aviso;
         }
@@ -861,7 +860,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                                 ? new ComandoControladorMotorPosicional(novoRpm)
                                                                                 : new ComandoControladorMotorPosicional()));
 
-        if(aviso != 0 && aviso != AvisosControladorMotorPosicional.FragmentandoBatelada)
+        if(aviso != AvisosControladorMotorPosicional.Vazio && aviso != AvisosControladorMotorPosicional.FragmentandoBatelada)
         {
             return aviso;
         }
@@ -922,13 +921,12 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                   CancellationToken              cancellationToken)
     {
         var rpm = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
-        var identidadeComponente = notification.IdentidadeComponente;
-        await StatusMotorChanged(identidadeComponente,
+        await StatusMotorChanged(notification.IdentidadeComponente,
                                  rpm);
     }
 
     private async Task FuncaoEventoStatusControladorMotorPosicionalAlterado(StatusControladorMotorPosicionalAlterado notification,
-                                                                            CancellationToken                       cancellationtoken)
+                                                                            CancellationToken                       cancellationToken)
     {
         // The positional motor reports its filtered rpm. When that reads 0, the raw rpm is used
         // instead.
@@ -1104,18 +1102,18 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
         // The command argument is a signed whole-number step such as "+1" or "-5". Anything that
         // doesn't parse is ignored.
         if(!int.TryParse(velocidade?.ToString(),
-                         out var numero))
+                         out var passo))
         {
             return;
         }
 
         // The stored parameter is nullable. A null stays null after +=, and it is not clamped.
-        DispositivoControlando.Parametros.VelocidadeSimulada += numero;
+        DispositivoControlando.Parametros.VelocidadeSimulada += passo;
 
         // The displayed speed is truncated to whole km/h and never goes below 0, e.g. 10.5 with
         // step -1 -> 9. Motor commands are then recomputed at the new speed.
         VelocidadeSimulada = Math.Max(0,
-                                      (int)VelocidadeSimulada + numero);
+                                      (int)VelocidadeSimulada + passo);
         await AlterarComandoVelocidadeSimulada();
     }
 
@@ -1150,24 +1148,24 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
     /// </summary>
     private async Task TaskAlterarDose(object obj)
     {
-        if(obj is not DadosSimularTrabalho meta)
+        if(obj is not DadosSimularTrabalho produto)
         {
             return;
         }
 
-        if(meta.Name == Produto1.Name)
+        if(produto.Name == Produto1.Name)
         {
             IsDefinirEnabled1 = false;
             Produto1.DoseTeorica = DoseTeoricaProduto1;
         }
 
-        if(meta.Name == Produto2.Name)
+        if(produto.Name == Produto2.Name)
         {
             IsDefinirEnabled2 = false;
             Produto2.DoseTeorica = DoseTeoricaProduto2;
         }
 
-        if(meta.Name == Produto3.Name)
+        if(produto.Name == Produto3.Name)
         {
             IsDefinirEnabled3 = false;
             Produto3.DoseTeorica = DoseTeoricaProduto3;
