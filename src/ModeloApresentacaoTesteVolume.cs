@@ -367,15 +367,15 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         var newDisposable = new DisposableContainer();
         switch (identidadeTipoControlador.Valor)
         {
-            case 0:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum:
             case 3:
                 break;
-            case 1:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
                 newDisposable.Add(bus.RegisterEventHandler(new
                     TransientEventMessageHandler<StatusControladorMotorAlterado
                     >(FuncaoEventoStatusControladorMotorAlterado)));
                 break;
-            case 2:
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                 newDisposable.Add(bus.RegisterEventHandler
                     (new TransientEventMessageHandler<StatusControladorMotorPosicionalAlterado>(
                         FuncaoEventoStatusControladorMotorPosicionalAlterado)));
@@ -489,13 +489,13 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         giroInicialMotor = null;
         switch (identidadeTipoControlador.Valor)
         {
-            case 1:
-                var aviso1 = await AlterarComandoControladorMotor().NoSync();
-                if (aviso1 != default)
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
+                var avisoHidraulico = await AlterarComandoControladorMotor().NoSync();
+                if (avisoHidraulico != default)
                 {
                     await synchronizationContext.SwitchTo();
                     await messageDialog.ShowAsync(
-                        $"{StringsFertil.ErroAlterandoComandoMotorDoisPontos} {aviso1}",
+                        $"{StringsFertil.ErroAlterandoComandoMotorDoisPontos} {avisoHidraulico}",
                         StringsFertil.Erro,
                         EventLevel.Error,
                         MessageDialogResult.None);
@@ -503,13 +503,13 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 }
                 break;
             
-            case 2:
-                var aviso2 = await AlterarComandoControladorMotorPosicional().NoSync();
-                if (aviso2 != default)
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+                var avisoPosicional = await AlterarComandoControladorMotorPosicional().NoSync();
+                if (avisoPosicional != default)
                 {
                     await synchronizationContext.SwitchTo();
                     await messageDialog.ShowAsync(
-                        $"{StringsFertil.ErroAlterandoComandoMotorDoisPontos} {aviso2}",
+                        $"{StringsFertil.ErroAlterandoComandoMotorDoisPontos} {avisoPosicional}",
                         StringsFertil.Erro,
                         EventLevel.Error,
                         MessageDialogResult.None);
@@ -567,14 +567,14 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
         // For types 0 and 3 no stop command is sent. Only the local state and the timer are reset.
         switch (identidadeTipoControlador.Valor)
         {
-            case 1:
-                var aviso1 = await AlterarComandoControladorMotor(true).NoSync();
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorEletrohidraulico:
+                var avisoHidraulico = await AlterarComandoControladorMotor(true).NoSync();
                 await synchronizationContext.SwitchTo();
-                if (aviso1 != default)
+                if (avisoHidraulico != default)
                 {
                     await synchronizationContext.SwitchTo();
                     await messageDialog.ShowAsync(
-                        $"{StringsFertil.ErroAlterandoComandoMotor} {aviso1}",
+                        $"{StringsFertil.ErroAlterandoComandoMotor} {avisoHidraulico}",
                         StringsFertil.Erro,
                         EventLevel.Error,
                         MessageDialogResult.None);
@@ -582,14 +582,14 @@ public class ModeloApresentacaoTesteVolume : PresentationModelBase<IdentidadeTip
                 }
                 break;
             
-            case 2:
-                var aviso2 = await AlterarComandoControladorMotorPosicional(true).NoSync();
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
+                var avisoPosicional = await AlterarComandoControladorMotorPosicional(true).NoSync();
                 await synchronizationContext.SwitchTo();
-                if (aviso2 != default)
+                if (avisoPosicional != default)
                 {
                     await synchronizationContext.SwitchTo();
                     await messageDialog.ShowAsync(
-                        $"{StringsFertil.ErroAlterandoComandoMotor} {aviso2}",
+                        $"{StringsFertil.ErroAlterandoComandoMotor} {avisoPosicional}",
                         StringsFertil.Erro,
                         EventLevel.Error,
                         MessageDialogResult.None);
