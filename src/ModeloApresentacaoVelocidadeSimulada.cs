@@ -362,7 +362,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                                                                       Secoes[i]
                                                                          .IdentidadesComponente[2]);
                         break;
-                    case 0: break;
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum: break;
                     case 3: break;
                 }
             }
@@ -443,7 +443,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 0: break;
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum: break;
                     case 3: break;
                 }
             }
@@ -500,7 +500,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 0: break;
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum: break;
                     case 3: break;
                 }
             }
@@ -557,7 +557,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
                         }
 
                         break;
-                    case 0: break;
+                    case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum: break;
                     case 3: break;
                 }
             }
@@ -607,7 +607,7 @@ public class ModeloApresentacaoVelocidadeSimulada : PresentationModelBase<Identi
             case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorPosicional:
                 disposableLocal.Add(bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado));
                 break;
-            case 0:  break;
+            case FabricaIdentidadeTipoControladorFertil.IdentidadeTipoControladorNenhum:  break;
             case 3:  break;
             default: break;
         }
