@@ -515,7 +515,7 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 
 			// Mass per turn is the average weighing divided by the turns in one test. For example,
 			// a 2.5 kg average over 100 turns gives 0.025.
-			Single massaPorPulso = media / QuantidadeDeGirosNoTesteMotor;
+			Single massaPorGiro = media / QuantidadeDeGirosNoTesteMotor;
 
 			// The key is "product-motor" (see GetStringMotorSelecionado), so the part before the
 			// last '-' is the product name, which may hold a '-' itself, and the part after it is
@@ -527,19 +527,19 @@ public class ModeloApresentacaoTesteCalibracao : PresentationModelBase<Identidad
 			{
 				Int32 index = Motores.IndexOf(nomeMotor);
 
-				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoUm = massaPorPulso;
+				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoUm = massaPorGiro;
 			}
 			else if (nomeProduto == Produtos[1])
 			{
 				Int32 index = Motores.IndexOf(nomeMotor);
 
-				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoDois = massaPorPulso;
+				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoDois = massaPorGiro;
 			}
 			else if (nomeProduto == Produtos[2])
 			{
 				Int32 index = Motores.IndexOf(nomeMotor);
 
-				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoTres = massaPorPulso;
+				dispositivoControlando.Secoes[index].Parametros.CalibracaoProdutoTres = massaPorGiro;
 			}
 		}
 
