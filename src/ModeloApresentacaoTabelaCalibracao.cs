@@ -587,7 +587,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil
             // gives rows 7 to 13, speed 1 gives rows 0 to 6, so the chosen speed is centred only
             // when it is at least 3.
             var velocidadeMinima = velAux < 0 ? 0 : velAux;
-            // A missing or zero turn count falls back to 50, which also keeps the division above
+            // A missing or zero turn count falls back to 50, which also keeps the division below
             // from being by zero.
             var quantidadeDeGiros = DispositivoControlando!.Parametros.QuantidadeDeGirosNoTesteMotor == null ||
                                     DispositivoControlando.Parametros.QuantidadeDeGirosNoTesteMotor == 0
