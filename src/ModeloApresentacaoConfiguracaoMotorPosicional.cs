@@ -208,7 +208,6 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : PresentationModelBa
                 .ObterOuInicializar(bus, sessaoDispositivo.Identidade.IdentidadeDispositivo, sessaoDispositivo.Identidade.IdentidadeDispositivo,
                     identidadeTipoControladorFertil, [new Metre(3)]).WithSync();
             consultaDispositivoControlando.TryGetValue(out dispositivoControlando, out aviso);
-            consultaDispositivoAplicando = default;
         }
 
         // Only a device that is still null after the fallback is an error. The warning value is
