@@ -59,9 +59,9 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
             : base(bus, messageDialog, synchronizationContext)
         {
             // These are the only commands built here, and they are released in Dispose.
-            ComandoAlteraParametroFertil = new SynchronizedCommand(ComandoAlterarParametroFertil, SynchronizationBehavior.Ignore, true);
+            ComandoAlteraParametroFertil = new SynchronizedCommand(AlterarParametroFertil, SynchronizationBehavior.Ignore, true);
             ComandoCarregarShape = new SynchronizedCommand(CarregarMapaDeShape, SynchronizationBehavior.Ignore, true);
-            ComandoAlteraMetas = new SynchronizedCommand(ComandoAlteraMetasFertil, SynchronizationBehavior.Ignore, true);
+            ComandoAlteraMetas = new SynchronizedCommand(AlterarMetasFertil, SynchronizationBehavior.Ignore, true);
 
             MetasIndicador = new MetasIndicadorFertil();
             MetasSensor = new MetasSensorFertil();
@@ -764,7 +764,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
         /// Saves ParametrosEditavel as the controlling device's parameters and shows the repository
         /// result. It does nothing when no controlling device is found.
         /// </summary>
-        private async Task ComandoAlterarParametroFertil()
+        private async Task AlterarParametroFertil()
         {
             var dispositivoControlando = await ObterDispositivoControlando<ParametroTipoAplicacaoFertil>();
 
@@ -785,7 +785,7 @@ namespace Solribex.Maquina.Controladores.ModeloAplicacao.Fertil.ModeloAplicacaoC
         /// session's device identity used for both arguments, and a failed lookup is reported in a
         /// dialog before returning.
         /// </summary>
-        private async Task ComandoAlteraMetasFertil()
+        private async Task AlterarMetasFertil()
         {
             var resultadoObterDispositivoAplicando = await RepositorioDispositivoAplicandoFertil.Obter(this.Bus, SessaoDoDispositivo.Identidade.IdentidadeDispositivo, SessaoDoDispositivo.Identidade.IdentidadeDispositivo);
 
