@@ -295,9 +295,9 @@ public class ModeloAplicacaoControladorFertilMotorHidraulico : ModeloAplicacaoCo
     /// </summary>
     protected override void ComandoControladorAlterado<TComando>(TComando comando)
     {
-        if (comando is ComandoFertilMotorHidraulico ComandoAplicacao)
+        if (comando is ComandoFertilMotorHidraulico comandoHidraulico)
         {
-            ComandoAtual = ComandoAplicacao.Clone();
+            ComandoAtual = comandoHidraulico.Clone();
         }
     }
     

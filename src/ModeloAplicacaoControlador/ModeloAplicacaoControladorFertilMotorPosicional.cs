@@ -415,9 +415,9 @@ public partial class ModeloAplicacaoControladorFertilMotorPosicional : ModeloApl
     /// </summary>
     protected override void ComandoControladorAlterado<TComando>(TComando comando)
     {
-        if (comando is ComandoFertilMotorPosicional mp)
+        if (comando is ComandoFertilMotorPosicional comandoPosicional)
         {
-            ComandoAtual = mp.Clone();
+            ComandoAtual = comandoPosicional.Clone();
         }
     }
     
